@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using WelraVex.Authentication;
 using WelraVex.Extensions;
 
 namespace WelraVex

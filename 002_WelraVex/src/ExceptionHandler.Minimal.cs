@@ -10,7 +10,7 @@ namespace WelraVex
 		/// <summary>
 		/// Logs exceptions without the rest of the ExceptionHandler class to allow some things (like the Settings class) to be excluded to avoid circular references
 		/// </summary>
-		public static void LogSafely(Exception exception, string context, bool alertUser = true, bool writeToLog = true)
+		public static void LogSafely(Exception exception, string context, bool alertUser = true, bool writeToLogFile = true)
 		{
 			// Does nothing when alertUser is false, so every alert path honours the flag.
 			void ShowMessage(string message)
@@ -23,17 +23,17 @@ namespace WelraVex
 
 			try
 			{
-				if (writeToLog)
+				if (writeToLogFile)
 				{
 					// Serialises appends from concurrent callers so entries in crash.log do not
 					// interleave.
 					lock (_lockCrashLog)
 					{
 						Directory.CreateDirectory(Common.LogDir);
-						File.AppendAllText(Path.Combine(Common.LogDir, "crash.log"), context + " | " + (exception?.ToString() ?? "Null exception"));
+						File.AppendAllText(Path.Combine(Common.LogDir, "crash.log"), context + " | " + (exception?.ToString() ?? "Null exception") + Environment.NewLine);
 						if (exception?.InnerException is not null)
 						{
-							File.AppendAllText(Path.Combine(Common.LogDir, "crash.log"), context + " | (inner) " + (exception.InnerException?.ToString() ?? "Null exception"));
+							File.AppendAllText(Path.Combine(Common.LogDir, "crash.log"), context + " | (inner) " + (exception.InnerException?.ToString() ?? "Null exception") + Environment.NewLine);
 						}
 					}
 				}

@@ -68,7 +68,7 @@ namespace WelraVex
             return String.Format("{0}: {1} {2} ({3})", DateTime.Now, ex.Message, info, ex.StackTrace?.Replace(Environment.NewLine, "|")) + Environment.NewLine;
         }
 
-        public static void LogSilently(Exception ex, string context, bool writeToLogFile = true, bool sendTelemetry = true) => Log(ex, context, alertUser: false, sendTelemetry: sendTelemetry, writeToLogFile: writeToLogFile);
+        public static void LogSilently(Exception ex, string context = null, bool writeToLogFile = true, bool sendTelemetry = true) => Log(ex, context, alertUser: false, sendTelemetry: sendTelemetry, writeToLogFile: writeToLogFile);
 
         /// <summary>
         /// This is the main logging function for errors/exceptions that occur in the addin.
@@ -76,7 +76,7 @@ namespace WelraVex
         /// * Logging functions should not throw exceptions; However, they must be nonblocking, including ensuring no locks or infinite loops are encountered.
         /// * Reentrancy is a concern in this function. It would be better to minimize the code in this function which could encounter another exception recursively.
         /// </summary>
-        public static void Log(Exception ex, string context, string connectionString = null, bool alertUser = true, bool sendTelemetry = true, bool writeToLogFile = true)
+        public static void Log(Exception ex, string context = null, string connectionString = null, bool alertUser = true, bool sendTelemetry = true, bool writeToLogFile = true)
         {
             try
             {

@@ -21,7 +21,7 @@ namespace WelraVex
 			}
 			catch (Exception ex)
 			{
-				ExceptionHandler.Log(ex, callerName: callerName,
+				ExceptionHandler.Log(ex, context: callerName,
 					alertUser: alertUser,
 					sendTelemetry: sendTelemetry,
 					writeToLogFile: writeToLogFile);
@@ -39,7 +39,7 @@ namespace WelraVex
 			}
 			catch (Exception ex)
 			{
-				ExceptionHandler.Log(ex, callerName: callerName,
+				ExceptionHandler.Log(ex, context: callerName,
 					alertUser: alertUser,
 					sendTelemetry: sendTelemetry,
 					writeToLogFile: writeToLogFile);

@@ -90,6 +90,12 @@ namespace WelraVex
         [DefaultValue(Theme_Type.SSMS)]
         public Theme_Type Theme { get; set; }
 
+        [DefaultValue(CredentialStore_Type.Auto)]
+        public CredentialStore_Type CredentialStore { get; set; }
+
+        [DefaultValue(false)]
+        public Boolean UndoQuick { get; set; }
+
         [DefaultValue(false)]
         [Obsolete("Test finished", true)]
         public Boolean DelayLicensePrompt { get; set; }
@@ -177,14 +183,14 @@ namespace WelraVex
                         // throwing, so this check handles it.
                         if (CurrentSettings == null)
                         {
-                            ExceptionHandler.Log(new Exception("Failed to deserialize settings file, resetting to defaults"), null, "Settings.Load");
+                            ExceptionHandler.Log(new Exception("Failed to deserialize settings file, resetting to defaults"), "Settings.Load");
                             UseDefaults();
                             Save();
                         }
                     }
                     catch (JsonReaderException e)
                     {
-                        ExceptionHandler.Log(new Exception("Failed to deserialize settings file, resetting to defaults" + Environment.NewLine + "Error: " + e.Message), null, "Settings.Load");
+                        ExceptionHandler.Log(new Exception("Failed to deserialize settings file, resetting to defaults" + Environment.NewLine + "Error: " + e.Message), "Settings.Load");
                         UseDefaults();
                         Save();
                     }
@@ -193,7 +199,7 @@ namespace WelraVex
                     // reset before CurrentSettings is used below.
                     if (CurrentSettings == null)
                     {
-                        ExceptionHandler.Log(new Exception("Failed to deserialize settings file, resetting to defaults" + Environment.NewLine + Environment.NewLine + json), null, "Settings.Load");
+                        ExceptionHandler.Log(new Exception("Failed to deserialize settings file, resetting to defaults" + Environment.NewLine + Environment.NewLine + json), "Settings.Load");
                         UseDefaults();
                         Save();
                     }
@@ -205,7 +211,7 @@ namespace WelraVex
                 {
                     // Other failures, such as IO errors, leave CurrentSettings unchanged, which
                     // may still be null.
-                    ExceptionHandler.Log(e, null, "Settings.Load");
+                    ExceptionHandler.Log(e, "Settings.Load");
                 }
         }
 
@@ -226,7 +232,7 @@ namespace WelraVex
             }
             catch (Exception e)
             {
-                ExceptionHandler.Log(e, null, "Settings.Save");
+                ExceptionHandler.Log(e, "Settings.Save");
             }
         }
 
@@ -268,10 +274,29 @@ namespace WelraVex
             WelraVex.Telemetry.Telemetry.CheckForLicenseUpdate();
         }
 
+        /// <summary>
+        /// Git failures are written to the error log with every other error, whichever connection
+        /// they came from; the copy-log button sends its last GitLogEntriesToCopy entries.
+        /// </summary>
+        internal static string GetGitExceptionFilePath(VCS.ConnectionInfo connection) => ExceptionHandler.ErrorLogFile;
+
+        internal static Int32 GitLogEntriesToCopy => 100;
+
         internal static void RecordReminder()
         {
             CurrentSettings.LastCommitReminder = DateTimeOffset.Now;
             Save();
+        }
+
+        /// <summary>
+        /// Where credentials are kept: Auto uses the Windows Credential Manager and falls back to a
+        /// DPAPI-protected file; WCM or DPAPI uses only that one.
+        /// </summary>
+        public enum CredentialStore_Type
+        {
+            Auto,
+            WCM,
+            DPAPI,
         }
 
         public enum OperationResult_Type

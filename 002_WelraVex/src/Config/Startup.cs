@@ -9,7 +9,7 @@ using WelraVex.Database;
 using WelraVex.Telemetry;
 using WelraVex.Utils;
 using WelraVex.Utils.Toasts;
-using WelraVex.Utils.Toasts.Logic;
+using static WelraVex.Utils.Toasts.Logic;
 using WelraVex.VCS;
 
 namespace WelraVex.Config

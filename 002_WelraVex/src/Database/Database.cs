@@ -11,7 +11,6 @@ using SSMSAddin;
 using SSMSAddin.Database.MsSql;
 using SSMSAddin.Database.Objects;
 using WelraVex.Extensions;
-using WelraVexTypes;
 #pragma warning disable VSSDK005
 
 namespace WelraVex.Database
@@ -103,37 +102,37 @@ namespace WelraVex.Database
             {"Table", ObjectContextMenuGroup.Table},
             {"View", ObjectContextMenuGroup.View},
             {"StoredProcedure", ObjectContextMenuGroup.StoredProcedure},
-            {"TableFolder", ObjectContextMenuGroup.Tables},
-            {"ViewFolder", ObjectContextMenuGroup.Views},
-            {"ProcedureFolder", ObjectContextMenuGroup.Procedures},
+            {"TableFolder", ObjectContextMenuGroup.Tables_List},
+            {"ViewFolder", ObjectContextMenuGroup.Views_List},
+            {"ProcedureFolder", ObjectContextMenuGroup.StoredProcedures_List},
             {"UserDefinedFunction", ObjectContextMenuGroup.UDF},
-            {"FunctionTable", ObjectContextMenuGroup.FunctionTable},
-            {"FunctionScalar", ObjectContextMenuGroup.FunctionScalor},
-            {"FunctionFolderTable", ObjectContextMenuGroup.FunctionsTable},
-            {"FunctionFolderScalar", ObjectContextMenuGroup.FunctionsScalar},
+            {"FunctionTable", ObjectContextMenuGroup.TableFunction},
+            {"FunctionScalar", ObjectContextMenuGroup.ScalarFunction},
+            {"FunctionFolderTable", ObjectContextMenuGroup.TableValuedFunctions_List},
+            {"FunctionFolderScalar", ObjectContextMenuGroup.ScalarValuedFunctions_List},
             {"Sequence", ObjectContextMenuGroup.Sequence},
-            {"SequenceFolder", ObjectContextMenuGroup.Sequences},
+            {"SequenceFolder", ObjectContextMenuGroup.Sequences_List},
             {"Synonym", ObjectContextMenuGroup.Synonym},
-            {"SynonymFolder", ObjectContextMenuGroup.Synonyms},
+            {"SynonymFolder", ObjectContextMenuGroup.Synonyms_List},
             {
                 "UserDefinedDataType",
-                ObjectContextMenuGroup.UserDefinedScalarDataType
+                ObjectContextMenuGroup.DataType
             },
-            {"UserDefinedTableType", ObjectContextMenuGroup.UserDefinedTableDataType},
+            {"UserDefinedTableType", ObjectContextMenuGroup.TableType},
             {
                 "UserDefinedDataTypeFolder",
-                ObjectContextMenuGroup.UserDefinedScalarDataTypes
+                ObjectContextMenuGroup.UserDefinedDataTypes_List
             },
             {
                 "UserDefinedTableTypeFolder",
-                ObjectContextMenuGroup.UserDefinedTableDataTypes
+                ObjectContextMenuGroup.UserDefinedTableTypes_List
             },
-            {"DdlTrigger", ObjectContextMenuGroup.DdlTrigger},
-            {"DdlTriggerFolder", ObjectContextMenuGroup.DdlTriggers},
+            {"DdlTrigger", ObjectContextMenuGroup.DDLTrigger},
+            {"DdlTriggerFolder", ObjectContextMenuGroup.DatabaseTriggers_List},
             {"SqlAssembly", ObjectContextMenuGroup.Assembly},
-            {"SqlAssemblyFolder", ObjectContextMenuGroup.Asseblies},
-            {"Jobs", ObjectContextMenuGroup.SqlAgentJobs},
-            {"Job", ObjectContextMenuGroup.SqlAgentJob},
+            {"SqlAssemblyFolder", ObjectContextMenuGroup.Assemblies_List},
+            {"Jobs", ObjectContextMenuGroup.Jobs_List},
+            {"Job", ObjectContextMenuGroup.Job},
         };
 
         public DBObject(ObjectContextMenuGroup dataObjectType, string connectionString, DatabaseContext dbCtx,
@@ -146,7 +145,7 @@ namespace WelraVex.Database
             {
                 // Agent jobs are server-level, so the connection string is left without a
                 // database.
-                case ObjectContextMenuGroup.SqlAgentJob:
+                case ObjectContextMenuGroup.Job:
                     break;
                 default:
                     // The check is case-insensitive but needs the leading ';', so a connection
@@ -174,8 +173,8 @@ namespace WelraVex.Database
             DataObjectType = UrnTypeLookup[urn.Type];
 
             // A "UserDefinedFunction" URN does not say whether the function is scalar or
-            // table-valued; the parent folder URN's Type attribute is used to pick FunctionScalor
-            // or FunctionTable, and any other folder type is rejected.
+            // table-valued; the parent folder URN's Type attribute is used to pick ScalarFunction
+            // or TableFunction, and any other folder type is rejected.
             if (DataObjectType == ObjectContextMenuGroup.UDF)
             {
                 var attr = parentContextUrn.GetAttribute("Type");
@@ -189,11 +188,11 @@ namespace WelraVex.Database
                         // scalar.
                         case {} when attr.Split('[')[0] == "UserDefinedFunction" &&
                                      attr.Split('[').Last().Contains("1"):
-                            DataObjectType = ObjectContextMenuGroup.FunctionScalor;
+                            DataObjectType = ObjectContextMenuGroup.ScalarFunction;
                             break;
                         case var _ when attr.Split('[')[0] == "UserDefinedFunction" &&
                                         attr.Split('[').Last().Contains("2"):
-                            DataObjectType = ObjectContextMenuGroup.FunctionTable;
+                            DataObjectType = ObjectContextMenuGroup.TableFunction;
                             break;
                         default:
                             throw new NotImplementedException("Error disambiguating function type: Folder type not " +
@@ -233,7 +232,7 @@ namespace WelraVex.Database
         /// </summary>
         public static bool TypeHasSchema(ObjectContextMenuGroup type) => !new[]
         {
-            ObjectContextMenuGroup.DdlTrigger, ObjectContextMenuGroup.SqlAgentJob,
+            ObjectContextMenuGroup.DDLTrigger, ObjectContextMenuGroup.Job,
             ObjectContextMenuGroup.Assembly
         }.Contains(type);
 
@@ -309,7 +308,7 @@ namespace WelraVex.Database
                     if (Script != null)
                         ExceptionHandler.Log(new Exception(
                                 $"SMO bulk {DataObjectType} prescript cache miss; individual script was successful"),
-                            "UsePrescriptedScriptIfPresent", log: false);
+                            "UsePrescriptedScriptIfPresent", alertUser: false, writeToLogFile: false);
                 }
                 else
                 {
@@ -331,33 +330,33 @@ namespace WelraVex.Database
                 {
                     case ObjectContextMenuGroup.Unknown:
                         throw new InvalidOperationException("Cannot script unknown object type");
-                    case ObjectContextMenuGroup.Tables:
-                    case ObjectContextMenuGroup.Views:
-                    case ObjectContextMenuGroup.Procedures:
-                    case ObjectContextMenuGroup.FunctionsTable:
-                    case ObjectContextMenuGroup.FunctionsScalar:
-                    case ObjectContextMenuGroup.UserDefinedTableDataTypes:
-                    case ObjectContextMenuGroup.UserDefinedScalarDataTypes:
-                    case ObjectContextMenuGroup.Sequences:
-                    case ObjectContextMenuGroup.Synonyms:
+                    case ObjectContextMenuGroup.Tables_List:
+                    case ObjectContextMenuGroup.Views_List:
+                    case ObjectContextMenuGroup.StoredProcedures_List:
+                    case ObjectContextMenuGroup.TableValuedFunctions_List:
+                    case ObjectContextMenuGroup.ScalarValuedFunctions_List:
+                    case ObjectContextMenuGroup.UserDefinedTableTypes_List:
+                    case ObjectContextMenuGroup.UserDefinedDataTypes_List:
+                    case ObjectContextMenuGroup.Sequences_List:
+                    case ObjectContextMenuGroup.Synonyms_List:
                         throw new InvalidOperationException("Cannot script folder object type");
                     case ObjectContextMenuGroup.Database:
                         throw new InvalidOperationException("Cannot script database object type");
-                    case ObjectContextMenuGroup.UserDefinedScalarDataType:
+                    case ObjectContextMenuGroup.DataType:
                         Script = smo.ScriptUserDefinedDataType(Name, Schema);
                         break;
-                    case ObjectContextMenuGroup.UserDefinedTableDataType:
+                    case ObjectContextMenuGroup.TableType:
                         Script = smo.ScriptUserDefinedTableType(Name, Schema);
                         break;
                     // All three function kinds script through the same UserDefinedFunction path,
                     // so an undisambiguated UDF still scripts.
-                    case ObjectContextMenuGroup.FunctionScalor or ObjectContextMenuGroup.FunctionTable or
+                    case ObjectContextMenuGroup.ScalarFunction or ObjectContextMenuGroup.TableFunction or
                         ObjectContextMenuGroup.UDF:
-                        UsePrescriptedScriptIfPresent(() => GenerateNonTableScript(DbObjectType.UserDefinedFunction,
+                        UsePrescriptedScriptIfPresent(() => GenerateNonTableScript(DbObjectType.Function,
                             smo.MsSqlConnection));
                         break;
                     case ObjectContextMenuGroup.StoredProcedure:
-                        UsePrescriptedScriptIfPresent(() => GenerateNonTableScript(DbObjectType.StoredProcedure,
+                        UsePrescriptedScriptIfPresent(() => GenerateNonTableScript(DbObjectType.Procedure,
                             smo.MsSqlConnection));
                         break;
                     case ObjectContextMenuGroup.Table:
@@ -375,7 +374,7 @@ namespace WelraVex.Database
                         Script = smo.ScriptSynonym(Name, Schema);
                         break;
 
-                    case ObjectContextMenuGroup.DdlTrigger:
+                    case ObjectContextMenuGroup.DDLTrigger:
                         Script = smo.ScriptDdlTrigger(Name);
                         break;
 
@@ -383,7 +382,7 @@ namespace WelraVex.Database
                         Script = smo.ScriptAssembly(Name);
                         break;
 
-                    case ObjectContextMenuGroup.SqlAgentJob:
+                    case ObjectContextMenuGroup.Job:
                         Script = smo.ScriptSqlAgentJob(Name);
                         break;
 
@@ -460,22 +459,22 @@ namespace WelraVex.Database
             DatabaseContext dbCtx)
         {
             // Jobs are loaded through SMO at server level and skip the MsSql metadata queries
-            // below. The container case recurses once into SqlAgentJobs, and a single SqlAgentJob
+            // below. The container case recurses once into Jobs_List, and a single Job
             // is not a valid bulk target.
             if (new[]
                 {
-                    ObjectContextMenuGroup.SqlAgentJobsContainer, ObjectContextMenuGroup.SqlAgentJobs,
-                    ObjectContextMenuGroup.SqlAgentJob
+                    ObjectContextMenuGroup.JobServer, ObjectContextMenuGroup.Jobs_List,
+                    ObjectContextMenuGroup.Job
                 }
                 .Contains(dataObjectType))
             {
                 var jobsSmo = new SMOOperations(connectionString, dbCtx.BaseComponentName, dbCtx.DatabaseName);
                 return dataObjectType switch
                 {
-                    ObjectContextMenuGroup.SqlAgentJobsContainer => Load(ObjectContextMenuGroup.SqlAgentJobs,
+                    ObjectContextMenuGroup.JobServer => Load(ObjectContextMenuGroup.Jobs_List,
                         connectionString, dbCtx),
-                    ObjectContextMenuGroup.SqlAgentJobs => jobsSmo.GetSqlAgentJobs()
-                        .Select(x => new DBObject(ObjectContextMenuGroup.SqlAgentJob, connectionString, dbCtx,
+                    ObjectContextMenuGroup.Jobs_List => jobsSmo.GetSqlAgentJobs()
+                        .Select(x => new DBObject(ObjectContextMenuGroup.Job, connectionString, dbCtx,
                                     x, "")
                         )
                         .ToList(),
@@ -505,76 +504,76 @@ namespace WelraVex.Database
             switch (dataObjectType)
             {
                 // Specific folders
-                case ObjectContextMenuGroup.Tables:
+                case ObjectContextMenuGroup.Tables_List:
                     rowType = ObjectContextMenuGroup.Table;
                     rows = sqlConnection.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Table,
-                        MsSql.FunctionType.Unknown);
+                        MsSql.FunctionType.None);
                     break;
-                case ObjectContextMenuGroup.Procedures:
+                case ObjectContextMenuGroup.StoredProcedures_List:
                     rowType = ObjectContextMenuGroup.StoredProcedure;
                     rows = sqlConnection.GetObjectMetadata(dbCtx.DatabaseName,
-                        DbObjectType.StoredProcedure, MsSql.FunctionType.Unknown);
+                        DbObjectType.Procedure, MsSql.FunctionType.None);
                     break;
-                case ObjectContextMenuGroup.FunctionsScalar:
-                    rowType = ObjectContextMenuGroup.FunctionScalor;
+                case ObjectContextMenuGroup.ScalarValuedFunctions_List:
+                    rowType = ObjectContextMenuGroup.ScalarFunction;
                     rows = sqlConnection.GetObjectMetadata(dbCtx.DatabaseName,
-                        DbObjectType.UserDefinedFunction, MsSql.FunctionType.Scalar);
+                        DbObjectType.Function, MsSql.FunctionType.Scalar);
                     break;
-                case ObjectContextMenuGroup.FunctionsTable:
-                    rowType = ObjectContextMenuGroup.FunctionTable;
+                case ObjectContextMenuGroup.TableValuedFunctions_List:
+                    rowType = ObjectContextMenuGroup.TableFunction;
                     rows = sqlConnection.GetObjectMetadata(dbCtx.DatabaseName,
-                        DbObjectType.UserDefinedFunction, MsSql.FunctionType.Table);
+                        DbObjectType.Function, MsSql.FunctionType.Table);
                     break;
-                case ObjectContextMenuGroup.Views:
+                case ObjectContextMenuGroup.Views_List:
                     rowType = ObjectContextMenuGroup.View;
                     rows = sqlConnection.GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.View,
-                        MsSql.FunctionType.Unknown);
+                        MsSql.FunctionType.None);
                     break;
-                case ObjectContextMenuGroup.Sequences:
+                case ObjectContextMenuGroup.Sequences_List:
                     rowType = ObjectContextMenuGroup.Sequence;
                     rows = sqlConnection
-                        .GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Sequence, MsSql.FunctionType.Unknown);
+                        .GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Sequence, MsSql.FunctionType.None);
                     break;
-                case ObjectContextMenuGroup.Synonyms:
+                case ObjectContextMenuGroup.Synonyms_List:
                     rowType = ObjectContextMenuGroup.Synonym;
                     rows = sqlConnection
-                        .GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Synonym, MsSql.FunctionType.Unknown);
+                        .GetObjectMetadata(dbCtx.DatabaseName, DbObjectType.Synonym, MsSql.FunctionType.None);
                     break;
-                case ObjectContextMenuGroup.UserDefinedScalarDataTypes:
-                    rowType = ObjectContextMenuGroup.UserDefinedScalarDataType;
-                    // Scalar and table user-defined types are queried with the SqlScalarFunction
-                    // and SqlTableValuedFunction enum values, so changing these arguments changes
+                case ObjectContextMenuGroup.UserDefinedDataTypes_List:
+                    rowType = ObjectContextMenuGroup.DataType;
+                    // Scalar and table user-defined types are queried with the UserDefinedDataType
+                    // and UserDefinedTableType enum values, so changing these arguments changes
                     // which type rows are returned.
-                    rows = sqlConnection.GetTypeMetadata(dbCtx.DatabaseName, DbObjectType.SqlScalarFunction);
+                    rows = sqlConnection.GetTypeMetadata(dbCtx.DatabaseName, DbObjectType.UserDefinedDataType);
                     break;
-                case ObjectContextMenuGroup.UserDefinedTableDataTypes:
-                    rowType = ObjectContextMenuGroup.UserDefinedTableDataType;
-                    rows = sqlConnection.GetTypeMetadata(dbCtx.DatabaseName, DbObjectType.SqlTableValuedFunction);
+                case ObjectContextMenuGroup.UserDefinedTableTypes_List:
+                    rowType = ObjectContextMenuGroup.TableType;
+                    rows = sqlConnection.GetTypeMetadata(dbCtx.DatabaseName, DbObjectType.UserDefinedTableType);
                     break;
-                case ObjectContextMenuGroup.DdlTriggers:
-                    rowType = ObjectContextMenuGroup.DdlTrigger;
+                case ObjectContextMenuGroup.DatabaseTriggers_List:
+                    rowType = ObjectContextMenuGroup.DDLTrigger;
                     rows = sqlConnection.GetDdlTriggerMetadata(dbCtx.DatabaseName);
                     break;
-                case ObjectContextMenuGroup.Asseblies:
+                case ObjectContextMenuGroup.Assemblies_List:
                     rowType = ObjectContextMenuGroup.Assembly;
                     rows = sqlConnection.GetAssemblyMetadata(dbCtx.DatabaseName);
                     break;
 
                 // Complex "folders"
                 case ObjectContextMenuGroup.Database:
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.Tables, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.Procedures, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.Views, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.FunctionsTable, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.FunctionsScalar, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.Sequences, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.Synonyms, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.Tables_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.StoredProcedures_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.Views_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.TableValuedFunctions_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.ScalarValuedFunctions_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.Sequences_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.Synonyms_List, connectionString, dbCtx));
                     loadedList.AddRange(
-                        Load(ObjectContextMenuGroup.UserDefinedScalarDataTypes, connectionString, dbCtx));
+                        Load(ObjectContextMenuGroup.UserDefinedDataTypes_List, connectionString, dbCtx));
                     loadedList.AddRange(
-                        Load(ObjectContextMenuGroup.UserDefinedTableDataTypes, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.DdlTriggers, connectionString, dbCtx));
-                    loadedList.AddRange(Load(ObjectContextMenuGroup.Asseblies, connectionString, dbCtx));
+                        Load(ObjectContextMenuGroup.UserDefinedTableTypes_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.DatabaseTriggers_List, connectionString, dbCtx));
+                    loadedList.AddRange(Load(ObjectContextMenuGroup.Assemblies_List, connectionString, dbCtx));
                     return loadedList;
                 default:
                     // Only folder types and Database support bulk load; single-object types end

@@ -7,7 +7,7 @@ using Microsoft.SqlServer.Management.Sdk.Sfc;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.SqlServer.Management.UI.VSIntegration.ObjectExplorer;
 using WelraVex.Extensions;
-using WelraVex.Framework;
+using Framework;
 using WelraVex.Telemetry;
 using System.Threading.Tasks;
 using System.Collections.Generic;
@@ -19,12 +19,12 @@ namespace WelraVex.Database
         public enum Context_Type
         {
             /// <summary>
-            /// Context property of <see cref="INodeContext"/>
+            /// Context property of <see cref="INodeInformation"/>
             /// </summary>
             Context,
 
             /// <summary>
-            /// NavigationContext property of <see cref="INodeContext"/>
+            /// NavigationContext property of <see cref="INodeInformation"/>
             /// </summary>
             NavigationContext
         }
@@ -114,7 +114,7 @@ namespace WelraVex.Database
             }
         }
 
-        public static DatabaseContext Load(INodeContext node, Context_Type context = Context_Type.Context)
+        public static DatabaseContext Load(INodeInformation node, Context_Type context = Context_Type.Context)
         {
             string urnPath;
             switch (context)

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows.Forms;
-using WelraVex.Structures;
 
 namespace WelraVex.Extensions;
 

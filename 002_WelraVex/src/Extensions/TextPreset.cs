@@ -1,4 +1,3 @@
-using WelraVex.Structures;
 
 namespace WelraVex.Extensions;
 

@@ -11,7 +11,6 @@ using WelraVex.Licensing;
 using WelraVex.Telemetry;
 using WelraVex.Utils;
 using WelraVex.VCS;
-using WelraVex.VCS.Plugins;
 
 namespace WelraVex.Forms
 {
@@ -248,7 +247,7 @@ namespace WelraVex.Forms
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, "lstItems_ItemChecked", showErrorMsg: false);
+                ExceptionHandler.Log(ex, "lstItems_ItemChecked", alertUser: false);
             }
         }
 
@@ -273,7 +272,7 @@ namespace WelraVex.Forms
             catch (Exception ex)
             {
                 Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.DiffError, ex.Message);
-                ExceptionHandler.Log(ex, nameof(lstItems_MouseDoubleClick), showErrorMsg: false);
+                ExceptionHandler.Log(ex, nameof(lstItems_MouseDoubleClick), alertUser: false);
             }
         }
 
@@ -301,7 +300,7 @@ namespace WelraVex.Forms
             catch (Exception ex)
             {
                 Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.DiffError, ex.Message);
-                ExceptionHandler.Log(ex, nameof(lstItems_KeyPress), showErrorMsg: false);
+                ExceptionHandler.Log(ex, nameof(lstItems_KeyPress), alertUser: false);
             }
         }
 
@@ -337,7 +336,7 @@ namespace WelraVex.Forms
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, "lstItems_ItemCheck", showErrorMsg: false);
+                ExceptionHandler.Log(ex, "lstItems_ItemCheck", alertUser: false);
             }
         }
 
@@ -355,7 +354,7 @@ namespace WelraVex.Forms
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, "txtMessage_KeyPress", showErrorMsg: false);
+                ExceptionHandler.Log(ex, "txtMessage_KeyPress", alertUser: false);
             }
         }
 
@@ -374,7 +373,7 @@ namespace WelraVex.Forms
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, "CommitMessageForm_Shown", showErrorMsg: false);
+                ExceptionHandler.Log(ex, "CommitMessageForm_Shown", alertUser: false);
             }
         }
 
@@ -386,7 +385,7 @@ namespace WelraVex.Forms
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, "CommitMessageForm_Resize", showErrorMsg: false);
+                ExceptionHandler.Log(ex, "CommitMessageForm_Resize", alertUser: false);
             }
         }
 

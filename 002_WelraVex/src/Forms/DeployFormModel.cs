@@ -292,7 +292,7 @@ namespace WelraVex.Forms
 
         internal async Task SelectRevision()
         {
-            var result = await HistoryForm.GetRevision(VersionControlConnection.Value, HistoryFormModel.ContextType.Database, _parentWindow, _progress, _cancellationToken);
+            var result = await HistoryForm.GetRevision(VersionControlConnection.Value, HistoryFormModel.ContextType.Database, _parentWindow, _progress, _cancellationToken, () => { });
             // Revision is changed only when the history dialog returns a result, so cancelling it
             // keeps the current one.
             if (result.IsSuccessful && result.Result is not null)

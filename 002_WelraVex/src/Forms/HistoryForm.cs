@@ -1,4 +1,4 @@
-using DiffPlex.WindowsForms.Controls;
+using DiffViewer = DiffPlex.WindowsForms.Controls.DiffViewer;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

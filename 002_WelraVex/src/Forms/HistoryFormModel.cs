@@ -242,7 +242,7 @@ namespace WelraVex.Forms
 			{
 				ExceptionHandler.Log(ex,
 					context: nameof(HistoryFormModel_PropertyChanged),
-					delegatedTo: null, sqlVer: false, toCentralRepo: true);
+					sendTelemetry: true);
 			}
 		}
 

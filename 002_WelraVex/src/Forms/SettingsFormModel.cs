@@ -820,7 +820,7 @@ namespace WelraVex.Forms
                 var additionalTroubleshootingInfo = new AdditionalInformation { VCS = new AdditionalInformation.VcsInfo(connection), Database = _dbCtx };
                 await ErrorDialog.Try(async () =>
                 {
-                    using (var workload = await LibGit2SharpRepo.Open(connection, progress, cancellationToken, waitToFinish: false))
+                    using (var workload = await LibGit2SharpRepo.Open(connection, progress, cancellationToken, window))
                     {
                         // The compatibility check runs only for new connections and rewrites the
                         // stored connection unless this is an in-memory export.

@@ -25,20 +25,20 @@ namespace WelraVex.Licensing
           if (invalidKeyfile is NotSupportedException)
           {
             errorText += $"{invalidKeyfile.Message}{Environment.NewLine}{Environment.NewLine}{keyfilePath}{Environment.NewLine}{Environment.NewLine}";
-            ExceptionHandler.Log(invalidKeyfile, nameof(GetKeyfileData), report: true);
+            ExceptionHandler.Log(invalidKeyfile, nameof(GetKeyfileData), alertUser: false);
             ex = invalidKeyfile;
           }
           else if (invalidKeyfile is FormatException)
           {
             errorText += $"License keyfile is corrupted{Environment.NewLine}{Environment.NewLine}{keyfilePath}{Environment.NewLine}{Environment.NewLine}";
-            ExceptionHandler.Log(invalidKeyfile, nameof(GetKeyfileData), report: true);
+            ExceptionHandler.Log(invalidKeyfile, nameof(GetKeyfileData), alertUser: false);
             ex = invalidKeyfile;
             RenameInvalidKeyfile();
           }
           else
           {
             errorText += $"Error reading license key: {invalidKeyfile.Message}{Environment.NewLine}{Environment.NewLine}{keyfilePath}{Environment.NewLine}{Environment.NewLine}";
-            ExceptionHandler.Log(invalidKeyfile, nameof(GetKeyfileData), report: true);
+            ExceptionHandler.Log(invalidKeyfile, nameof(GetKeyfileData), alertUser: false);
             ex = invalidKeyfile;
             RenameInvalidKeyfile();
           }
@@ -55,7 +55,7 @@ namespace WelraVex.Licensing
           if (ex != null)
           {
             // Alert logging happens only when the user was shown the message.
-            ExceptionHandler.Log(ex, $"{nameof(GetKeyfileData)}-Alert", alert: true, report: true);
+            ExceptionHandler.Log(ex, $"{nameof(GetKeyfileData)}-Alert", alertUser: true, sendTelemetry: true);
           }
         }
 

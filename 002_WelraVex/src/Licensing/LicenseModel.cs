@@ -4,8 +4,7 @@ using System.Windows.Forms;
 using WelraVex.Database;
 using WelraVex.Extensions;
 using WelraVex.Forms;
-using WelraVex.Microsoft.Alm.Authentication;
-using WelraVex.RSA;
+using RSA;
 using WelraVex.Telemetry;
 using static WelraVex.Common;
 

@@ -73,11 +73,11 @@ namespace WelraVex.MenuItems
         private async System.Threading.Tasks.Task item_Click_Execute()
         {
             Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.CommitDB, null);
-            ObjectContextMenuGroup group = ObjectContextMenuGroup.Database_Entirety;
+            ObjectContextMenuGroup group = ObjectContextMenuGroup.Database;
             VersionControlSystem.CommitContext_Type commitContext = VersionControlSystem.CommitContext_Type.Database;
             if (this.Parent.IsSqlJob())
             {
-                group = ObjectContextMenuGroup.Database_Jobs;
+                group = ObjectContextMenuGroup.Jobs_List;
                 // Jobs use the same Database commit context as a full database, so only the loaded
                 // group differs.
                 commitContext = VersionControlSystem.CommitContext_Type.Database;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using WelraVex.Database;
 using WelraVex.Properties;
-using WelraVex.Structure;
 using WelraVex.Telemetry;
 using WelraVex.Utils;
 using WelraVex.VCS;

@@ -104,7 +104,7 @@ namespace WelraVex.MenuItems
 
                 // Job nodes commit the jobs group, not the database objects, so both the prompt
                 // and the group type depend on this check.
-                if (Common.IsSqlJob(Parent))
+                if (Parent.IsSqlJob())
                 {
                     message = "Commit jobs now?";
                 }
@@ -118,9 +118,9 @@ namespace WelraVex.MenuItems
                 {
                     var groupType = ObjectContextMenuGroup.Database;
 
-                    if (Common.IsSqlJob(Parent))
+                    if (Parent.IsSqlJob())
                     {
-                        groupType = ObjectContextMenuGroup.SQLJob;
+                        groupType = ObjectContextMenuGroup.Jobs_List;
                     }
 
                     var dbItems = await DBObject.LoadAsync(groupType, Parent.Connection.ConnectionString, context);

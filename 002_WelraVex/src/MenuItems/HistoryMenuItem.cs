@@ -54,7 +54,7 @@ namespace WelraVex.MenuItems
                     item.ToolTipText = "View a history of changes";
                     // History is only offered for Git and SVN. For any other repository type the
                     // entry stays visible but disabled, and its tooltip names the type.
-                    if (conInfo != null && conInfo.Type != VersionControlSystem.VCS_Type.Git && conInfo.Type != VersionControlSystem.VCS_Type.SVN)
+                    if (conInfo != null && conInfo.Type != VersionControlSystem.VCS_Type.Git && conInfo.Type != VersionControlSystem.VCS_Type.Subversion)
                     {
                         item.Enabled = false;
                         item.ToolTipText = string.Format("History not available for the {0} repository type", conInfo.Type);
@@ -125,11 +125,11 @@ namespace WelraVex.MenuItems
                         }
                         else if (context == HistoryFormModel.ContextType.Database)
                         {
-                            ObjectContextMenuGroup group = ObjectContextMenuGroup.Database_Entirety;
+                            ObjectContextMenuGroup group = ObjectContextMenuGroup.Database;
                             // Job nodes commit only the job group. Every other database-context
                             // node commits the whole database.
                             if (this.Parent.IsSqlJob())
-                                group = ObjectContextMenuGroup.Database_Jobs;
+                                group = ObjectContextMenuGroup.Jobs_List;
                             var objects = await DBObject.LoadAsync(group, parent.Connection.ConnectionString, dbCtx);
                             await vcs.CommitAsync(objects, VersionControlSystem.CommitContext_Type.Database);
                         }

@@ -17,6 +17,7 @@ namespace WelraVex.Telemetry
             _sw = Stopwatch.StartNew();
             _flowItemCount = flowItemCount;
         }
+        public Performance([System.Runtime.CompilerServices.CallerMemberName] string flowName = null) : this(flowName, null) { }
 
         /// <summary>
         /// Disposal logs the time since the last segment, not since construction, because

@@ -32,7 +32,7 @@ namespace WelraVex.Troubleshooting {
 		public async Task<TroubleshootingResolution> Execute(State input, CancellationToken cancellationToken) {
 			// Without a repository URI there is nothing to check against GitHub.
 			if (input.Info?.VCS?.Uri == null) {
-				return Report(Resolution.Unresolved);
+				return Resolution.Unresolved.Report();
 			}
 			else if (input.ErrorMessage.Contains("404")) {
 				return await Handle404(input.Info.VCS.Uri, input.Info?.GitAuth).ConfigureAwait(false);
@@ -43,7 +43,7 @@ namespace WelraVex.Troubleshooting {
 			else if (input.ErrorMessage.Contains("401")) {
 				return await Handle401(input.Info.VCS.Uri, input.Info?.GitAuth).ConfigureAwait(false);
 			}
-			return Report(Resolution.Unresolved);
+			return Resolution.Unresolved.Report();
 		}
 
 		public bool IsSupported(State input) {
@@ -180,7 +180,7 @@ More information:
 						}
 					}
 					catch (Exception ex) {
-						ExceptionHandler.Log(ex, "GitHubTroubleshooter.PromptForOrgAccess.ButtonClicked", showErrorToUser: true);
+						ExceptionHandler.Log(ex, "GitHubTroubleshooter.PromptForOrgAccess.ButtonClicked", alertUser: true);
 					}
 				};
 				dialog.HyperlinkClicked += (sender, e) => {
@@ -197,7 +197,7 @@ More information:
 						}
 					}
 					catch (Exception ex) {
-						ExceptionHandler.Log(ex, "GitHubTroubleshooter.PromptForOrgAccess.HyperlinkClicked", showErrorToUser: true);
+						ExceptionHandler.Log(ex, "GitHubTroubleshooter.PromptForOrgAccess.HyperlinkClicked", alertUser: true);
 					}
 				};
 				dialog.HelpRequested += (sender, e) => {
@@ -208,7 +208,7 @@ More information:
 					result = dialog.ShowDialog();
 				}
 				catch (Exception e) {
-					ExceptionHandler.Log(e, "GitHubTroubleshooter.PromptForOrgAccess.ShowDialog", showErrorToUser: true);
+					ExceptionHandler.Log(e, "GitHubTroubleshooter.PromptForOrgAccess.ShowDialog", alertUser: true);
 					// If the task dialog fails to show, the message box is used instead so the
 					// user still gets instructions.
 					return MessageOrganizationApproval(repoParts);

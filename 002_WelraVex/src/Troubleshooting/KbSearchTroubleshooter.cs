@@ -70,7 +70,7 @@ namespace WelraVex.Troubleshooting {
 				if (results.Length == 0) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbResultEmpty, searched.Message);
 					ExceptionHandler.Log(new InvalidDataException($"No KB results for {searched}", input.TopLevelException), "KbSearchTroubleshooter.Execute.NoResults");
-					return Report(Resolution.Unresolved, "No results found in WelraVex online documentation");
+					return Resolution.Unresolved.Report("No results found in WelraVex online documentation");
 				}
 				// More than one article is still shown, using the first with content, but it is
 				// logged so the ambiguous message can be looked into.
@@ -84,19 +84,19 @@ namespace WelraVex.Troubleshooting {
 				if (kb == null) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbResultEmpty, "KB content deserialized to null");
 					ExceptionHandler.Log(new InvalidDataException("KB content deserialized to null", input.TopLevelException), "KbSearchTroubleshooter.Execute");
-					return Report(Resolution.Unresolved);
+					return Resolution.Unresolved.Report();
 				}
 				// The service marks articles with the sentinel texts "disabled" and "webonly" in
 				// place of real content, so these are checked before rendering.
 				if (kb.IsKbDisabled()) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbResultDisabled);
-					return Report(Resolution.Unresolved);
+					return Resolution.Unresolved.Report();
 				}
 				if (kb.IsKbWebOnly()) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbResultWebOnly);
 					return SearchSuggestion(input.ErrorMessage);
 				}
-				return Report(Resolution.Resolved, kb.ToDialogText());
+				return Resolution.Success.Report(kb.ToDialogText());
 			}
 			catch (Exception ex) {
 				ExceptionHandler.Log(ex, "KbSearchTroubleshooter.Execute");
@@ -107,7 +107,7 @@ namespace WelraVex.Troubleshooting {
 		}
 
 		TroubleshootingResolution SearchSuggestion(string errorMessage) {
-			return Report(Resolution.Suggestion, new TroubleshootingResolution.Option("Search documentation", "Find more information about this in WelraVex's online documentation", () => {
+			return Resolution.Suggestion.Report(new TroubleshootingResolution.Option("Search documentation", "Find more information about this in WelraVex's online documentation", () => {
 				Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbClick);
 				// Quoted parts are stripped so instance-specific names in the message do not
 				// narrow the search.
@@ -153,14 +153,14 @@ namespace WelraVex.Troubleshooting {
 		Response[] RetrieveArticle(string query) {
 			try {
 				// WebClient doesn't support setting a timeout
-				var req = (HttpWebRequest)WebRequest.Create("https://www.welravex.com/troubleshooter-kb/" + Uri.EscapeDataString(query));
+				var req = (HttpWebRequest)WebRequest.Create(Common.WebBaseUrl + "/troubleshooter-kb/" + Uri.EscapeDataString(query));
 				req.UseDefaultCredentials = true;
 				req.Proxy = Settings.GetUpdateProxy();
 				Settings.SetProxyCredentials(req);
 				// Five seconds per request; across several variants the whole search is still
 				// limited by the 5-second token on Task.Run.
 				req.Timeout = 5000;
-				var resp = (HttpWebResponse)req.GetResponse();
+				using var resp = (HttpWebResponse)req.GetResponse();
 				if (resp.StatusCode != HttpStatusCode.OK) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbFail, resp.StatusCode.ToString());
 					return null;
@@ -173,7 +173,7 @@ namespace WelraVex.Troubleshooting {
 				return null;
 			}
 			catch (Exception e) {
-				ExceptionHandler.Log(e, "KbSearchTroubleshooter.RetrieveArticle", showErrorToUser: true);
+				ExceptionHandler.Log(e, "KbSearchTroubleshooter.RetrieveArticle", alertUser: true);
 				return null;
 			}
 		}

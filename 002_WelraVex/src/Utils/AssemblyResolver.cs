@@ -175,7 +175,7 @@ namespace WelraVex.Utils
                 ExceptionHandler_Minimal.LogSafely(
                     ex,
                     nameof(CurrentDomain_AssemblyResolve),
-                    isTerminating: false
+                    alertUser: false
                     );
             }
 

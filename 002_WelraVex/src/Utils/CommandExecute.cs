@@ -88,7 +88,7 @@ namespace WelraVex.Utils
                             }
                             catch (Exception ex)
                             {
-                                ExceptionHandler.Log(ex, nameof(process.ErrorDataReceived), silent: true);
+                                ExceptionHandler.Log(ex, nameof(process.ErrorDataReceived), alertUser: false);
                             }
                         };
                     }
@@ -108,7 +108,7 @@ namespace WelraVex.Utils
                             }
                             catch (Exception ex)
                             {
-                                ExceptionHandler.Log(ex, nameof(process.OutputDataReceived), silent: true);
+                                ExceptionHandler.Log(ex, nameof(process.OutputDataReceived), alertUser: false);
                             }
                         };
                     }

@@ -66,7 +66,7 @@ namespace WelraVex.Utils
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(ShowDialog), customMessage: null, silent: false);
+                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(ShowDialog), alertUser: true);
                 return Common.ShowErrorMessageBox(state.ErrorMessage);
             }
         }
@@ -126,7 +126,7 @@ namespace WelraVex.Utils
                     }
                     catch (Exception ex)
                     {
-                        ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(dlg.HyperlinkClicked), customMessage: null, silent: false);
+                        ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(dlg.HyperlinkClicked), alertUser: true);
                     }
                 };
                 dlg.HelpRequested += delegate (object sender, EventArgs e)
@@ -141,12 +141,12 @@ namespace WelraVex.Utils
                     }
                     catch (Exception ex)
                     {
-                        ExceptionHandler.Log(ex, nameof(dlg.ExpandButtonClicked), silent: true);
+                        ExceptionHandler.Log(ex, nameof(dlg.ExpandButtonClicked), alertUser: false);
                     }
                 };
 
                 var cancellationTokenSource = new CancellationTokenSource();
-                var troubleshooterTask = Troubleshoot(state, cancellationTokenSource.Token);
+                var troubleshooterTask = state.Troubleshoot(cancellationTokenSource.Token);
                 dlg.Timer += async delegate (object sender, TimerEventArgs e)
                 {
                     try
@@ -155,7 +155,7 @@ namespace WelraVex.Utils
                     }
                     catch (Exception ex)
                     {
-                        ExceptionHandler.Log(ex, nameof(dlg.Timer), customMessage: null, silent: true);
+                        ExceptionHandler.Log(ex, nameof(dlg.Timer), alertUser: false);
                     }
                 };
                 TaskDialogButton answer;
@@ -165,7 +165,7 @@ namespace WelraVex.Utils
                 }
                 catch (Exception ex)
                 {
-                    ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(ShowDialog_Exec) + "." + nameof(dlg.ShowDialog), customMessage: null, silent: false);
+                    ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(ShowDialog_Exec) + "." + nameof(dlg.ShowDialog), alertUser: true);
                     return Common.ShowErrorMessageBox(state.ErrorMessage);
                 }
 
@@ -189,8 +189,7 @@ namespace WelraVex.Utils
                     ExceptionHandler.Log(
                         new InvalidOperationException("Dialog returned retry but retry is unavailable", state.TopLevelException),
                         $"{state.Context}: {state.ErrorMessage}",
-                        customMessage: null,
-                        silent: false);
+                        alertUser: true);
                     result = DialogResult.Cancel;
                 }
                 foreach (var exception in state.Exceptions)
@@ -253,7 +252,7 @@ namespace WelraVex.Utils
                     }
                     catch (Exception ex)
                     {
-                        ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(TaskDialog.ButtonClicked), customMessage: null, silent: false);
+                        ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(TaskDialog.ButtonClicked), alertUser: true);
                     }
                 };
             }
@@ -274,7 +273,7 @@ namespace WelraVex.Utils
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(HandleDialogTimerEvent), customMessage: null, silent: false);
+                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(HandleDialogTimerEvent), alertUser: true);
             }
         }
 
@@ -287,7 +286,7 @@ namespace WelraVex.Utils
             }
             catch (AccessViolationException ex)
             {
-                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(SetTagSafely), customMessage: null, silent: false);
+                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(SetTagSafely), alertUser: true);
             }
         }
 
@@ -305,7 +304,7 @@ namespace WelraVex.Utils
             }
             catch (AccessViolationException ex)
             {
-                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(SetContentSafely), customMessage: null, silent: false);
+                ExceptionHandler.Log(ex, nameof(ErrorDialog) + "." + nameof(SetContentSafely), alertUser: true);
             }
         }
     }

@@ -7,10 +7,10 @@ using System.Reflection;
 using System.Xml.Serialization;
 using WelraVex.Database;
 using WelraVex.Extensions;
-using WelraVex.Framework;
+using Framework;
 using WelraVex.Telemetry;
 using WelraVex.Utils;
-using VersionControlSystem;
+using static WelraVex.VCS.VersionControlSystem;
 using static System.Char;
 
 namespace WelraVex.VCS
@@ -165,6 +165,17 @@ namespace WelraVex.VCS
     }
 
     public Author Author { get; set; }
+
+    /// <summary>
+    /// The last commit made through this connection in this session (not saved), and its page on
+    /// the hosting site when the host is one whose address for a commit is known.
+    /// </summary>
+    [XmlIgnore]
+    public string CommitId { get; set; }
+    [XmlIgnore]
+    public string CommitUrl => CommitId == null || !Uri.TryCreate(VersionControlUrl, UriKind.Absolute, out var uri) || !uri.Scheme.StartsWith("http") ? null
+      : new[] { "github.com", "gitlab.com", "dev.azure.com", "bitbucket.org" }.FirstOrDefault(h => uri.Host.EndsWith(h, StringComparison.OrdinalIgnoreCase)) is { } host
+        ? $"{uri.GetLeftPart(UriPartial.Path).TrimEnd('/').RegexReplace(@"\.git$", "").Replace(uri.UserInfo + "@", "")}/{(host == "bitbucket.org" ? "commits" : "commit")}/{CommitId}" : null;
     
     public bool PathCombineFunctions { get; set; }
     public bool PathTypesFolder { get; set; }
@@ -524,13 +535,13 @@ namespace WelraVex.VCS
 
     private IEnumerable<string> GetDataPathComponents(DBObject datum, CommitContext_Type context)
     {
-      // These checks rely on the enum order Database < Schema < Object, so each deeper context
+      // These checks rely on the enum order Database < Type < Item, so each deeper context
       // adds the components of the shallower ones.
       if (context >= CommitContext_Type.Database)
       {
         yield return RelPath_DatabaseLevel;
       }
-      if (context >= CommitContext_Type.Schema)
+      if (context >= CommitContext_Type.Type)
       {
         // The schema becomes its own folder only when it is not being put in the file name.
         if (!PutSchemaInFileName && datum.HasSchema)
@@ -539,7 +550,7 @@ namespace WelraVex.VCS
         }
         yield return GetObjectTypeOutputFolderName(datum.DataObjectType);
       }
-      if (context >= CommitContext_Type.Object)
+      if (context >= CommitContext_Type.Item)
       {
         // With schema in the file name, the file is named like "dbo.MyProc.sql" and no schema
         // folder is added. An object with an empty schema falls back to just "MyProc.sql".

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using WelraVex.DBCommon;
 using WelraVex.Extensions;
 using WelraVex.Forms;
 using WelraVex.Telemetry;

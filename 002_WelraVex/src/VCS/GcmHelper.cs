@@ -92,7 +92,7 @@ namespace WelraVex.VCS
                 Environment = new WindowsEnvironment(FileSystem);
                 Terminal = new WindowsTerminal(Trace);
                 // Settings is built after Environment because it reads from it.
-                Settings = new Settings(Environment, Git);
+                Settings = new Microsoft.Git.CredentialManager.Settings(Environment, Git);
                 CredentialStore = new WindowsCredentialManager(Settings.CredentialNamespace);
                 HttpClientFactory = new WelraVexHttpClientFactory(Trace, Settings, Streams);
                 // This runs after Settings exists, because the parent window id is taken from it.

@@ -27,6 +27,11 @@ namespace WelraVex.VCS
 {
     class Git : VersionControlSystem
     {
+        // The commit's progress window, opened when the commit asks for its parent window.
+        private IWin32Window ParentWindow => StartCommitProgress().ParentWindow;
+        private List<VCSFile> _commitChangedFiles;
+        private bool _commitWarnOnCommit;
+
         public static async Task<TestResponse> TestConnection(string url, ConnectionInfo.Protocol_Type protocol, IWin32Window parentWindow)
         {
             ConnectionInfo conn = new ConnectionInfo(url, VCS_Type.Git, protocol);
@@ -193,7 +198,7 @@ namespace WelraVex.VCS
 
         internal override async Task CommitAsync(List<DBObject> data, CommitContext_Type context)
         {
-            IProgress<ProgressLog> progress = new Progress<ProgressLog>(value => WriteProgress(value.MessageType, value.Message, value.Info));
+            IProgress<ProgressLog> progress = new Progress<ProgressLog>(value => WriteProgress(value.MessageType, value.Message, value.Id));
             CancellationToken cancellationToken = CancellationToken.None;
             IWin32Window window = ParentWindow;
             Performance perf = new Performance();
@@ -259,6 +264,7 @@ namespace WelraVex.VCS
                 progress.Report("Commit successful", MessageType.Complete);
                 Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.CommitSuccess, new CommitProperties(selectedFiles, sw.Elapsed));
                 Settings.RecordCommit();
+                await ReportProgressDone(MessageType.Complete);
                 // Files the user left unselected in the dialog are returned, so they can be kept
                 // as still uncommitted.
                 return (warnOnCommit, changedFiles.Except(selectedFiles).ToList());
@@ -298,13 +304,13 @@ namespace WelraVex.VCS
             {
                 ExceptionHandler.Log(ex);
                 fail = true;
-                caughtExceptionType = MessageType.Warn;
+                caughtExceptionType = MessageType.Warning;
             }
             catch (InvalidScriptSyntaxException ex)
             {
                 ExceptionHandler.Log(ex);
                 fail = true;
-                caughtExceptionType = MessageType.Warn;
+                caughtExceptionType = MessageType.Warning;
             }
             catch (LibGit2SharpException ex)
             {
@@ -312,12 +318,12 @@ namespace WelraVex.VCS
                 // failure dialog here.
                 if (ex.InnerException is IRecoverableException iex)
                 {
-                    ExceptionHandler.Log(ex, innerException: false);
+                    ExceptionHandler.Log(ex);
                     throw;
                 }
                 else
                 {
-                    ExceptionHandler.Log(ex, innerException: false);
+                    ExceptionHandler.Log(ex);
                     fail = true;
                     caughtExceptionType = MessageType.Error;
                     Label logCopyButton = new Label(
@@ -358,7 +364,7 @@ namespace WelraVex.VCS
             }
             catch (Exception ex)
             {
-                ExceptionHandler.Log(ex, innerException: false);
+                ExceptionHandler.Log(ex);
                 var f = new LogMessageForm(ctx: _dbCtx)
                 {
                     Owner = window as Form,

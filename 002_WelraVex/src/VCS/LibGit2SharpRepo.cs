@@ -389,11 +389,13 @@ namespace WelraVex.VCS
                 {
                     IsBare = true,
                     Checkout = false,
-                    CredentialsProvider = GetGitCredentialProvider(parentWindow, connInfo, out var RegisterLoginSuccess),
                     BranchName = string.IsNullOrEmpty(connInfo.Branch) ? null : connInfo.Branch,
+                    FetchOptions = {
+                    CredentialsProvider = GetGitCredentialProvider(parentWindow, connInfo, out var RegisterLoginSuccess),
                     OnTransferProgress = progress => false,
                     OnProgress = serverProgressOutput => !(serverProgressOutput?.Contains("%") ?? false),
                     CertificateCheck = CertificateChecker.LibGit2SharpHandler,
+                    },
                 };
 
                 try
@@ -551,10 +553,10 @@ namespace WelraVex.VCS
 
                     // An empty commit is refused, so a run with no real changes throws here and
                     // nothing is pushed.
-                    _repo.Commit(logMessage, sig, sig, new CommitOptions()
+                    _connInfo.CommitId = _repo.Commit(logMessage, sig, sig, new CommitOptions()
                     {
                         AllowEmptyCommit = false
-                    });
+                    }).Sha;
 
                     _cancellationToken.ThrowIfCancellationRequested();
                 }
@@ -757,7 +759,7 @@ namespace WelraVex.VCS
             var branch = repo.Branches[branchName];
             // The branch tip is merged onto the head tip in memory, so scripts are read as they
             // would look after cherry-picking the branch, without touching any working directory.
-            using var index = repo.ObjectDatabase.CherryPickCommitIntoIndex(branch.Tip, repo.Head.Tip);
+            using var index = repo.ObjectDatabase.CherryPickCommitIntoIndex(branch.Tip, repo.Head.Tip, 0, null);
             foreach (var path in paths)
             {
                 var sha = index[path.Replace("\\", "/")].Id?.Sha;

@@ -85,18 +85,18 @@ namespace WelraVex.VCS
         private readonly Dictionary<long, List<SvnChangeItem>> _cachedPaths = new Dictionary<long, List<SvnChangeItem>>();
         private readonly SvnRemoteSession _session;
         /// <summary>
-        /// Checked by Subversion_Cancel and inside the commit loops. It is never assigned in this
-        /// class, so it keeps its default non-cancelled value unless set elsewhere.
+        /// Checked by Subversion_Cancel and inside the commit loops. CommitAsync sets it to the
+        /// commit progress form's token.
         /// </summary>
         private CancellationToken _commitCancellationTokenForSubversion;
 
         /// <summary>
-        /// Only the Rest protocol is handled. Any other protocol yields a failed response carrying
+        /// Only the HTTPS protocol is handled. Any other protocol yields a failed response carrying
         /// NotImplementedException instead of throwing.
         /// </summary>
         internal static TestResponse TestConnection(string url, ConnectionInfo.Protocol_Type protocol, IWin32Window parentWindow)
         {
-            if (protocol != ConnectionInfo.Protocol_Type.Rest)
+            if (protocol != ConnectionInfo.Protocol_Type.HTTPS)
                 return new TestResponse(false, new NotImplementedException("Protocol not yet supported"));
 
             try
@@ -106,9 +106,9 @@ namespace WelraVex.VCS
                 // A missing repository root means the URL does not point into a Subversion
                 // repository.
                 if (!session.GetRepositoryRoot(out _)) //retrieve the root of the repository
-                    return new TestResponse(false); //can't connect. Invalid URL.
+                    return new TestResponse(false, null); //can't connect. Invalid URL.
 
-                return new TestResponse(true)
+                return new TestResponse(true, null)
                 {
                     IsRgSscFileFound = session.GetStat("RedGate.ssc", out _)
                 };
@@ -127,7 +127,7 @@ namespace WelraVex.VCS
         /// </summary>
         internal static string CleanRepoPath(string url, ConnectionInfo.Protocol_Type protocol, IWin32Window parentWindow)
         {
-            if (protocol != ConnectionInfo.Protocol_Type.Rest)
+            if (protocol != ConnectionInfo.Protocol_Type.HTTPS)
                 throw new NotImplementedException("Protocol not yet supported");
 
             var colonIndex = url.IndexOf(":", StringComparison.InvariantCulture);
@@ -556,6 +556,54 @@ namespace WelraVex.VCS
 
             session.Open(connectionInfo.GetVersionControlUri(), args);
             return session;
+        }
+
+        /// <summary>
+        /// Finds the changes against a temporary checkout and, after the message dialog, commits the
+        /// selected files as one new revision without a working copy. The checkout directory is
+        /// deleted in finally.
+        /// </summary>
+        internal override async Task CommitAsync(List<DBObject> data, CommitContext_Type context)
+        {
+            var (progress, cancellationToken, _) = StartCommitProgress();
+            _commitCancellationTokenForSubversion = cancellationToken;
+            try
+            {
+                var objects = await Task.Run(() => ApplyExclusions(data));
+                await Task.Run(() => CheckOut(objects, progress, context, cancellationToken), cancellationToken);
+                await LoadScriptsFromDatabase(objects);
+                var changedFiles = await FindChangesInDirectory(_connectionInfo.GetCheckoutPath(), GetVcsFileObjects(objects, _connectionInfo.GetCheckoutPath()), context);
+                if (changedFiles.Count == 0)
+                {
+                    progress.Info("Object(s) unchanged; operation aborted");
+                    await ReportProgressDone(CommitProgressForm.MessageType.Info);
+                    return;
+                }
+
+                var (logMessage, selectedFiles, _) = GetLogMessage(_dbCtx, changedFiles);
+                await Task.Run(() => CommitWithoutCheckout(selectedFiles, logMessage, progress, _session), cancellationToken);
+                progress.Report("Commit successful", CommitProgressForm.MessageType.Complete);
+                Settings.RecordCommit();
+                await ReportProgressDone(CommitProgressForm.MessageType.Complete);
+            }
+            catch (OperationAbortedException e)
+            {
+                await ReportProgressDone(e.AbortType);
+            }
+            catch (OperationCanceledException)
+            {
+                await ReportProgressDone(CommitProgressForm.MessageType.Cancel);
+            }
+            catch (Exception e)
+            {
+                ExceptionHandler.Log(e, "Subversion.CommitAsync");
+                progress.Error(e.Message);
+                await ReportProgressDone(CommitProgressForm.MessageType.Error);
+            }
+            finally
+            {
+                _connectionInfo.DeleteCheckoutDirectory();
+            }
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using WelraVex.Database;
 using WelraVex.Extensions;
 using WelraVex.Utils;
-using static WelraVex.VersionControlSystem;
+using static WelraVex.VCS.VersionControlSystem;
 
 namespace WelraVex.VCS
 {

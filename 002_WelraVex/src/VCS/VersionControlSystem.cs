@@ -177,6 +177,33 @@ namespace WelraVex.VCS
 			return _progressForm!.Done(finalLogType);
 		}
 
+		/// <summary>
+		/// Ends the progress window, then shows the troubleshooting content over it: its text, its
+		/// options, and its labels (e.g. "Copy Git Log") as buttons that leave the dialog open.
+		/// </summary>
+		private protected async Task ReportProgressDone(CommitProgressForm.MessageType finalLogType, Troubleshooting.AdditionalInformation? troubleshootingInfo)
+		{
+			_progressForm!.PreventAutoClose |= troubleshootingInfo is not null;
+			var done = ReportProgressDone(finalLogType);
+			if(troubleshootingInfo?.WindowContent is not null)
+			{
+				using var dialog = new Ookii.Dialogs.WinForms.TaskDialog { WindowTitle = "WelraVex Troubleshooter", Content = troubleshootingInfo.WindowContent, ButtonStyle = Ookii.Dialogs.WinForms.TaskDialogButtonStyle.CommandLinks };
+				foreach(var option in troubleshootingInfo.Buttons)
+					dialog.Buttons.Add(new TaskDialogActionButton(option.Operation, option.Title, option.Description));
+				foreach(var label in troubleshootingInfo.Labels)
+					dialog.Buttons.Add(new TaskDialogActionButton(() => { label.OnClick(); return Task.FromResult(DialogResult.None); }, label.Text));
+				dialog.Buttons.Add(new Ookii.Dialogs.WinForms.TaskDialogButton(Ookii.Dialogs.WinForms.ButtonType.Close));
+				dialog.ButtonClicked += (sender, e) =>
+				{
+					// An operation still running, or one answering None, keeps the dialog open.
+					if(e.Item is TaskDialogActionButton button && button.Operation() is var operation)
+						e.Cancel = !operation.IsCompleted || operation.Result == DialogResult.None;
+				};
+				dialog.ShowDialog(_progressForm);
+			}
+			await done;
+		}
+
 		private protected List<DBObject> ApplyExclusions(List<DBObject> data)
 		{
 			// A null or empty ignore list, or one holding a single empty pattern, counts as no

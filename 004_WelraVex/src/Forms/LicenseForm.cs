@@ -2,11 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using WelraVex.Adaptors;
-using WelraVex.Characters;
-using WelraVex.Enums;
 using WelraVex.Extensions;
-using WelraVex.Interfaces.OldCompareDataDifferences;
 using WelraVex.Licensing;
 using WelraVex.Telemetry;
 
@@ -48,7 +44,7 @@ namespace WelraVex.Forms
 			{
 				// Any failure during construction is logged and the form closes instead of showing
 				// half built.
-				ExceptionHandler.Log(ex, Connect._applicationObject, "LicenseForm.Constructor");
+				ExceptionHandler.Log(ex, "LicenseForm.Constructor");
 				Close();
 			}
 		}
@@ -61,7 +57,7 @@ namespace WelraVex.Forms
 			}
 			catch (Exception ex)
 			{
-				ExceptionHandler.Log(ex, Connect._applicationObject, "LicenseForm.LicenseForm_Load");
+				ExceptionHandler.Log(ex, "LicenseForm.LicenseForm_Load");
 				Close();
 			}
 		}
@@ -159,7 +155,7 @@ namespace WelraVex.Forms
 			}
 			catch (Exception ex)
 			{
-				ExceptionHandler.Log(ex, Connect._applicationObject, "LicenseForm.btnOK_Click");
+				ExceptionHandler.Log(ex, "LicenseForm.btnOK_Click");
 			}
 		}
 		private void btnLicense_Click(object sender, EventArgs e)
@@ -183,7 +179,7 @@ namespace WelraVex.Forms
 			}
 			catch (Exception ex)
 			{
-				ExceptionHandler.Log(ex, null, "btnLicense_Click");
+				ExceptionHandler.Log(ex, "btnLicense_Click");
 			}
 		}
 		private void lblMessage_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
@@ -197,7 +193,7 @@ namespace WelraVex.Forms
 			}
 			catch (Exception ex)
 			{
-				ExceptionHandler.Log(ex, Connect._applicationObject, "LicenseForm.lblMessage_LinkClicked");
+				ExceptionHandler.Log(ex, "LicenseForm.lblMessage_LinkClicked");
 			}
 		}
 		private void LicenseForm_FormClosing(object sender, FormClosingEventArgs e)

@@ -24,7 +24,7 @@ namespace WelraVex.Troubleshooting
         public static void OpenWebContactForm(string errorMessage)
         {
             var email = Settings.CurrentSettings.ContactEmail;
-            var url = "https://www.welravex.example/support/?";
+            var url = Common.WebBaseUrl + "/support/?";
 
             if (!string.IsNullOrEmpty(email))
                 url += $"3email={System.Uri.EscapeDataString(email)}&";

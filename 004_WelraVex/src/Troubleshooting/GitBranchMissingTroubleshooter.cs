@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using WelraVex.Telemetry;
-using WelraVex.VCS.LibGit2SharpRepo;
+using static WelraVex.VCS.LibGit2SharpRepo;
 
 namespace WelraVex.Troubleshooting
 {

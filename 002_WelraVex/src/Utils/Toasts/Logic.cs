@@ -235,7 +235,7 @@ namespace WelraVex.Utils.Toasts
                 }
 
                 // A null result skips the commit silently.
-                var vcs = VersionControlSystem.Load(dbCtx, ignored: true);
+                var vcs = VersionControlSystem.Load(dbCtx);
                 if (vcs != null)
                 {
                     await vcs.CommitAsync(objs, VersionControlSystem.CommitContext_Type.Database);

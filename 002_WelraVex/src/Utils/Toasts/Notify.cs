@@ -160,7 +160,7 @@ namespace WelraVex.Utils.Toasts
                 if (content == null)
                 {
                     // Check for updates, if there's nothing else
-                    if (context == Logic.TriggerEventType.AppRestart && ShowIfUpdate()) return true;
+                    if (context == Logic.TriggerEventType.Startup && ShowIfUpdate()) return true;
 
                     return false;
                 }
@@ -243,7 +243,7 @@ namespace WelraVex.Utils.Toasts
             try
             {
                 // Otherwise just check if we have an update
-                return context == Logic.TriggerEventType.AppRestart && ShowIfUpdate();
+                return context == Logic.TriggerEventType.Startup && ShowIfUpdate();
             }
             catch (Exception ex)
             {

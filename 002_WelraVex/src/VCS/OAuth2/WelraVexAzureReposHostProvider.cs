@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using GcmHelper;
+using static WelraVex.VCS.GcmHelper;
 using Microsoft.AzureRepos;
 using Microsoft.Git.CredentialManager;
 using Newtonsoft.Json;
