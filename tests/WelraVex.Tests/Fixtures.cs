@@ -26,14 +26,14 @@ namespace WelraVex.Tests
 		}
 
 		/// <summary>The DatabaseContext of a sample database, loaded as the add-in loads one from an Object Explorer node.</summary>
-		public static DatabaseContext Db(string database = "SalesDb")
+		public static DatabaseContext Db(string database = "SalesDb", string server = Server)
 		{
 			lock (SampleLock)
 			{
 				if (!_sampleMade)
 					NewSampleServer();
 			}
-			return DatabaseContext.Load(new Urn($"Server[@Name='{Server}']/Database[@Name='{database}']"), $"Data Source={Server};Initial Catalog={database};Integrated Security=True");
+			return DatabaseContext.Load(new Urn($"Server[@Name='{server}']/Database[@Name='{database}']"), $"Data Source={server};Initial Catalog={database};Integrated Security=True");
 		}
 
 		/// <summary>Runs a program and returns its standard output; a non-zero exit code throws with its error output.</summary>
