@@ -84,8 +84,10 @@ namespace WelraVex
                 // lock times out and the rest of the logging is skipped.
                 Telemetry.Telemetry.LogCrash(ex);
                 // The wait for the lock is capped at 10 ms. A nested or concurrent call gives up
-                // rather than blocking or recursing.
-                if (!Monitor.TryEnter(lockObject, TimeSpan.FromMilliseconds(10)))
+                // rather than blocking or recursing. The lock is re-entrant, so a nested call on the
+                // same thread (e.g. from the error dialog this call shows) is told apart first.
+                var nested = Monitor.IsEntered(lockObject);
+                if (!Monitor.TryEnter(lockObject, TimeSpan.FromMilliseconds(10)) || nested)
                     return;
 
                 // Telemetry covers at most three levels, the outer exception plus two inner ones,

@@ -145,6 +145,8 @@ namespace SsmsHost
 			try
 			{
 				var info = new SqlConnectionInfoWithConnection(serverName);
+				// As SSMS's Object Explorer: the server's connection stays open while it is connected.
+				info.ServerConnection.Connect();
 				var server = new Server(info.ServerConnection);
 				var urn = $"Server[@Name='{Q(serverName)}']";
 				var root = Add(_tree.Nodes, serverName, serverName, urn, urn, info);

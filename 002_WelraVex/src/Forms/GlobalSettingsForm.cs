@@ -169,9 +169,8 @@ namespace WelraVex.Forms
                     this.Close();
                     return;
                 }
-                // btnOK has DialogResult OK, which would close the form. Resetting it to None
-                // keeps the dialog open after a failed validation.
-                this.DialogResult = DialogResult.None;
+                // btnOK carries no DialogResult (Mono closes a modal form as soon as one is set,
+                // before Click runs), so a failed validation leaves the dialog open.
             }
             catch (Exception ex)
             {
@@ -790,7 +789,7 @@ namespace WelraVex.Forms
         {
             try
             {
-                string subversionServers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Subversion\servers");
+                string subversionServers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Subversion", "servers");
                 // The servers file is opened only if it already exists; none is created here.
                 if (!File.Exists(subversionServers))
                 {

@@ -746,7 +746,6 @@ namespace WelraVex.Forms
                 ItemSize = new Size(0, 1),
                 SizeMode = TabSizeMode.Fixed
             };
-            tc.TabPages.Add(tcOrig.SelectedTab);//Move original tab into new container
             form.Controls.Add(tc);
             form.ApplyTheme();
             form.FormClosing += (object? sender, FormClosingEventArgs e) =>
@@ -775,6 +774,8 @@ namespace WelraVex.Forms
                 }
             };
             form.Show(this);
+            // Moved in once the window is shown: a page moved into a window not yet shown stays blank under Mono.
+            tc.TabPages.Add(tcOrig.SelectedTab);//Move original tab into new container
 
             // Once the last page has been moved out, the right pane collapses. It comes back as
             // soon as any page returns.

@@ -927,6 +927,8 @@ namespace WelraVex.Forms
             }
 
             connectionInfo.Save(sfileDialog.FileName, false);
+            // Save returned the stored connection itself, so it is read back from its file, undoing the author removal above.
+            ConnectionInfo.Init();
             MessageBox.Show("Connection settings exported to:" + Environment.NewLine + sfileDialog.FileName, "Connection Settings Exported", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 

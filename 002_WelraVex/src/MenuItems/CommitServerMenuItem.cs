@@ -92,7 +92,8 @@ namespace WelraVex.MenuItems {
                     // objects, so those databases are left out of the commit.
                     async Task<(VersionControlSystem vcs, List<DBObject> data)?> activitiyWaiter(Urn urn, ObjectContextMenuGroup objectType) {
                         using var databaseContext = DatabaseContext.Load(urn, Parent.Connection.ConnectionString);
-                        using var vcs = VersionControlSystem.Load(databaseContext, promptForConnectIfNone: false);
+                        // Not disposed here: the commit below still uses it (a Subversion session).
+                        var vcs = VersionControlSystem.Load(databaseContext, promptForConnectIfNone: false);
                         if (vcs == null)
                             return null;
                         List<DBObject> listObjects = await DBObject.LoadAsync(objectType, Parent.Connection.ConnectionString, databaseContext);

@@ -145,7 +145,7 @@ namespace RSA
 			using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(4096))
 			{
 				rsa.FromXmlString(PublicKeyString);
-				return rsa.VerifyHash(hashBytes, "System.Security.Cryptography.SHA512CryptoServiceProvider", sigBytes);
+				return rsa.VerifyHash(hashBytes, CryptoConfig.MapNameToOID("System.Security.Cryptography.SHA512CryptoServiceProvider"), sigBytes);
 			}
 		}
 

@@ -69,21 +69,22 @@ namespace WelraVex.Troubleshooting {
 				}
 				if (results.Length == 0) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbResultEmpty, searched.Message);
-					ExceptionHandler.Log(new InvalidDataException($"No KB results for {searched}", input.TopLevelException), "KbSearchTroubleshooter.Execute.NoResults");
+					// KB misses are logged for the documentation, not shown: the error dialog is open already.
+					ExceptionHandler.Log(new InvalidDataException($"No KB results for {searched}", input.TopLevelException), "KbSearchTroubleshooter.Execute.NoResults", alertUser: false);
 					return Resolution.Unresolved.Report("No results found in WelraVex online documentation");
 				}
 				// More than one article is still shown, using the first with content, but it is
 				// logged so the ambiguous message can be looked into.
 				if (results.Length > 1) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbResultMultiple, searched.Message);
-					ExceptionHandler.Log(new InvalidDataException($"Multiple KB results for {searched}", input.TopLevelException), "KbSearchTroubleshooter.Execute.NoResults");
+					ExceptionHandler.Log(new InvalidDataException($"Multiple KB results for {searched}", input.TopLevelException), "KbSearchTroubleshooter.Execute.NoResults", alertUser: false);
 				}
 				// Takes the first response that has content; if every entry lacks content, kb
 				// stays null.
 				var kb = results.Select(x => x.content).FirstOrDefault(x => x != null);
 				if (kb == null) {
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbResultEmpty, "KB content deserialized to null");
-					ExceptionHandler.Log(new InvalidDataException("KB content deserialized to null", input.TopLevelException), "KbSearchTroubleshooter.Execute");
+					ExceptionHandler.Log(new InvalidDataException("KB content deserialized to null", input.TopLevelException), "KbSearchTroubleshooter.Execute", alertUser: false);
 					return Resolution.Unresolved.Report();
 				}
 				// The service marks articles with the sentinel texts "disabled" and "webonly" in

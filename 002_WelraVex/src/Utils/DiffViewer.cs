@@ -111,7 +111,7 @@ namespace WelraVex.Utils
                 if (MessageBox.Show("No diff viewer configured in settings.  Go there now?", "Diff Viewer Configuration Needed", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                 {
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.DiffToolPromptYes);
-                    new GlobalSettingsForm(1).ShowDialogWithinSsms(parentWindow);
+                    new GlobalSettingsForm(2).ShowDialogWithinSsms(parentWindow);
                 }
                 else
                 {
@@ -129,7 +129,7 @@ namespace WelraVex.Utils
                 if (MessageBox.Show("Diff viewer file not found.  Check settings now?", "Diff Viewer Configuration Needed", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                 {
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.DiffToolPromptYes);
-                    new GlobalSettingsForm(1).ShowDialogWithinSsms(parentWindow);
+                    new GlobalSettingsForm(2).ShowDialogWithinSsms(parentWindow);
                 }
                 else
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.DiffToolPromptNo);

@@ -120,7 +120,7 @@ namespace WelraVex.Utils
                 if (MessageBox.Show("No merge tool configured in settings.  Go there now?", "Merge Tool Configuration Needed", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                 {
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.MergeToolPromptYes);
-                    new GlobalSettingsForm(1).ShowDialogWithinSsms(parentWindow);
+                    new GlobalSettingsForm(2).ShowDialogWithinSsms(parentWindow);
                 }
                 else
                 {
@@ -143,7 +143,7 @@ namespace WelraVex.Utils
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.MergeToolPromptYes);
                 else
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.MergeToolPromptNo);
-                new GlobalSettingsForm(1).ShowDialogWithinSsms(parentWindow);
+                new GlobalSettingsForm(2).ShowDialogWithinSsms(parentWindow);
             }
             return File.Exists(Settings.CurrentSettings.MergeToolPath);
         }

@@ -200,6 +200,8 @@ namespace WelraVex.Utils
     /// Gives each property of a model a "&lt;Property&gt;Changed" event raised by PropertyChanged. Mono's
     /// WinForms Binding looks only for such events (through TypeDescriptor) to update a control from its
     /// model; .NET's also listens to INotifyPropertyChanged, so there the events are simply unused.
+    /// As in .NET, where a bound property's change refreshes every binding of the model, each event is
+    /// raised for a change of any property, so values derived from others (e.g. a caption) follow.
     /// </summary>
     internal class ChangedEventsProvider : TypeDescriptionProvider
     {
@@ -234,11 +236,7 @@ namespace WelraVex.Utils
                 {
                     if (!handlers.TryGetValue(_property, out var handler))
                     {
-                        handler = handlers[_property] = (s, e) =>
-                        {
-                            if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == _property)
-                                ((EventHandler)value)(s, EventArgs.Empty);
-                        };
+                        handler = handlers[_property] = (s, e) => ((EventHandler)value)(s, EventArgs.Empty);
                     }
                     return handler;
                 }

@@ -22,19 +22,26 @@ namespace WelraVex.Utils
     internal static class Undo
     {
         /// <summary>
-        /// Lets the user pick a revision in the history window (with a diff against the database) and
-        /// checks what the chosen script uses against the database. With quick undo on, an object that
-        /// is not a table goes straight back to its latest committed script, unchecked. The callback
-        /// starts a commit of the object, offered when it has no history yet.
+        /// Lets the user pick a revision in the history window (with a diff against the database); a
+        /// folder keeps no history, only its one script of the object, which is then the one to go back
+        /// to. What the script uses is checked against the database; quick undo ("Skips dependency
+        /// checking ... against non-table objects") leaves that check out for an object that is not a
+        /// table. The callback starts a commit of the object, offered when it has no history yet.
         /// </summary>
         public static async Task<string> UndoAsync(VCSFile vcsFile, DBObject datum, IProgress<ProgressLog> progress, CancellationToken cancellationToken, Func<Task> commitCallback, IWin32Window parentWindow)
         {
-            if (Settings.CurrentSettings.UndoQuick && datum.DataObjectType != ObjectContextMenuGroup.Table)
-            {
-                progress.Preparing("Reading latest committed script");
-                return await vcsFile.GetRepoScriptAsync() ?? throw new Exception("Object is not present in repository. Has it been committed?");
-            }
+            var connection = ConnectionInfo.Load(datum.DatabaseContext);
+            var script = connection.Type == VersionControlSystem.VCS_Type.Git || connection.Type == VersionControlSystem.VCS_Type.Subversion
+                ? await PickRevisionAsync(connection, datum, progress, cancellationToken, commitCallback, parentWindow)
+                : await vcsFile.GetRepoScriptAsync() ?? throw new Exception("Object is not present in repository. Has it been committed?");
 
+            if (!Settings.CurrentSettings.UndoQuick || datum.DataObjectType == ObjectContextMenuGroup.Table)
+                await CheckDependenciesAsync(script, datum, progress, cancellationToken);
+            return script;
+        }
+
+        private static async Task<string> PickRevisionAsync(ConnectionInfo connection, DBObject datum, IProgress<ProgressLog> progress, CancellationToken cancellationToken, Func<Task> commitCallback, IWin32Window parentWindow)
+        {
             // The database's script fills the history window's "Diff with Database" tab; without it
             // the tab is left out.
             if (datum.Script == null)
@@ -51,12 +58,9 @@ namespace WelraVex.Utils
                 }
             }
 
-            var revision = await HistoryForm.GetRevision(ConnectionInfo.Load(datum.DatabaseContext), HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken,
+            var revision = await HistoryForm.GetRevision(connection, HistoryFormModel.ContextType.Item, parentWindow, progress, cancellationToken,
                 () => commitCallback().FireAndForget("Undo.StartCommit", true), datum);
-            var script = revision.Result?.Script ?? throw new Exception("The object does not exist at the selected revision");
-
-            await CheckDependenciesAsync(script, datum, progress, cancellationToken);
-            return script;
+            return revision.Result?.Script ?? throw new Exception("The object does not exist at the selected revision");
         }
 
         /// <summary>

@@ -92,17 +92,45 @@ namespace WelraVex.VCS
 
         internal override async Task CommitAsync(List<Database.DBObject> data, CommitContext_Type context)
         {
-            List<VCSFile> changedFiles = await Task.Run(async () =>
+            var (progress, cancellationToken, _) = StartCommitProgress();
+            try
             {
-                List<Database.DBObject> filteredData = ApplyExclusions(data);
+                List<VCSFile> changedFiles = await Task.Run(async () =>
+                {
+                    List<Database.DBObject> filteredData = ApplyExclusions(data);
 
-                await LoadScriptsFromDatabase(filteredData);
+                    await LoadScriptsFromDatabase(filteredData);
 
-                var changedObjects = GetVcsFileObjects(filteredData, _workingDirectoryPath);
-                var changes = await FindChangesInDirectory(_workingDirectoryPath, changedObjects, context);
+                    var changedObjects = GetVcsFileObjects(filteredData, _workingDirectoryPath);
+                    var changes = await FindChangesInDirectory(_workingDirectoryPath, changedObjects, context);
                     
-                return changes;
-            });
+                    return changes;
+                });
+                if (changedFiles.Count == 0)
+                {
+                    progress.Info("Object(s) unchanged; operation aborted");
+                    await ReportProgressDone(CommitProgressForm.MessageType.Info);
+                    return;
+                }
+
+                var (message, selectedFiles, _) = GetLogMessage(_dbCtx, changedFiles);
+                await ExecuteFileChanges(selectedFiles);
+                // The files are saved either way; a failed after-save command ends as a warning.
+                var commandSucceeded = await RunPostCommitCommandAsync(progress, message, cancellationToken);
+                // Recorded after the done report, whose toast looks at the commit on record before this one.
+                await ReportProgressDone(commandSucceeded ? CommitProgressForm.MessageType.Complete : CommitProgressForm.MessageType.Warning);
+                Settings.RecordCommit();
+            }
+            catch (OperationCanceledException)
+            {
+                await ReportProgressDone(CommitProgressForm.MessageType.Cancel);
+            }
+            catch (Exception e)
+            {
+                ExceptionHandler.Log(e, "Folder.CommitAsync");
+                progress.Error(e.Message);
+                await ReportProgressDone(CommitProgressForm.MessageType.Error);
+            }
         }
 
             private async Task<bool> RunPostCommitCommandAsync(IProgress<CommitProgressForm.ProgressLog> progress, string message, CancellationToken cancellationToken)

@@ -129,7 +129,7 @@ namespace WelraVex.VCS
             // occurrence in the string.
             if (url.EndsWith("/trunk/")) url = url.Replace("/trunk/", "/");
 
-            url = url.Replace("file:///", "");
+            url = url.Replace("file:///", Path.DirectorySeparatorChar == '/' ? "/" : ""); // without drive letters the root stays
             url = url.Replace("file://", "");
             url = url.Replace("://www.github.com", "://github.com");
             url = url.Replace("ssh+git://", "git://");
@@ -198,7 +198,7 @@ namespace WelraVex.VCS
 
         internal override async Task CommitAsync(List<DBObject> data, CommitContext_Type context)
         {
-            IProgress<ProgressLog> progress = new Progress<ProgressLog>(value => WriteProgress(value.MessageType, value.Message, value.Id));
+            IProgress<ProgressLog> progress = new Progress<ProgressLog>(value => { WriteProgress(value.MessageType, value.Message, value.Id); _progress.Report(value); });
             CancellationToken cancellationToken = CancellationToken.None;
             IWin32Window window = ParentWindow;
             Performance perf = new Performance();
@@ -263,8 +263,9 @@ namespace WelraVex.VCS
                 cancellationToken.ThrowIfCancellationRequested();
                 progress.Report("Commit successful", MessageType.Complete);
                 Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.CommitSuccess, new CommitProperties(selectedFiles, sw.Elapsed));
-                Settings.RecordCommit();
+                // Recorded after the done report, whose toast looks at the commit on record before this one.
                 await ReportProgressDone(MessageType.Complete);
+                Settings.RecordCommit();
                 // Files the user left unselected in the dialog are returned, so they can be kept
                 // as still uncommitted.
                 return (warnOnCommit, changedFiles.Except(selectedFiles).ToList());
@@ -360,7 +361,11 @@ namespace WelraVex.VCS
             }
             catch (OperationCanceledException ex)
             {
-                ExceptionHandler.Log(ex);
+                // A cancel is the user's choice: it is logged without an error dialog, and the
+                // progress window ends as canceled.
+                ExceptionHandler.Log(ex, alertUser: false);
+                fail = true;
+                caughtExceptionType = MessageType.Cancel;
             }
             catch (Exception ex)
             {

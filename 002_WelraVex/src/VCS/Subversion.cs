@@ -67,7 +67,7 @@ namespace WelraVex.VCS
 
                 // Any other Subversion error is treated as "not a server", but is logged so
                 // unexpected codes can be spotted.
-                ExceptionHandler.Log(e, "Subversion.IsServer");
+                ExceptionHandler.Log(e, "Subversion.IsServer", alertUser: false);
                 return false;
             }
             catch (Exception e)
@@ -144,7 +144,7 @@ namespace WelraVex.VCS
             }
             catch (SvnException e)
             {
-                ExceptionHandler.Log(e, "CleanRepoPath"); //ignore and fix it later
+                ExceptionHandler.Log(e, "CleanRepoPath", alertUser: false); //ignore and fix it later
             }
 
             return url;
@@ -583,8 +583,9 @@ namespace WelraVex.VCS
                 var (logMessage, selectedFiles, _) = GetLogMessage(_dbCtx, changedFiles);
                 await Task.Run(() => CommitWithoutCheckout(selectedFiles, logMessage, progress, _session), cancellationToken);
                 progress.Report("Commit successful", CommitProgressForm.MessageType.Complete);
-                Settings.RecordCommit();
+                // Recorded after the done report, whose toast looks at the commit on record before this one.
                 await ReportProgressDone(CommitProgressForm.MessageType.Complete);
+                Settings.RecordCommit();
             }
             catch (OperationAbortedException e)
             {

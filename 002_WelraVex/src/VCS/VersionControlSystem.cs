@@ -51,7 +51,7 @@ namespace WelraVex.VCS
 		private protected readonly ConnectionInfo                     _connectionInfo;
 		private protected readonly DatabaseContext                    _dbCtx;
 		private                    CommitProgressForm?                _progressForm;
-		private                    IProgress<CommitProgressForm.ProgressLog> _progress;
+		private protected          IProgress<CommitProgressForm.ProgressLog> _progress;
 		private                    CancellationToken                  _cancellationToken;
 		private                    bool                               _gotLock;
 

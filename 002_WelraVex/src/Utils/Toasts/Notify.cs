@@ -265,7 +265,7 @@ namespace WelraVex.Utils.Toasts
                     // We don't have the update info yet. Let's take maybe a few seconds to actually check that this is the case
                     if (!isRetry)
                     {
-                        UpdateCheck.CheckForNewUpdate(checkForNoUpdate: true).ContinueWith(_ => ShowIfUpdate(isRetry: true)).FireAndForget(nameof(Notify) + "." + nameof(Notify.ShowIfUpdate));
+                        UpdateCheck.CheckForNewUpdate(checkForNoUpdate: true).ContinueWith(_ => ShowIfUpdate(isRetry: true), System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext()).FireAndForget(nameof(Notify) + "." + nameof(Notify.ShowIfUpdate));
                     }
 
                     return false;
