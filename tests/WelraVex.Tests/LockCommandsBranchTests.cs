@@ -21,9 +21,15 @@ namespace WelraVex.Tests
 	/// <summary>
 	/// Subversion lock, custom commands, switch/create Git branch and deploy (J15-J18), each clicked in the add-in's
 	/// menu on an Object Explorer node of the SSMS stand-in host (server h9srv, Express so commits need no licence).
+	/// They run apart from other classes: their modal dialogs would nest with other tests' on the one UI thread, and
+	/// nested modal loops can only end innermost first.
 	/// </summary>
+	[Collection(nameof(LockCommandsBranchTests))]
 	public class LockCommandsBranchTests
 	{
+		[CollectionDefinition(nameof(LockCommandsBranchTests), DisableParallelization = true)]
+		public class RunsAlone { }
+
 		private const string ServerName = "h9srv";
 
 		/// <summary>The host window on a fresh h9srv, a database and its connection (removed on Dispose).</summary>

@@ -14,7 +14,6 @@ using System.Windows.Forms;
 using LibGit2Sharp;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.Toolkit.Uwp.Notifications;
-using Newtonsoft.Json;
 using WelraVex.Database;
 using WelraVex.Extensions;
 using WelraVex.Forms;
@@ -31,21 +30,16 @@ namespace WelraVex.Tests
 	/// <summary>
 	/// Sign-in to Git and Subversion servers (J25, J26), the error dialog and its troubleshooters (J27), the GitHub
 	/// organisation prompt (J28), toasts (J29-J31), the log files (J32, J33) and the server precache (J34). The vendor's
-	/// web site is a small HTTP server of these tests at the address the add-in is given (WELRAVEX_WEB_BASE_URL).
+	/// web site is the vendor web stand-in (<see cref="VendorWebStandIn"/>). Toasts, the settings they read, the log's
+	/// lock and the dialogs answered here are the whole process's, so these run apart from other tests.
 	/// </summary>
+	[CollectionDefinition(nameof(SignInErrorsToastsTests), DisableParallelization = true)]
+	[Collection(nameof(SignInErrorsToastsTests))]
 	public class SignInErrorsToastsTests
 	{
 		private const string ServerName = "h11srv";
 		private static readonly object ServerLock = new();
 		private static bool _serverMade;
-
-		/// <summary>Before the add-in reads it: the vendor's web site is on a free local port (unless already set).</summary>
-		[System.Runtime.CompilerServices.ModuleInitializer]
-		internal static void PointVendorWebHere()
-		{
-			if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WELRAVEX_WEB_BASE_URL")))
-				Environment.SetEnvironmentVariable("WELRAVEX_WEB_BASE_URL", "http://127.0.0.1:" + FreePort());
-		}
 
 		private static int FreePort()
 		{
@@ -69,15 +63,17 @@ namespace WelraVex.Tests
 			return db;
 		}
 
-		/// <summary>An HTTP server on 127.0.0.1 while a test runs: a Git server, the vendor's web site or GitHub's API.</summary>
+		/// <summary>An HTTP server on 127.0.0.1 while a test runs (a Git server, GitHub's API); it stops once the requests it
+		/// is answering are answered.</summary>
 		private sealed class Http : IDisposable
 		{
 			private readonly HttpListener _listener = new();
+			private int _busy;
 			public readonly string Url;
 
-			public Http(Action<HttpListenerContext> handle, int port = 0)
+			public Http(Action<HttpListenerContext> handle)
 			{
-				Url = $"http://127.0.0.1:{(port == 0 ? FreePort() : port)}/";
+				Url = $"http://127.0.0.1:{FreePort()}/";
 				_listener.Prefixes.Add(Url);
 				_listener.Start();
 				Task.Run(() =>
@@ -87,17 +83,27 @@ namespace WelraVex.Tests
 						HttpListenerContext c;
 						try { c = _listener.GetContext(); }
 						catch (Exception) { return; }
+						Interlocked.Increment(ref _busy);
 						Task.Run(() =>
 						{
 							try { handle(c); }
 							catch (Exception) { c.Response.StatusCode = 500; }
-							finally { try { c.Response.Close(); } catch (Exception) { } }
+							finally
+							{
+								try { c.Response.Close(); } catch (Exception) { }
+								Interlocked.Decrement(ref _busy);
+							}
 						});
 					}
 				});
 			}
 
-			public void Dispose() => _listener.Close();
+			public void Dispose()
+			{
+				for (var i = 0; i < 100 && _busy > 0; i++)
+					Thread.Sleep(50);
+				_listener.Close();
+			}
 		}
 
 		private static void Reply(HttpListenerContext c, int status, string text)
@@ -108,28 +114,11 @@ namespace WelraVex.Tests
 			c.Response.OutputStream.Write(bytes, 0, bytes.Length);
 		}
 
-		/// <summary>The vendor's web site: knowledge-base articles (error text → article) and the feedback it receives.</summary>
-		private static Http Vendor(List<string> feedback = null, params (string Error, string Article)[] kb)
+		/// <summary>The vendor web stand-in's lines of feedback received so far.</summary>
+		private static List<string> Feedback()
 		{
-			var baseUrl = new Uri(Common.WebBaseUrl);
-			Assert.Equal("127.0.0.1", baseUrl.Host);
-			return new Http(c =>
-			{
-				var path = c.Request.RawUrl;
-				if (path.StartsWith("/troubleshooter-kb/"))
-				{
-					var query = Uri.UnescapeDataString(path.Substring("/troubleshooter-kb/".Length));
-					Reply(c, 200, JsonConvert.SerializeObject(kb.Where(a => query.Contains(a.Error)).Select(a => new { content = new { rendered = a.Article } })));
-				}
-				else if (path == "/feedback" && feedback != null)
-				{
-					using (var r = new StreamReader(c.Request.InputStream))
-						lock (feedback) feedback.Add(r.ReadToEnd());
-					Reply(c, 200, "{}");
-				}
-				else
-					Reply(c, 404, "");
-			}, baseUrl.Port);
+			var file = Path.Combine(VendorWebStandIn.Data, "received.log");
+			return File.Exists(file) ? File.ReadAllLines(file).Where(x => x.Contains("\"path\":\"/feedback\"")).ToList() : new List<string>();
 		}
 
 		/// <summary>A Git smart-HTTP server: git http-backend over the bare repositories in root, behind basic authentication.</summary>
@@ -167,7 +156,8 @@ namespace WelraVex.Tests
 		{
 			f.Controls.Find("txtUsername", true)[0].Text = user;
 			f.Controls.Find("txtPassword", true)[0].Text = password;
-			Ui.Click(f, "OK");
+			// As its OK button does (a click is lost while another test's modal dialog has the form disabled).
+			f.DialogResult = DialogResult.OK;
 		}
 
 		[Fact]
@@ -242,7 +232,7 @@ namespace WelraVex.Tests
 					boxes[0].Text = "bob";
 					boxes[1].Text = "b0bpass";
 					Ui.Controls<CheckBox>(f).Single().Checked = true;
-					Ui.Click(f, "OK");
+					f.DialogResult = DialogResult.OK;
 				}, f => f.Text == "Subversion Login"))
 				{
 					TestResponse first = null, second = null;
@@ -270,13 +260,23 @@ namespace WelraVex.Tests
 			catch (SocketException) { return false; }
 		}
 
-		/// <summary>Once the troubleshooting has offered the option (the dialog adds its buttons then), clicks it; else Cancel.</summary>
-		private static async void ChooseWhenOffered(Form f, string option, List<string> offered)
+		/// <summary>Clicks the button once its form is enabled (another test's modal dialog disables every form meanwhile,
+		/// and a click on a disabled form is lost).</summary>
+		private static async void Press(Form f, string text, Action then = null)
 		{
-			for (var i = 0; i < 150 && !Ui.Controls<Button>(f).Any(b => b.Text.Contains(option)); i++)
+			for (var i = 0; i < 100 && !f.Enabled; i++)
 				await Task.Delay(100);
-			lock (offered) offered.AddRange(Ui.Controls<Button>(f).Select(b => b.Text));
-			(Ui.Controls<Button>(f).FirstOrDefault(b => b.Text.Contains(option)) ?? Ui.Controls<Button>(f).First(b => b.Text == "Cancel")).PerformClick();
+			Ui.Controls<Button>(f).FirstOrDefault(b => b.Text.Replace("&", "") == text)?.PerformClick();
+			then?.Invoke();
+		}
+
+		/// <summary>Once the troubleshooting has offered the option (the dialog adds its buttons when it is done, so no
+		/// search is left running), acts on its button (null when not offered in time).</summary>
+		private static async void WhenOffered(Form f, string option, Action<Button> act)
+		{
+			for (var i = 0; i < 150 && !(f.Enabled && Ui.Controls<Button>(f).Any(b => b.Text.Contains(option))); i++)
+				await Task.Delay(100);
+			act(Ui.Controls<Button>(f).FirstOrDefault(b => b.Text.Contains(option)));
 		}
 
 		[Fact]
@@ -287,13 +287,17 @@ namespace WelraVex.Tests
 			Fixtures.Run("git", $"init -q --bare \"{remote}\"");
 			ConnectionInfo conn = null;
 			Ui.Run(() => conn = ConnectionInfo.Add(db, remote, VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS));
-			conn.Branch = "main";
+			conn.Branch = "h11-missing";
 			var runs = 0;
 			var offered = new List<string>();
 			try
 			{
-				using (Vendor())
-				using (Ui.Answer<Form>(f => ChooseWhenOffered(f, "Use the default branch now", offered), f => f.Text == "WelraVex Troubleshooter"))
+				_ = VendorWebStandIn.Data;
+				using (Ui.Answer<Form>(f => WhenOffered(f, "Use the default branch now", b =>
+				{
+					offered.AddRange(Ui.Controls<Button>(f).Select(x => x.Text));
+					(b ?? Ui.Controls<Button>(f).First(x => x.Text == "Cancel")).PerformClick();
+				}), f => f.Text == "WelraVex Troubleshooter"))
 					Ui.Run(() => ErrorDialog.Try(async () =>
 					{
 						runs++;
@@ -302,7 +306,7 @@ namespace WelraVex.Tests
 				// The branch is not on the (empty) remote: the dialog offers the default branch, and Retry opens it again.
 				Assert.Equal(2, runs);
 				Assert.Contains(offered, x => x.Contains("Contact Support"));
-				Assert.NotEqual("main", conn.Branch);
+				Assert.NotEqual("h11-missing", conn.Branch);
 			}
 			finally
 			{
@@ -313,7 +317,7 @@ namespace WelraVex.Tests
 		[Theory]
 		[InlineData("no branches", "Use the default branch now")]
 		[InlineData("branches", "Pick or create a different branch")]
-		[InlineData("Repository not found: widgets", "Check the repository URL")]
+		[InlineData("h11 repository not found: widgets", "Check the repository URL")]
 		[InlineData("Something odd", "Contact Support")]
 		public void TroubleshootersMatchTheError(string error, string expected)
 		{
@@ -325,8 +329,10 @@ namespace WelraVex.Tests
 				_ => new InvalidOperationException(error),
 			};
 			List<TroubleshootingResolution> results = null;
-			using (Vendor(null, ("Repository not found", "<p>Check the <b>repository URL</b>.</p>")))
-				Ui.Run(async () => results = await new State(ErrorContext.VCS, null, ex, new AdditionalInformation { VCS = new AdditionalInformation.VcsInfo(conn) }).Troubleshoot(CancellationToken.None));
+			var kb = Path.Combine(VendorWebStandIn.Data, "kb");
+			Directory.CreateDirectory(kb);
+			File.WriteAllText(Path.Combine(kb, "h11-repository.html"), "h11 repository not found\n<p>Check the <b>repository URL</b>.</p>\n");
+			Ui.Run(async () => results = await new State(ErrorContext.VCS, null, ex, new AdditionalInformation { VCS = new AdditionalInformation.VcsInfo(conn) }).Troubleshoot(CancellationToken.None));
 			var shown = results.Select(x => x.Message).Concat(results.SelectMany(x => x.Options ?? new()).Select(x => x.Title)).ToList();
 			Assert.Contains(shown, x => x?.StartsWith(expected) == true);
 			// A knowledge-base article answers the error alone.
@@ -337,13 +343,13 @@ namespace WelraVex.Tests
 		public void ALogCallFromTheErrorDialogItShowsOpensNoOtherDialog()
 		{
 			var dialogs = 0;
-			using (Vendor())
-			using (Ui.Answer<Form>(f =>
+			_ = VendorWebStandIn.Data;
+			using (Ui.Answer<Form>(f => WhenOffered(f, "Contact Support", _ =>
 			{
 				if (++dialogs == 1)
 					ExceptionHandler.Log(new Exception("nested h11"), "h11.nested", alertUser: true);
-				Ui.Click(f, "Cancel");
-			}, f => f.Text == "WelraVex Troubleshooter"))
+				Press(f, "Cancel");
+			}), f => f.Text == "WelraVex Troubleshooter"))
 				Ui.Run(() => ExceptionHandler.Log(new Exception("outer h11"), "h11.outer", alertUser: true));
 			Assert.Equal(1, dialogs);
 		}
@@ -372,7 +378,7 @@ namespace WelraVex.Tests
 			{
 				apiUrl.SetValue(null, new Uri(api.Url));
 				CredentialStore.Save(url, new SecureUsernamePasswordCredentials { Username = "me", Password = "token".ToSecureString() });
-				using (Ui.Answer<Form>(f => Ui.Click(f, "Retry"), f => f.Text == "Organization access required"))
+				using (Ui.Answer<Form>(f => Press(f, "Retry"), f => f.Text == "Organization access required"))
 					Ui.Run(async () =>
 					{
 						check = await Git.GitHubOrgCheck(url);
@@ -443,15 +449,15 @@ namespace WelraVex.Tests
 		[Fact]
 		public void FirstCommitToastTakesARatingAndTheFeedbackFormSendsItToTheVendor()
 		{
-			var feedback = new List<string>();
-			using (Vendor(feedback))
-			using (AnswerToast("You did it", f => Ui.Click(f, "4")))
-			using (Ui.Answer<ContactForm>(f => { f.Controls.Find("txtMessage", true)[0].Text = "Smooth h11"; Ui.Click(f, "Send"); }))
+			var before = Feedback().Count;
+			List<string> feedback = null;
+			using (AnswerToast("You did it", f => Press(f, "4")))
+			using (Ui.Answer<ContactForm>(f => { f.Controls.Find("txtMessage", true)[0].Text = "Smooth h11"; Press(f, "Send"); }))
 				WithToastSettings(() =>
 				{
 					Settings.CurrentSettings.LastCommit = null;
 					Ui.Run(() => { Notify.Init(); Assert.True(Notify.ShowIfAvailable(Logic.TriggerEventType.CommitSuccess)); });
-					for (var i = 0; i < 150 && feedback.Count < 2; i++)
+					for (var i = 0; i < 150 && (feedback = Feedback().Skip(before).ToList()).Count < 2; i++)
 						Thread.Sleep(100);
 				});
 			// The rating button sends its caption, then the feedback form sends the rating with the user's words.
@@ -472,9 +478,9 @@ namespace WelraVex.Tests
 				var combo = Ui.Controls<ComboBox>(f).Single();
 				listed.AddRange(combo.Items.Cast<object>().Select(x => x.ToString()));
 				combo.SelectedIndex = listed.FindIndex(x => x.Contains("InventoryDb"));
-				Ui.Click(f, "Connect");
+				Press(f, "Connect");
 			}))
-			using (Ui.Answer<SettingsForm>(f => { opened = Ui.AllText(f); Ui.Click(f, "Cancel"); }))
+			using (Ui.Answer<SettingsForm>(f => { opened = Ui.AllText(f); Press(f, "Cancel"); }))
 			{
 				Ui.Run(() =>
 				{
@@ -500,7 +506,7 @@ namespace WelraVex.Tests
 			var snoozed = false;
 			try
 			{
-				using (AnswerToast("Have you saved your work lately?", f => { Ui.Click(f, "Snooze"); snoozed = true; }))
+				using (AnswerToast("Have you saved your work lately?", f => Press(f, "Snooze", () => snoozed = true)))
 					WithToastSettings(() =>
 					{
 						Settings.CurrentSettings.HadFirstRun = true;

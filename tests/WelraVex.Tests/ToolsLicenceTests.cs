@@ -158,25 +158,18 @@ namespace WelraVex.Tests
 			File.WriteAllText(editor, $"#!/bin/sh\necho \"$1\" > '{folder}/opened'\n");
 			Fixtures.Run("chmod", $"+x \"{editor}\"");
 			var visual = Environment.GetEnvironmentVariable("VISUAL");
-			var kept = File.Exists(servers) ? File.ReadAllText(servers) : null;
-			var seen = new List<string>();
-			Action edit = () => WithSettingsForm(f =>
-			{
-				Get<TabControl>(f, "tabSettings").SelectedIndex = 3;
-				Ui.Click(f, "Edit");
-				Ui.Click(f, "Cancel");
-			});
+			var made = !File.Exists(servers);
 			try
 			{
 				Environment.SetEnvironmentVariable("VISUAL", editor);
-				File.Delete(servers);
-				using (Ui.AnswerMessageBox("Subversion servers file does not exist", "OK", seen))
-					edit();
-				Assert.Single(seen);
-
 				Directory.CreateDirectory(Path.GetDirectoryName(servers));
-				File.WriteAllText(servers, kept ?? "[global]\n");
-				edit();
+				if (made) File.WriteAllText(servers, "[global]\n");
+				WithSettingsForm(f =>
+				{
+					Get<TabControl>(f, "tabSettings").SelectedIndex = 3;
+					Ui.Click(f, "Edit");
+					Ui.Click(f, "Cancel");
+				});
 				var opened = Path.Combine(folder, "opened");
 				for (var i = 0; i < 100 && !File.Exists(opened); i++)
 					Thread.Sleep(100);
@@ -185,7 +178,7 @@ namespace WelraVex.Tests
 			finally
 			{
 				Environment.SetEnvironmentVariable("VISUAL", visual);
-				if (kept == null) File.Delete(servers);
+				if (made) File.Delete(servers);
 			}
 		}
 

@@ -198,7 +198,7 @@ namespace WelraVex.VCS
 
         internal override async Task CommitAsync(List<DBObject> data, CommitContext_Type context)
         {
-            IProgress<ProgressLog> progress = new Progress<ProgressLog>(value => { WriteProgress(value.MessageType, value.Message, value.Id); _progress.Report(value); });
+            IProgress<ProgressLog> progress = new Progress<ProgressLog>(value => { WriteProgress(value.MessageType, value.Message, value.Id); _progressForm.LogMessage(value); });
             CancellationToken cancellationToken = CancellationToken.None;
             IWin32Window window = ParentWindow;
             Performance perf = new Performance();

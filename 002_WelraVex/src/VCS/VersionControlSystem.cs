@@ -50,8 +50,8 @@ namespace WelraVex.VCS
 
 		private protected readonly ConnectionInfo                     _connectionInfo;
 		private protected readonly DatabaseContext                    _dbCtx;
-		private                    CommitProgressForm?                _progressForm;
-		private protected          IProgress<CommitProgressForm.ProgressLog> _progress;
+		private protected          CommitProgressForm?                _progressForm;
+		private                    IProgress<CommitProgressForm.ProgressLog> _progress;
 		private                    CancellationToken                  _cancellationToken;
 		private                    bool                               _gotLock;
 

@@ -1,7 +1,9 @@
 // Stand-in for Ookii.Dialogs.WinForms' InputDialog and VistaFolderBrowserDialog (the package is not served on NuGet
 // here, and the real dialogs draw with Windows-only APIs): small WinForms dialogs with the members the add-in uses.
+using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Ookii.Dialogs.WinForms
@@ -15,6 +17,11 @@ namespace Ookii.Dialogs.WinForms
 
         public DialogResult ShowDialog(IWin32Window owner = null)
         {
+            // Under Mono every thread's message loop reads the one X connection: a dialog looping on a second thread
+            // takes events the UI thread waits for and can hang it. A call from another thread shows it on the UI thread.
+            var ui = owner as Control ?? Application.OpenForms.Cast<Form>().FirstOrDefault();
+            if (ui != null && ui.InvokeRequired)
+                return (DialogResult)ui.Invoke(new Func<DialogResult>(() => ShowDialog(owner)));
             using (var form = new Form { Text = WindowTitle ?? "", FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false,
                 ShowInTaskbar = owner == null, StartPosition = owner == null ? FormStartPosition.CenterScreen : FormStartPosition.CenterParent,
                 ClientSize = new Size(420, 0), AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink })
