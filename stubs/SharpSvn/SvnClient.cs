@@ -40,7 +40,7 @@ namespace SharpSvn
         {
             long bytes = 0;
             var pending = new List<string>();
-            return Run("svn", list, remote, args, onLine: line =>
+            Run("svn", list, remote, args, onLine: line =>
             {
                 args?.RaiseNotify(new SvnNotifyEventArgs());
                 if (line.Length > 5 && line[4] == ' ') pending.Add(line.Substring(5).Trim());
@@ -53,7 +53,8 @@ namespace SharpSvn
                     OnProgress(e);
                     args?.RaiseProgress(e);
                 }
-            }) != null;
+            });
+            return true;
         }
 
         public bool GetList(SvnTarget target, out Collection<SvnListEventArgs> list) => GetList(target, null, out list);
@@ -73,18 +74,20 @@ namespace SharpSvn
             if (args.RetrieveChangedPaths) list.Add("-v");
             if (args.Limit > 0) list.Add("--limit=" + args.Limit);
             list.Add(Target(target));
-            var xml = RunXml(list, target, args);
-            logItems = new Collection<SvnLogEventArgs>(xml?.Descendants("logentry").Select(e => new SvnLogEventArgs(
+            logItems = new Collection<SvnLogEventArgs>(RunXml(list, target, args).Descendants("logentry").Select(e => new SvnLogEventArgs(
                 (string)e.Element("author"), (long)e.Attribute("revision"), (string)e.Element("msg") ?? "", Time(e.Element("date")),
                 e.Element("paths") == null ? null : new SvnChangeItemCollection(e.Element("paths").Elements("path").Select(p => new SvnChangeItem(
                     p.Value, Kind((string)p.Attribute("kind")),
-                    (SvnChangeAction)"ADMR".IndexOf(((string)p.Attribute("action"))[0])))))).ToList()
-                ?? new List<SvnLogEventArgs>());
-            return xml != null;
+                    (SvnChangeAction)"ADMR".IndexOf(((string)p.Attribute("action"))[0])))))).ToList());
+            return true;
         }
 
         /// <summary>Writes the file's content (svn cat) to output.</summary>
-        public bool Write(SvnTarget target, Stream output) => Run("svn", new[] { "cat", target.ToString() }, ((SvnUriTarget)target).Uri, null, output) != null;
+        public bool Write(SvnTarget target, Stream output)
+        {
+            Run("svn", new[] { "cat", target.ToString() }, ((SvnUriTarget)target).Uri, null, output);
+            return true;
+        }
 
         public Uri GetRepositoryRoot(Uri uri) => FindRepositoryRoot(uri, null);
 
@@ -93,8 +96,7 @@ namespace SharpSvn
         {
             try
             {
-                var url = RunXml(new[] { "info", "--xml", "--depth", "empty", path + "@" }, null, null)?.Descendants("url").First().Value;
-                return url == null ? null : new Uri(url);
+                return new Uri(RunXml(new[] { "info", "--xml", "--depth", "empty", path + "@" }, null, null).Descendants("url").First().Value);
             }
             catch (SvnException e) when ((int)e.SvnErrorCode == 155007 || (int)e.SvnErrorCode == 155010)
             {
@@ -110,15 +112,19 @@ namespace SharpSvn
                 File.WriteAllText(message, args.Comment ?? "");
                 var list = new List<string> { "lock", "-F", message, Target(target) };
                 if (args.StealLock) list.Add("--force");
-                return Run("svn", list, target, args) != null;
+                Run("svn", list, target, args);
+                return true;
             }
             finally { File.Delete(message); }
         }
 
         public bool RemoteUnlock(Uri target) => RemoteUnlock(new[] { target });
 
-        public bool RemoteUnlock(ICollection<Uri> targets) =>
-            targets.Count == 0 || Run("svn", new[] { "unlock" }.Concat(targets.Select(t => Target(t))), targets.First(), null) != null;
+        public bool RemoteUnlock(ICollection<Uri> targets)
+        {
+            if (targets.Count > 0) Run("svn", new[] { "unlock" }.Concat(targets.Select(t => Target(t))), targets.First(), null);
+            return true;
+        }
 
         /// <summary>
         /// Calls build with a client that queues directory and file changes below uri, then commits them as one
@@ -142,8 +148,7 @@ namespace SharpSvn
                 if (mucc.Actions.Count == 0) return true;
                 File.WriteAllLines(Path.Combine(dir, "actions"), mucc.Actions.SelectMany(x => x));
                 File.WriteAllText(Path.Combine(dir, "message"), args.LogMessage ?? "");
-                if (Run("svnmucc", new[] { "-U", uri.AbsoluteUri, "-F", Path.Combine(dir, "message"), "-X", Path.Combine(dir, "actions") }, uri, args) == null)
-                    return false;
+                Run("svnmucc", new[] { "-U", uri.AbsoluteUri, "-F", Path.Combine(dir, "message"), "-X", Path.Combine(dir, "actions") }, uri, args);
                 foreach (var _ in mucc.Actions) args.RaiseNotify(new SvnNotifyEventArgs());
                 var progress = new SvnProgressEventArgs(mucc.Bytes);
                 OnProgress(progress);

@@ -21,17 +21,15 @@ namespace SharpSvn
 {
     public class SvnClientContext : IDisposable
     {
-        private static readonly string DefaultConfigDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Subversion");
+        internal static readonly string ConfigDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Subversion");
 
-        internal SvnClientContext() { Authentication = new SvnAuthentication(this); }
-
-        public SvnAuthentication Authentication { get; }
+        public SvnAuthentication Authentication { get; } = new SvnAuthentication();
         public bool IsDisposed { get; private set; }
-        internal string ConfigDirectory { get; private set; } = DefaultConfigDirectory;
         internal bool UIBound { get; set; }
         internal IWin32Window UIOwner { get; set; }
 
-        public void LoadConfigurationDefault() => ConfigDirectory = DefaultConfigDirectory;
+        /// <summary>The default configuration (ConfigDirectory) is the only one used here.</summary>
+        public void LoadConfigurationDefault() { }
 
         public void Dispose() => IsDisposed = true;
 
@@ -44,7 +42,7 @@ namespace SharpSvn
         /// <summary>
         /// Runs svn (or svnmucc) with the given arguments and returns its standard output, or writes it to raw.
         /// Cancel handlers are polled while it runs; output lines go to onLine on the calling thread. Failures
-        /// become SvnExceptions; null is returned when an SvnError handler cancels the throw.
+        /// become SvnExceptions (after the SvnError handlers have seen them).
         /// </summary>
         internal string Run(string exe, IEnumerable<string> args, Uri remote, SvnClientArgs a, Stream raw = null, Action<string> onLine = null)
         {
@@ -111,18 +109,12 @@ namespace SharpSvn
                     continue;
                 if (UIBound && remote != null && !Authentication.TrustServerCertificate && error.ChainHas(c => c == 230001) && UI.SvnUI.PromptTrust(this, remote, error))
                     continue;
-                var ee = new SvnErrorEventArgs(error);
-                OnSvnError(ee);
-                if (ee.Cancel) return null;
+                OnSvnError(new SvnErrorEventArgs());
                 throw error;
             }
         }
 
-        internal XDocument RunXml(IEnumerable<string> args, Uri remote, SvnClientArgs a)
-        {
-            var text = Run("svn", args, remote, a);
-            return text == null ? null : XDocument.Parse(text);
-        }
+        internal XDocument RunXml(IEnumerable<string> args, Uri remote, SvnClientArgs a) => XDocument.Parse(Run("svn", args, remote, a));
 
         internal static string Target(Uri uri, SvnRevision revision = null) => uri.AbsoluteUri + "@" + revision;
 
@@ -142,12 +134,11 @@ namespace SharpSvn
             var list = new List<string> { "list", "--xml" };
             if (depth != null) list.AddRange(new[] { "--depth", depth });
             list.Add(Target(uri, revision ?? SvnRevision.Head));
-            return RunXml(list, uri, a)?.Descendants("entry").Select(e => (e.Element("name").Value, Kind((string)e.Attribute("kind")), e.Element("lock")))
-                ?? Enumerable.Empty<(string, SvnNodeKind, XElement)>();
+            return RunXml(list, uri, a).Descendants("entry").Select(e => (e.Element("name").Value, Kind((string)e.Attribute("kind")), e.Element("lock")));
         }
 
         /// <summary>`svn info --xml` of one URL.</summary>
-        internal XElement Info(Uri uri, SvnClientArgs a) => RunXml(new[] { "info", "--xml", "--depth", "empty", Target(uri, SvnRevision.Head) }, uri, a)?.Descendants("entry").First();
+        internal XElement Info(Uri uri, SvnClientArgs a) => RunXml(new[] { "info", "--xml", "--depth", "empty", Target(uri, SvnRevision.Head) }, uri, a).Descendants("entry").First();
 
         /// <summary>
         /// The repository root of a URL. Like opening an RA session, the URL's path need not exist yet: its
@@ -159,8 +150,7 @@ namespace SharpSvn
             for (var u = uri; ; u = new Uri(new Uri(u.AbsoluteUri.TrimEnd('/')), "."))
                 try
                 {
-                    var root = Info(u, a)?.Element("repository").Element("root").Value;
-                    return root == null ? null : new Uri(root.TrimEnd('/') + "/");
+                    return new Uri(Info(u, a).Element("repository").Element("root").Value.TrimEnd('/') + "/");
                 }
                 catch (SvnException e) when (e.IsNotFound && u.AbsolutePath != "/") { }
         }
@@ -200,13 +190,7 @@ namespace SharpSvn
         public long Progress { get; }
     }
 
-    public sealed class SvnErrorEventArgs : EventArgs
-    {
-        internal SvnErrorEventArgs(SvnException exception) { Exception = exception; }
-        public SvnException Exception { get; }
-        /// <summary>Set to return false instead of throwing.</summary>
-        public bool Cancel { get; set; }
-    }
+    public sealed class SvnErrorEventArgs : EventArgs { }
 
     public enum SvnNodeKind { None, File, Directory }
 }
@@ -217,9 +201,6 @@ namespace SharpSvn.Security
 
     public sealed class SvnAuthentication
     {
-        private readonly SvnClientContext _context;
-        internal SvnAuthentication(SvnClientContext context) { _context = context; }
-
         /// <summary>Credentials the user typed, by scheme://host:port; Save ones also go to the disk cache.</summary>
         internal List<(string Key, string User, string Password, bool Save)> Credentials { get; } = new List<(string, string, string, bool)>();
         internal bool TrustServerCertificate { get; set; }
@@ -234,7 +215,7 @@ namespace SharpSvn.Security
         /// <summary>The credentials Subversion keeps on disk (auth/svn.simple in the configuration directory).</summary>
         public Collection<SvnAuthenticationCacheItem> GetCachedItems(SvnAuthenticationCacheType type)
         {
-            var dir = Path.Combine(_context.ConfigDirectory, "auth", "svn.simple");
+            var dir = Path.Combine(SvnClientContext.ConfigDirectory, "auth", "svn.simple");
             var items = new Collection<SvnAuthenticationCacheItem>();
             if (Directory.Exists(dir))
                 foreach (var file in Directory.GetFiles(dir))

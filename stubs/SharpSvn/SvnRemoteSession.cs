@@ -11,8 +11,6 @@ namespace SharpSvn.Remote
     {
         private Uri _root;
 
-        public SvnRemoteSession() { }
-
         public Uri SessionUri { get; private set; }
 
         public bool Open(Uri sessionUri) => Open(sessionUri, new SvnRemoteOpenArgs());

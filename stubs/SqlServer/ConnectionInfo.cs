@@ -9,32 +9,33 @@ using SqlServerStandIn;
 
 namespace Microsoft.SqlServer.Management.Common
 {
-	public class ConnectionSettings
+	public sealed class ServerConnection
 	{
 		string _connectionString;
 
+		public ServerConnection(string serverInstance) => ServerInstance = serverInstance;
+
+		public ServerConnection(SqlConnection sqlConnection) => ConnectionString = sqlConnection.ConnectionString;
+
 		/// <summary>Name of the server (Data Source).</summary>
-		public string ServerInstance { get; set; }
+		public string ServerInstance { get; private set; }
 
 		/// <summary>Database the connection's queries run in (Initial Catalog); master when none is named.</summary>
-		public string DatabaseName { get; set; }
+		public string DatabaseName { get; private set; }
 
 		public string ConnectionString
 		{
-			get => _connectionString ?? $"Data Source={ServerInstance};Integrated Security=True" + (DatabaseName is { Length: > 0 } d ? $";Initial Catalog={d}" : "");
+			get => _connectionString ?? $"Data Source={ServerInstance};Integrated Security=True";
 			set
 			{
 				_connectionString = value;
 				var b = new DbConnectionStringBuilder { ConnectionString = value ?? "" };
 				string Get(params string[] keys) { foreach (var k in keys) if (b.TryGetValue(k, out var v)) return v?.ToString(); return null; }
-				ServerInstance = Get("Data Source", "Server", "Address", "Addr", "Network Address") ?? ServerInstance;
+				ServerInstance = Get("Data Source");
 				DatabaseName = Get("Initial Catalog", "Database");
 			}
 		}
-	}
 
-	public class ConnectionManager : ConnectionSettings
-	{
 		public bool IsOpen { get; private set; }
 
 		/// <summary>Fails like SQL Server when the server or the database does not exist.</summary>
@@ -45,15 +46,6 @@ namespace Microsoft.SqlServer.Management.Common
 		}
 
 		public void Disconnect() => IsOpen = false;
-	}
-
-	public sealed class ServerConnection : ConnectionManager
-	{
-		public ServerConnection() { }
-
-		public ServerConnection(string serverInstance) => ServerInstance = serverInstance;
-
-		public ServerConnection(SqlConnection sqlConnection) => ConnectionString = sqlConnection.ConnectionString;
 
 		public DataSet ExecuteWithResults(string sqlCommand) => Engine.Query(ServerInstance, DatabaseName, sqlCommand);
 
@@ -68,29 +60,16 @@ namespace Microsoft.SqlServer.Management.Common
 		public abstract string ConnectionString { get; }
 	}
 
-	public class SqlConnectionInfo : SqlOlapConnectionInfoBase
-	{
-		public SqlConnectionInfo() { }
-		public SqlConnectionInfo(string serverName) => ServerName = serverName;
-
-		public string DatabaseName { get; set; }
-
-		public override string ConnectionString => new ServerConnection(ServerName) { DatabaseName = DatabaseName }.ConnectionString;
-	}
-
-	public class SqlConnectionInfoWithConnection : SqlConnectionInfo, IDisposable
+	public class SqlConnectionInfoWithConnection : SqlOlapConnectionInfoBase, IDisposable
 	{
 		ServerConnection _serverConnection;
 
-		public SqlConnectionInfoWithConnection() { }
-		public SqlConnectionInfoWithConnection(string serverName) : base(serverName) { }
+		public SqlConnectionInfoWithConnection(string serverName) => ServerName = serverName;
 
-		/// <summary>Made from ServerName and DatabaseName when none was set.</summary>
-		public ServerConnection ServerConnection
-		{
-			get => _serverConnection ??= new ServerConnection(ServerName) { DatabaseName = DatabaseName };
-			set => _serverConnection = value;
-		}
+		public override string ConnectionString => $"Data Source={ServerName};Integrated Security=True";
+
+		/// <summary>Made from ServerName on first use.</summary>
+		public ServerConnection ServerConnection => _serverConnection ??= new ServerConnection(ServerName);
 
 		public void Dispose() => _serverConnection?.Disconnect();
 	}

@@ -66,10 +66,10 @@ namespace SqlServerStandIn
 		public static DataTable Table(string server, string database, string sql, params (string, object)[] parameters) =>
 			Query(server, database, sql, parameters).Tables[0];
 
-		public static int NonQuery(string server, string database, string sql, params (string name, object value)[] parameters)
+		public static int NonQuery(string server, string database, string sql)
 		{
 			int n = 0;
-			Run(server, database, sql, parameters, cmd => n = cmd.ExecuteNonQuery());
+			Run(server, database, sql, new (string, object)[0], cmd => n = cmd.ExecuteNonQuery());
 			return n;
 		}
 
@@ -131,7 +131,7 @@ namespace SqlServerStandIn
 			if (t[0] == '\'' || t.StartsWith("--") || t.StartsWith("/*")) return t;
 			var parts = Regex.Matches(t, Part).Cast<Match>().Select(x => Unquote(x.Value)).ToArray();
 			if (parts.Length == 3) return attach(parts[0]) + "." + Quote(parts[1] + "." + parts[2]);
-			if (parts.Length == 2 && new[] { "sys", "dbo", "INFORMATION_SCHEMA" }.Contains(parts[0], StringComparer.OrdinalIgnoreCase))
+			if (parts.Length == 2 && new[] { "sys", "dbo" }.Contains(parts[0], StringComparer.OrdinalIgnoreCase))
 				return Quote(parts[0].ToLowerInvariant() + "." + parts[1]);
 			return t;
 		});

@@ -15,14 +15,10 @@ using SqlServerStandIn;
 
 namespace Microsoft.SqlServer.Management.Smo
 {
-	public enum SqlSmoState { Pending, Creating, Existing, ToBeDropped, Dropped }
+	public enum SqlSmoState { Existing }
 
 	[Flags]
-	public enum DatabaseStatus
-	{
-		Normal = 1, Restoring = 2, RecoveryPending = 4, Recovering = 8, Suspect = 16, Offline = 32, Standby = 64,
-		Shutdown = 128, EmergencyMode = 256, AutoClosed = 512, Inaccessible = 992
-	}
+	public enum DatabaseStatus { Normal = 1, Restoring = 2, RecoveryPending = 4, Recovering = 8, Suspect = 16, Offline = 32, EmergencyMode = 256 }
 
 	public class FailedOperationException : Exception
 	{
@@ -48,50 +44,29 @@ namespace Microsoft.SqlServer.Management.Smo
 		public bool Indexes { get; set; }
 	}
 
-	public abstract class SmoObjectBase
+	public abstract class NamedSmoObject
 	{
-		public SqlSmoState State { get; } = SqlSmoState.Existing;
+		public string Name { get; set; }
 	}
 
-	public abstract class SqlSmoObject : SmoObjectBase
-	{
-		public abstract Urn Urn { get; }
-	}
-
-	public abstract class NamedSmoObject : SqlSmoObject
-	{
-		public virtual string Name { get; set; }
-	}
-
-	public class SmoCollectionBase<TObject, TParent> : IEnumerable<TObject> where TObject : NamedSmoObject
+	public class SmoCollectionBase<TObject> : IEnumerable<TObject> where TObject : NamedSmoObject
 	{
 		readonly Func<IEnumerable<TObject>> _load;
 		List<TObject> _items;
 
-		internal SmoCollectionBase(TParent parent, Func<IEnumerable<TObject>> load)
-		{
-			Parent = parent;
-			_load = load;
-		}
+		internal SmoCollectionBase(Func<IEnumerable<TObject>> load) => _load = load;
 
-		public TParent Parent { get; }
 		List<TObject> Items => _items ??= _load().ToList();
-		public int Count => Items.Count;
 		public TObject this[string name] => Items.FirstOrDefault(x => Same(x.Name, name));
-		public TObject this[string name, string schema] => Items.FirstOrDefault(x => Same(x.Name, name) && Same((x as ScriptSchemaObjectBase)?.Schema, schema));
+		public TObject this[string name, string schema] => Items.FirstOrDefault(x => Same(x.Name, name) && Same((x as ScriptNameObjectBase)?.SchemaName, schema));
 		static bool Same(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 		public IEnumerator<TObject> GetEnumerator() => Items.GetEnumerator();
 		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 
-	public sealed class DatabaseCollection : SmoCollectionBase<Database, Server>
+	public class Server
 	{
-		internal DatabaseCollection(Server parent, Func<IEnumerable<Database>> load) : base(parent, load) { }
-	}
-
-	public class Server : SqlSmoObject
-	{
-		DatabaseCollection _databases;
+		SmoCollectionBase<Database> _databases;
 		JobServer _jobServer;
 
 		public Server(string name) => ConnectionContext = new ServerConnection(name);
@@ -102,9 +77,9 @@ namespace Microsoft.SqlServer.Management.Smo
 
 		public string Name => ConnectionContext.ServerInstance;
 
-		public override Urn Urn => new Urn($"Server[@Name='{Urn.Escape(Name)}']");
+		public Urn Urn => new Urn($"Server[@Name='{Urn.Escape(Name)}']");
 
-		public DatabaseCollection Databases => _databases ??= new DatabaseCollection(this, () =>
+		public SmoCollectionBase<Database> Databases => _databases ??= new SmoCollectionBase<Database>(() =>
 			Engine.Table(Name, "master", "SELECT name, database_id, collation_name, state FROM sys.databases ORDER BY name").Rows.Cast<DataRow>()
 				.Select(r => new Database(this, (string)r["name"], Convert.ToInt32(r["database_id"]), r["collation_name"] as string, Convert.ToInt32(r["state"]))));
 
@@ -135,9 +110,9 @@ namespace Microsoft.SqlServer.Management.Smo
 			Tables = Collection<Table>("U");
 			Sequences = Collection<Sequence>("SO");
 			Synonyms = Collection<Synonym>("SN");
-			Triggers = new SmoCollectionBase<DatabaseDdlTrigger, Database>(this, () => Load<DatabaseDdlTrigger>(
+			Triggers = new SmoCollectionBase<DatabaseDdlTrigger>(() => Load<DatabaseDdlTrigger>(
 				"SELECT object_id AS id, name, NULL AS schema_name FROM sys.triggers WHERE parent_class = 0 AND is_ms_shipped = 0"));
-			Assemblies = new SmoCollectionBase<SqlAssembly, Database>(this, () => Load<SqlAssembly>(
+			Assemblies = new SmoCollectionBase<SqlAssembly>(() => Load<SqlAssembly>(
 				"SELECT assembly_id AS id, name, NULL AS schema_name FROM sys.assemblies WHERE is_user_defined <> 0"));
 			UserDefinedDataTypes = Types<UserDefinedDataType>(0);
 			UserDefinedTableTypes = Types<UserDefinedTableType>(1);
@@ -145,33 +120,34 @@ namespace Microsoft.SqlServer.Management.Smo
 
 		public Server Parent { get; }
 		public string Collation { get; set; }
+		public SqlSmoState State => SqlSmoState.Existing;
 		public bool IsSystemObject => _id <= 4;
 		public DatabaseStatus Status => _state switch
 		{
 			0 => DatabaseStatus.Normal, 1 => DatabaseStatus.Restoring, 2 => DatabaseStatus.Recovering, 3 => DatabaseStatus.RecoveryPending,
 			4 => DatabaseStatus.Suspect, 5 => DatabaseStatus.EmergencyMode, _ => DatabaseStatus.Offline
 		};
-		public override Urn Urn => new Urn($"{Parent.Urn}/Database[@Name='{Urn.Escape(Name)}']");
+		public Urn Urn => new Urn($"{Parent.Urn}/Database[@Name='{Urn.Escape(Name)}']");
 
-		public SmoCollectionBase<Table, Database> Tables { get; }
-		public SmoCollectionBase<Sequence, Database> Sequences { get; }
-		public SmoCollectionBase<Synonym, Database> Synonyms { get; }
-		public SmoCollectionBase<DatabaseDdlTrigger, Database> Triggers { get; }
-		public SmoCollectionBase<SqlAssembly, Database> Assemblies { get; }
-		public SmoCollectionBase<UserDefinedDataType, Database> UserDefinedDataTypes { get; }
-		public SmoCollectionBase<UserDefinedTableType, Database> UserDefinedTableTypes { get; }
+		public SmoCollectionBase<Table> Tables { get; }
+		public SmoCollectionBase<Sequence> Sequences { get; }
+		public SmoCollectionBase<Synonym> Synonyms { get; }
+		public SmoCollectionBase<DatabaseDdlTrigger> Triggers { get; }
+		public SmoCollectionBase<SqlAssembly> Assemblies { get; }
+		public SmoCollectionBase<UserDefinedDataType> UserDefinedDataTypes { get; }
+		public SmoCollectionBase<UserDefinedTableType> UserDefinedTableTypes { get; }
 
 		public DataSet ExecuteWithResults(string sqlCommand) => Engine.Query(Parent.Name, Name, sqlCommand);
 
 		internal DataTable Query(string sql, params (string, object)[] parameters) => Engine.Table(Parent.Name, Name, sql, parameters);
 
-		SmoCollectionBase<T, Database> Collection<T>(string type) where T : ScriptNameObjectBase, new() =>
-			new SmoCollectionBase<T, Database>(this, () => Load<T>(
+		SmoCollectionBase<T> Collection<T>(string type) where T : ScriptNameObjectBase, new() =>
+			new SmoCollectionBase<T>(() => Load<T>(
 				"SELECT o.object_id AS id, o.name, s.name AS schema_name FROM sys.objects o JOIN sys.schemas s ON s.schema_id = o.schema_id WHERE o.type = @type AND o.is_ms_shipped = 0",
 				("@type", type)));
 
-		SmoCollectionBase<T, Database> Types<T>(int tableType) where T : ScriptNameObjectBase, new() =>
-			new SmoCollectionBase<T, Database>(this, () => Load<T>(
+		SmoCollectionBase<T> Types<T>(int tableType) where T : ScriptNameObjectBase, new() =>
+			new SmoCollectionBase<T>(() => Load<T>(
 				"SELECT t.user_type_id AS id, t.name, s.name AS schema_name FROM sys.types t JOIN sys.schemas s ON s.schema_id = t.schema_id WHERE t.is_user_defined = 1 AND t.is_table_type = @tt",
 				("@tt", tableType)));
 
@@ -191,20 +167,13 @@ namespace Microsoft.SqlServer.Management.Smo
 
 		internal string FullName => SchemaName == null ? $"[{Name}]" : $"[{SchemaName}].[{Name}]";
 
-		internal virtual string UrnType => GetType().Name;
-
-		public override Urn Urn => new Urn($"{Parent.Urn}/{UrnType}[@Name='{Urn.Escape(Name)}'" +
-			(SchemaName == null ? "]" : $" and @Schema='{Urn.Escape(SchemaName)}']"));
-
-		public StringCollection Script() => Script(new ScriptingOptions());
-
 		/// <summary>One string per batch, without batch separators.</summary>
 		public StringCollection Script(ScriptingOptions scriptingOptions)
 		{
 			var batches = new StringCollection();
 			try
 			{
-				batches.AddRange(Batches(scriptingOptions ?? new ScriptingOptions()).ToArray());
+				batches.AddRange(Batches(scriptingOptions).ToArray());
 			}
 			catch (Exception e) when (e is not PropertyCannotBeRetrievedException)
 			{
@@ -274,12 +243,7 @@ WHERE ic.object_id = @id AND ic.index_id = @index ORDER BY ic.key_ordinal", ("@i
 			$"CREATE {(Convert.ToInt32(i["is_unique"]) != 0 ? "UNIQUE " : "")}{i["type_desc"]} INDEX [{i["name"]}] ON {FullName}\r\n(\r\n{IndexColumns(objectId, i)}\r\n){IndexOptions}";
 	}
 
-	public abstract class ScriptSchemaObjectBase : ScriptNameObjectBase
-	{
-		public string Schema => SchemaName;
-	}
-
-	public class Table : ScriptSchemaObjectBase
+	public class Table : ScriptNameObjectBase
 	{
 		internal override IEnumerable<string> Batches(ScriptingOptions o)
 		{
@@ -295,7 +259,7 @@ JOIN sys.columns c ON c.object_id = d.parent_object_id AND c.column_id = d.paren
 		}
 	}
 
-	public class UserDefinedTableType : ScriptSchemaObjectBase
+	public class UserDefinedTableType : ScriptNameObjectBase
 	{
 		internal override IEnumerable<string> Batches(ScriptingOptions o)
 		{
@@ -304,7 +268,7 @@ JOIN sys.columns c ON c.object_id = d.parent_object_id AND c.column_id = d.paren
 		}
 	}
 
-	public class UserDefinedDataType : ScriptSchemaObjectBase
+	public class UserDefinedDataType : ScriptNameObjectBase
 	{
 		internal override IEnumerable<string> Batches(ScriptingOptions o)
 		{
@@ -314,7 +278,7 @@ FROM sys.types t JOIN sys.types b ON b.user_type_id = t.system_type_id WHERE t.u
 		}
 	}
 
-	public class Sequence : ScriptSchemaObjectBase
+	public class Sequence : ScriptNameObjectBase
 	{
 		internal override IEnumerable<string> Batches(ScriptingOptions o)
 		{
@@ -326,7 +290,7 @@ s.minimum_value, s.maximum_value, s.is_cycling, s.is_cached, s.cache_size FROM s
 		}
 	}
 
-	public class Synonym : ScriptSchemaObjectBase
+	public class Synonym : ScriptNameObjectBase
 	{
 		internal override IEnumerable<string> Batches(ScriptingOptions o)
 		{
@@ -336,8 +300,6 @@ s.minimum_value, s.maximum_value, s.is_cycling, s.is_cached, s.cache_size FROM s
 
 	public class DatabaseDdlTrigger : ScriptNameObjectBase
 	{
-		internal override string UrnType => "DdlTrigger";
-
 		internal override IEnumerable<string> Batches(ScriptingOptions o)
 		{
 			var disabled = Convert.ToInt32(Query("SELECT is_disabled FROM sys.triggers WHERE object_id = @id").Rows[0][0]) != 0;
@@ -358,18 +320,18 @@ WHERE a.assembly_id = @id").Rows[0];
 
 namespace Microsoft.SqlServer.Management.Smo.Agent
 {
-	public class JobServer : SqlSmoObject
+	public class JobServer
 	{
 		internal JobServer(Server parent)
 		{
 			Parent = parent;
-			Jobs = new SmoCollectionBase<Job, JobServer>(this, () => Engine.Table(parent.Name, "msdb", "SELECT job_id, name FROM dbo.sysjobs ORDER BY name")
+			Jobs = new SmoCollectionBase<Job>(() => Engine.Table(parent.Name, "msdb", "SELECT job_id, name FROM dbo.sysjobs ORDER BY name")
 				.Rows.Cast<DataRow>().Select(r => new Job(this, (string)r["job_id"], (string)r["name"])));
 		}
 
 		public Server Parent { get; }
-		public SmoCollectionBase<Job, JobServer> Jobs { get; }
-		public override Urn Urn => new Urn($"{Parent.Urn}/JobServer");
+		public SmoCollectionBase<Job> Jobs { get; }
+		public Urn Urn => new Urn($"{Parent.Urn}/JobServer");
 	}
 
 	public class Job : NamedSmoObject
@@ -384,7 +346,6 @@ namespace Microsoft.SqlServer.Management.Smo.Agent
 		}
 
 		public JobServer Parent { get; }
-		public override Urn Urn => new Urn($"{Parent.Urn}/Job[@Name='{Urn.Escape(Name)}']");
 
 		/// <summary>The job as SSMS scripts it: one batch adding the job, its steps and its server in a transaction.</summary>
 		public StringCollection Script()

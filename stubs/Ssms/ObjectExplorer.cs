@@ -1,6 +1,5 @@
 // Stand-in for the Object Explorer types of the SSMS SDK (SqlWorkbench.Interfaces.dll, shipped only with SSMS):
 // the node, menu item and menu handler members the add-in calls. The host (stubs/SsmsHost) fills them.
-using System;
 using System.Windows.Forms;
 using Microsoft.SqlServer.Management.Common;
 
@@ -41,12 +40,8 @@ namespace Microsoft.SqlServer.Management.UI.VSIntegration.ObjectExplorer
 	/// An entry of a node's context menu. It belongs to the node it was added to (<see cref="Parent"/>);
 	/// its handler's target is the entry itself.
 	/// </summary>
-	public abstract class ToolsMenuItemBase : IMenuHandler, ICloneable
+	public abstract class ToolsMenuItemBase : IMenuHandler
 	{
-		protected ToolsMenuItemBase()
-		{
-		}
-
 		public string Text { get; set; }
 
 		public INodeInformation Parent { get; internal set; }

@@ -23,19 +23,15 @@ namespace SqlWorkbench.Interfaces
 	public sealed class NodeMenuHandler
 	{
 		private readonly List<ToolsMenuItemBase> _items = new List<ToolsMenuItemBase>();
+		private readonly INodeInformation _node;
 
-		public NodeMenuHandler(INodeInformation node)
-		{
-			Node = node;
-		}
-
-		public INodeInformation Node { get; }
+		public NodeMenuHandler(INodeInformation node) => _node = node;
 
 		public IReadOnlyList<ToolsMenuItemBase> Items => _items;
 
 		public void AddChild(ToolsMenuItemBase item)
 		{
-			item.Parent = Node;
+			item.Parent = _node;
 			_items.Add(item);
 		}
 

@@ -3,10 +3,10 @@
 //   GET  /update/latest-version  <data>/latest-version.txt as it is (first line the version, then release notes); 404 if absent
 //   GET  /troubleshooter-kb/<q>  [{"content":{"rendered":"<html>"}}, ...]: the articles <data>/kb/*.html whose first line
 //                                (the error text the article answers) occurs in the query, case-insensitively; [] if none
-//   POST /feedback               a JSON or form body (ContactFormModel's feedback); appended to <data>/received.log
+//   POST /feedback               a JSON body (ContactFormModel's feedback); appended to <data>/received.log
 //   GET  /support/?3email=&3message=  the support form the error dialog opens; its fields are appended to received.log
-// Usage: mono VendorWeb.exe [port] [data folder]  (or WELRAVEX_VENDORWEB_PORT / WELRAVEX_VENDORWEB_DATA; defaults 8765
-// and the current folder), then start the add-in with WELRAVEX_WEB_BASE_URL=http://127.0.0.1:<port>.
+// Usage: mono VendorWeb.exe [port] [data folder]  (defaults 8765 and the current folder), then start the add-in with
+// WELRAVEX_WEB_BASE_URL=http://127.0.0.1:<port>.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,8 +24,8 @@ namespace VendorWeb
 
         private static int Main(string[] args)
         {
-            var port = args.Length > 0 ? args[0] : Environment.GetEnvironmentVariable("WELRAVEX_VENDORWEB_PORT") ?? "8765";
-            _data = Path.GetFullPath(args.Length > 1 ? args[1] : Environment.GetEnvironmentVariable("WELRAVEX_VENDORWEB_DATA") ?? ".");
+            var port = args.Length > 0 ? args[0] : "8765";
+            _data = Path.GetFullPath(args.Length > 1 ? args[1] : ".");
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -67,11 +67,8 @@ namespace VendorWeb
                 using (var reader = new StreamReader(req.InputStream, req.ContentEncoding ?? Encoding.UTF8))
                     body = reader.ReadToEnd();
                 JToken fields;
-                if (req.ContentType?.StartsWith("application/x-www-form-urlencoded") == true)
-                    fields = JObject.FromObject(ParseForm(body));
-                else
-                    try { fields = JToken.Parse(body); }
-                    catch (JsonReaderException) { Reply(resp, 400, "text/plain", "Body is neither JSON nor a form"); return; }
+                try { fields = JToken.Parse(body); }
+                catch (JsonReaderException) { Reply(resp, 400, "text/plain", "Body is not JSON"); return; }
                 Record("/feedback", fields);
                 Reply(resp, 200, "application/json", "{\"status\":\"received\"}");
             }
@@ -97,12 +94,6 @@ namespace VendorWeb
                     yield return string.Join("\n", lines.Skip(1));
             }
         }
-
-        private static Dictionary<string, string> ParseForm(string body) =>
-            body.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(new[] { '=' }, 2))
-                .ToDictionary(p => Decode(p[0]), p => p.Length > 1 ? Decode(p[1]) : "");
-
-        private static string Decode(string s) => Uri.UnescapeDataString(s.Replace('+', ' '));
 
         private static void Record(string path, JToken fields)
         {

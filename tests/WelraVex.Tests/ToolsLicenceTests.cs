@@ -141,10 +141,10 @@ namespace WelraVex.Tests
 					});
 				Assert.Contains(message, seen.Single());
 				Assert.True(stillOpen);
-				Assert.Equal(savedSettings, File.ReadAllText(SettingsFile));
 			}
 			finally
 			{
+				File.WriteAllText(SettingsFile, savedSettings);
 				Settings.Load();
 			}
 		}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -38,7 +37,6 @@ namespace WelraVex.Forms
         {
             InitializeComponent();
             Text = title;
-            lstLog.SmallImageList = CreateIcons();
             this.ApplyTheme();
             cancellationToken = _cancellationTokenSource.Token;
         }
@@ -127,7 +125,6 @@ namespace WelraVex.Forms
             if (isNew && log.Id != null)
                 _linesById[log.Id] = item;
             item.Text = log.Message ?? "";
-            item.ImageKey = log.MessageType.ToString();
             item.ForeColor = GetColor(log.MessageType).ApplyTheme();
             FitColumn();
             if (isNew)
@@ -228,7 +225,7 @@ namespace WelraVex.Forms
             colMessage.Width = Math.Max(colMessage.Width, lstLog.ClientSize.Width);
         }
 
-        internal static Color GetColor(MessageType type) => type switch
+        private static Color GetColor(MessageType type) => type switch
         {
             MessageType.Error => Color.Red,
             MessageType.Warning => Color.DarkGoldenrod,
@@ -239,56 +236,6 @@ namespace WelraVex.Forms
             MessageType.Sending => Color.Purple,
             _ => Color.Black,
         };
-
-        /// <summary>
-        /// One small round icon per message type: a mark for results, a dot for ordinary steps.
-        /// </summary>
-        private static ImageList CreateIcons()
-        {
-            var icons = new ImageList { ImageSize = new Size(16, 16), ColorDepth = ColorDepth.Depth32Bit };
-            foreach (MessageType type in Enum.GetValues(typeof(MessageType)))
-            {
-                var bitmap = new Bitmap(16, 16);
-                var color = GetColor(type);
-                using (var g = Graphics.FromImage(bitmap))
-                using (var brush = new SolidBrush(color == Color.Black ? Color.SteelBlue : color))
-                using (var pen = new Pen(Color.White, 2f))
-                {
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-                    switch (type)
-                    {
-                        case MessageType.Complete:
-                            g.FillEllipse(brush, 1, 1, 14, 14);
-                            g.DrawLines(pen, new[] { new Point(4, 8), new Point(7, 11), new Point(12, 5) });
-                            break;
-                        case MessageType.Error:
-                            g.FillEllipse(brush, 1, 1, 14, 14);
-                            g.DrawLine(pen, 5, 5, 11, 11);
-                            g.DrawLine(pen, 11, 5, 5, 11);
-                            break;
-                        case MessageType.Warning:
-                            g.FillPolygon(brush, new[] { new Point(8, 1), new Point(15, 14), new Point(1, 14) });
-                            g.DrawLine(pen, 8, 5, 8, 9);
-                            g.DrawLine(pen, 8, 11, 8, 13);
-                            break;
-                        case MessageType.Info:
-                            g.FillEllipse(brush, 1, 1, 14, 14);
-                            g.DrawLine(pen, 8, 3, 8, 5);
-                            g.DrawLine(pen, 8, 7, 8, 13);
-                            break;
-                        case MessageType.Cancel:
-                            g.FillEllipse(brush, 1, 1, 14, 14);
-                            g.DrawLine(pen, 4, 8, 12, 8);
-                            break;
-                        default:
-                            g.FillEllipse(brush, 4, 4, 8, 8);
-                            break;
-                    }
-                }
-                icons.Images.Add(type.ToString(), bitmap);
-            }
-            return icons;
-        }
 
         private void btnCancel_Click(object sender, EventArgs e)
         {

@@ -20,7 +20,6 @@ namespace WelraVex.Forms
     internal enum FormAction
     {
         Send,
-        Cancel,
     }
 
     /// <summary>
@@ -54,16 +53,14 @@ namespace WelraVex.Forms
         /// </summary>
         public int Rating { get; set; }
         public string Email { get; set; } = Settings.CurrentSettings?.ContactEmail;
-        public FormAction Action { get; set; } = FormAction.Cancel;
+        public FormAction Action { get; set; }
 
         /// <summary>
-        /// Posts the message when the action is Send. False when nothing was sent or the sending
-        /// failed; unless silent, a failure is also shown to the user.
+        /// Posts the message. False when the sending failed; unless silent, the failure is also shown
+        /// to the user.
         /// </summary>
         public async Task<bool> Send(bool silent)
         {
-            if (Action != FormAction.Send)
-                return false;
             try
             {
                 var body = JsonConvert.SerializeObject(new

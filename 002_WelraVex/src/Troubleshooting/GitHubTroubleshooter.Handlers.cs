@@ -5,30 +5,15 @@ using WelraVex.VCS;
 
 namespace WelraVex.Troubleshooting {
 	partial class GitHubTroubleshooter {
-		/// <summary>
-		/// GitHub answers 404 both for a missing repository and for one the account may not see,
-		/// so its API is asked which of the two it is.
-		/// </summary>
-		static async Task<TroubleshootingResolution> Handle404(Uri uri, GitAuth auth) {
-			if (!IsGitHubCloud(uri)) {
-				return Resolution.Unresolved.Report();
-			}
-			var (owner, repo) = ParseRepoParts(uri);
-			switch (await GetRepoAccessRestriction(uri).ConfigureAwait(false)) {
-				case RepoAccessRestriction.OrgDeniedAppAccess:
-					return OrgAccessSuggestion(uri, owner);
-				case RepoAccessRestriction.ProbableMistype:
-					return Resolution.Suggestion.Report($"Your GitHub account '{owner}' has no repository named '{repo}'. Please check the repository URL for a typo.");
-				case RepoAccessRestriction.UserNoAccessOr404:
-					return Resolution.Suggestion.Report(SignInAgainOption(uri), $"GitHub reports that '{owner}/{repo}' does not exist or that the signed-in account cannot see it. Please check the repository URL, ask its owner for access, or sign in with another account.");
-				case RepoAccessRestriction.InvalidCredentials:
-					return SignInAgainSuggestion(uri);
-				default:
-					return Resolution.Unresolved.Report();
-			}
-		}
+		static Task<TroubleshootingResolution> Handle404(Uri uri, GitAuth auth) => HandleRefusal(uri, true);
 
-		static async Task<TroubleshootingResolution> Handle403(Uri uri, GitAuth auth) {
+		static Task<TroubleshootingResolution> Handle403(Uri uri, GitAuth auth) => HandleRefusal(uri, false);
+
+		/// <summary>
+		/// GitHub answers 404 (<paramref name="notFound"/>) both for a missing repository and for one the account may
+		/// not see, and 403 for one it may not write to, so its API is asked which it is.
+		/// </summary>
+		static async Task<TroubleshootingResolution> HandleRefusal(Uri uri, bool notFound) {
 			if (!IsGitHubCloud(uri)) {
 				return Resolution.Unresolved.Report();
 			}
@@ -36,7 +21,11 @@ namespace WelraVex.Troubleshooting {
 			switch (await GetRepoAccessRestriction(uri).ConfigureAwait(false)) {
 				case RepoAccessRestriction.OrgDeniedAppAccess:
 					return OrgAccessSuggestion(uri, owner);
-				case RepoAccessRestriction.ReadOnlyAccess:
+				case RepoAccessRestriction.ProbableMistype when notFound:
+					return Resolution.Suggestion.Report($"Your GitHub account '{owner}' has no repository named '{repo}'. Please check the repository URL for a typo.");
+				case RepoAccessRestriction.UserNoAccessOr404 when notFound:
+					return Resolution.Suggestion.Report(SignInAgainOption(uri), $"GitHub reports that '{owner}/{repo}' does not exist or that the signed-in account cannot see it. Please check the repository URL, ask its owner for access, or sign in with another account.");
+				case RepoAccessRestriction.ReadOnlyAccess when !notFound:
 					return Resolution.Suggestion.Report($"The signed-in GitHub account can read '{owner}/{repo}' but not write to it. Please ask the repository's owner for write access.");
 				case RepoAccessRestriction.InvalidCredentials:
 					return SignInAgainSuggestion(uri);

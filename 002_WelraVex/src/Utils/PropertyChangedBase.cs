@@ -75,8 +75,8 @@ namespace WelraVex.Utils
 
         /// <summary>
         /// Fills the combo box from items and keeps its choice and the property in step. Typed text
-        /// becomes the value itself for strings, or newItemFactory(text) for other types. With
-        /// dataMember, that combo box property (e.g. "SelectedValue") is data-bound instead.
+        /// becomes the value itself for strings, or newItemFactory(text) for other types. The callers
+        /// pass no dataMember.
         /// </summary>
         public void BindComboBox<T>(ComboBox cmb, Expression<Func<T>> property, BindingList<T> items, string displayMember = null, string valueMember = null, string dataMember = null, Func<string, T> newItemFactory = null)
         {
@@ -84,11 +84,6 @@ namespace WelraVex.Utils
             cmb.DisplayMember = displayMember ?? "";
             cmb.ValueMember = valueMember ?? "";
             cmb.DataSource = items;
-            if (dataMember != null)
-            {
-                cmb.DataBindings.Add(dataMember, this, name, false, DataSourceUpdateMode.OnPropertyChanged);
-                return;
-            }
 
             var updating = false;
             WhenChanged(cmb, name, () =>

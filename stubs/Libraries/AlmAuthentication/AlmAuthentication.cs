@@ -100,7 +100,7 @@ namespace Microsoft.Alm.Authentication
     }
 
     /// <summary>
-    /// The file behind the secret stores (also Git Credential Manager's): one JSON file per namespace,
+    /// The file behind the secret stores: one JSON file per namespace,
     /// {ApplicationData}/SecretStore/{namespace}.json, mapping entry names to their fields.
     /// </summary>
     internal static class SecretFile

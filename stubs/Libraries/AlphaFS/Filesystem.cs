@@ -6,7 +6,7 @@ using System.IO;
 namespace Alphaleonis.Win32.Filesystem
 {
     [System.Flags]
-    public enum DirectoryEnumerationOptions { None = 0, Recursive = 1 }
+    public enum DirectoryEnumerationOptions { Recursive = 1 }
 
     public static class Directory
     {

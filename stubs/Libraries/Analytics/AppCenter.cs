@@ -27,8 +27,6 @@ namespace Microsoft.AppCenter
         /// <summary>Starts the given services; calls to a service that was not started are dropped, as by the SDK.</summary>
         public static void Start(string appSecret, params Type[] services)
         {
-            if (string.IsNullOrEmpty(appSecret))
-                throw new ArgumentException("An app secret is required", nameof(appSecret));
             lock (_lock)
                 _services.UnionWith(services);
         }
@@ -39,7 +37,7 @@ namespace Microsoft.AppCenter
             {
                 if (_logFolder == null || !_services.Contains(service))
                     return;
-                var props = properties == null ? "" : string.Join("; ", properties.Select(p => p.Key + "=" + OneLine(p.Value)));
+                var props = string.Join("; ", properties.Select(p => p.Key + "=" + OneLine(p.Value)));
                 Directory.CreateDirectory(_logFolder);
                 File.AppendAllText(Path.Combine(_logFolder, "telemetry.log"),
                     $"{DateTime.UtcNow:o}\t{kind}\t{OneLine(name)}\t{props}{Environment.NewLine}");
@@ -54,7 +52,7 @@ namespace Microsoft.AppCenter.Analytics
 {
     public static class Analytics
     {
-        public static void TrackEvent(string name, IDictionary<string, string> properties = null) =>
+        public static void TrackEvent(string name, IDictionary<string, string> properties) =>
             AppCenter.Write(typeof(Analytics), "event", name, properties);
     }
 }
@@ -63,13 +61,7 @@ namespace Microsoft.AppCenter.Crashes
 {
     public static class Crashes
     {
-        public static void TrackError(Exception exception, IDictionary<string, string> properties = null)
-        {
-            var all = new Dictionary<string, string>(properties ?? new Dictionary<string, string>())
-            {
-                ["Exception"] = exception?.ToString(),
-            };
-            AppCenter.Write(typeof(Crashes), "error", exception?.GetType().FullName, all);
-        }
+        public static void TrackError(Exception exception, IDictionary<string, string> properties) =>
+            AppCenter.Write(typeof(Crashes), "error", exception.GetType().FullName, new Dictionary<string, string>(properties) { ["Exception"] = exception.ToString() });
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Git Credential Manager Core 2.0 (Microsoft.Git.CredentialManager, .Commands, .Interop.Windows), which
 // NuGet does not serve here. The members GcmHelper and the OAuth2 host providers use: the command context pieces,
 // settings read from the environment and Git's configuration, the provider registry, the "get" command, an HTTP
-// proxy from the settings, and a credential store kept in a JSON file (see Microsoft.Alm.Authentication.SecretFile).
+// proxy from the settings.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +9,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.Alm.Authentication;
 
 namespace Microsoft.Git.CredentialManager
 {
@@ -66,12 +65,7 @@ namespace Microsoft.Git.CredentialManager
         string Password { get; }
     }
 
-    public interface ICredentialStore
-    {
-        ICredential Get(string service, string account);
-        void AddOrUpdate(string service, string account, string secret);
-        bool Remove(string service, string account);
-    }
+    public interface ICredentialStore { }
 
     public enum GitConfigurationLevel { All }
 
@@ -211,13 +205,6 @@ namespace Microsoft.Git.CredentialManager
             _providers.Clear();
         }
     }
-
-    internal class StoredCredential : ICredential
-    {
-        public StoredCredential(string account, string password) { Account = account; Password = password; }
-        public string Account { get; }
-        public string Password { get; }
-    }
 }
 
 namespace Microsoft.Git.CredentialManager.Commands
@@ -284,25 +271,10 @@ namespace Microsoft.Git.CredentialManager.Interop.Windows
         public string GetEnvironmentVariable(string name) => Environment.GetEnvironmentVariable(name);
     }
 
-    /// <summary>Credentials of one namespace, kept in the secret file under the name "{namespace}:{service}".</summary>
+    /// <summary>The credential store GCM's providers would keep credentials in; the add-in keeps its own (CredentialStore.cs).</summary>
     public class WindowsCredentialManager : ICredentialStore
     {
-        private readonly string _namespace;
-
-        public WindowsCredentialManager(string @namespace) { _namespace = @namespace; }
-
-        private string Name(string service) => $"{_namespace}:{service}";
-
-        public ICredential Get(string service, string account)
-        {
-            var entry = SecretFile.Read(_namespace, Name(service));
-            return entry != null && (account == null || entry["account"] == account) ? new StoredCredential(entry["account"], entry["secret"]) : null;
-        }
-
-        public void AddOrUpdate(string service, string account, string secret) =>
-            SecretFile.Write(_namespace, Name(service), new Dictionary<string, string> { ["account"] = account, ["secret"] = secret });
-
-        public bool Remove(string service, string account) => Get(service, account) != null && SecretFile.Delete(_namespace, Name(service));
+        public WindowsCredentialManager(string @namespace) { }
     }
 }
 

@@ -11,9 +11,9 @@ using System.Windows.Forms;
 
 namespace Ookii.Dialogs.WinForms
 {
-    public enum ButtonType { Custom, Ok, Yes, No, Cancel, Retry, Close }
+    public enum ButtonType { Custom, Cancel, Retry, Close }
     public enum TaskDialogButtonStyle { Standard, CommandLinks, CommandLinksNoIcon }
-    public enum TaskDialogIcon { None, Warning, Error, Information }
+    public enum TaskDialogIcon { None, Information }
 
     public class TaskDialogItem
     {
@@ -29,15 +29,12 @@ namespace Ookii.Dialogs.WinForms
         public string CommandLinkNote { get; set; }
     }
 
-    /// <summary>Item list of a dialog; a change while the dialog is shown redraws its buttons.</summary>
+    /// <summary>Item list of a dialog; an item added while the dialog is shown redraws its buttons.</summary>
     public class TaskDialogItemCollection<T> : Collection<T> where T : TaskDialogItem
     {
         private readonly Action _changed;
         internal TaskDialogItemCollection(Action changed) { _changed = changed; }
         protected override void InsertItem(int index, T item) { base.InsertItem(index, item); _changed(); }
-        protected override void RemoveItem(int index) { base.RemoveItem(index); _changed(); }
-        protected override void SetItem(int index, T item) { base.SetItem(index, item); _changed(); }
-        protected override void ClearItems() { base.ClearItems(); _changed(); }
     }
 
     public class TaskDialogItemClickedEventArgs : CancelEventArgs
@@ -55,12 +52,7 @@ namespace Ookii.Dialogs.WinForms
         public ExpandButtonClickedEventArgs(bool expanded) { Expanded = expanded; }
         public bool Expanded { get; }
     }
-    public class TimerEventArgs : EventArgs
-    {
-        public TimerEventArgs(int tickCount) { TickCount = tickCount; }
-        /// <summary>Milliseconds since the dialog was shown.</summary>
-        public int TickCount { get; }
-    }
+    public class TimerEventArgs : EventArgs { }
 
     public class TaskDialog : Component
     {
@@ -122,8 +114,7 @@ namespace Ookii.Dialogs.WinForms
             })
             using (var timer = new Timer { Interval = 200 })
             {
-                var shown = Environment.TickCount;
-                timer.Tick += (s, e) => { if (RaiseTimerEvent) Timer?.Invoke(this, new TimerEventArgs(Environment.TickCount - shown)); };
+                timer.Tick += (s, e) => { if (RaiseTimerEvent) Timer?.Invoke(this, new TimerEventArgs()); };
                 _form.KeyDown += (s, e) => { if (e.KeyCode == Keys.F1) HelpRequested?.Invoke(this, EventArgs.Empty); };
                 _form.FormClosing += (s, e) =>
                 {
@@ -185,7 +176,7 @@ namespace Ookii.Dialogs.WinForms
             Button Make(TaskDialogButton b)
             {
                 bool link = links && b.ButtonType == ButtonType.Custom;
-                var text = b.ButtonType == ButtonType.Custom ? b.Text : b.ButtonType == ButtonType.Ok ? "OK" : b.ButtonType.ToString();
+                var text = b.ButtonType == ButtonType.Custom ? b.Text : b.ButtonType.ToString();
                 var btn = new Button { Text = text, AutoSize = true, MinimumSize = new Size(75, 25), UseVisualStyleBackColor = true };
                 if (link)
                 {
@@ -230,8 +221,7 @@ namespace Ookii.Dialogs.WinForms
             if (!string.IsNullOrEmpty(Footer))
             {
                 var line = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
-                var icon = FooterIcon == TaskDialogIcon.Information ? SystemIcons.Information : FooterIcon == TaskDialogIcon.Warning ? SystemIcons.Warning : FooterIcon == TaskDialogIcon.Error ? SystemIcons.Error : null;
-                if (icon != null) line.Controls.Add(new PictureBox { Image = new Bitmap(icon.ToBitmap(), 16, 16), Size = new Size(16, 16), Margin = new Padding(0, 0, 4, 0) });
+                if (FooterIcon == TaskDialogIcon.Information) line.Controls.Add(new PictureBox { Image = new Bitmap(SystemIcons.Information.ToBitmap(), 16, 16), Size = new Size(16, 16), Margin = new Padding(0, 0, 4, 0) });
                 line.Controls.Add(Text(Footer));
                 footer.Controls.Add(line);
             }

@@ -63,13 +63,10 @@ namespace Microsoft.SqlServer.Management.SqlParser.Parser
                     first--;
                 while (first < statement.FirstTokenIndex && stream[first].TokenType == TSqlTokenType.WhiteSpace)
                     first++;
-                statements.Add(new SqlStatement(sql, stream[first].Offset, statement.StartOffset + statement.FragmentLength, Slice(stream, first, statement.LastTokenIndex)));
+                statements.Add(new SqlStatement(sql, stream[first].Offset, statement.StartOffset + statement.FragmentLength));
             }
-            return new SqlBatch(sql, batch.StartOffset, batch.StartOffset + batch.FragmentLength, Slice(stream, batch.FirstTokenIndex, batch.LastTokenIndex), statements);
+            return new SqlBatch(sql, batch.StartOffset, batch.StartOffset + batch.FragmentLength, statements);
         }
-
-        private static List<Token> Slice(IList<TSqlParserToken> stream, int first, int last) =>
-            stream.Skip(first).Take(last - first + 1).Select(t => new Token(t)).ToList();
 
         internal static bool Significant(TSqlParserToken token) =>
             token.TokenType != TSqlTokenType.WhiteSpace && token.TokenType != TSqlTokenType.SingleLineComment
@@ -126,7 +123,8 @@ namespace Microsoft.SqlServer.Management.SqlParser.SqlCodeDom
             Sql = text.Substring(start, end - start);
             Tokens = tokens;
         }
-        /// <summary>Every token of the object, white space and comments included, in text order.</summary>
+        /// <summary>Every token of the script, white space and comments included, in text order (read only on the
+        /// script; batches and statements carry none here).</summary>
         public IEnumerable<Token> Tokens { get; }
         public string Sql { get; }
     }
@@ -139,12 +137,12 @@ namespace Microsoft.SqlServer.Management.SqlParser.SqlCodeDom
 
     public class SqlBatch : SqlCodeObject
     {
-        internal SqlBatch(string text, int start, int end, IEnumerable<Token> tokens, IEnumerable<SqlStatement> statements) : base(text, start, end, tokens) { Statements = statements; }
+        internal SqlBatch(string text, int start, int end, IEnumerable<SqlStatement> statements) : base(text, start, end, null) { Statements = statements; }
         public IEnumerable<SqlStatement> Statements { get; }
     }
 
     public class SqlStatement : SqlCodeObject
     {
-        internal SqlStatement(string text, int start, int end, IEnumerable<Token> tokens) : base(text, start, end, tokens) { }
+        internal SqlStatement(string text, int start, int end) : base(text, start, end, null) { }
     }
 }

@@ -158,31 +158,17 @@ namespace Microsoft.Toolkit.Uwp.Notifications
                 return button;
             }
 
-            foreach (var input in content.Inputs)
+            foreach (var sb in content.Inputs.OfType<ToastSelectionBox>())
             {
-                if (input is ToastTextBox tb)
-                {
-                    if ((tb.Title ?? tb.PlaceholderContent) != null) panel.Controls.Add(Text(tb.Title ?? tb.PlaceholderContent, Subtle));
-                    var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 2, 0, 4) };
-                    var send = content.Buttons.OfType<ToastButton>().Where(b => b.TextBoxId == tb.Id).ToList();
-                    var box = new TextBox { Width = ContentWidth - send.Count * 74, BackColor = Color.FromArgb(30, 30, 30), ForeColor = Color.White, Margin = new Padding(0, 0, 4, 0) };
-                    row.Controls.Add(box);
-                    foreach (var b in send) row.Controls.Add(MakeButton(b, 70));
-                    panel.Controls.Add(row);
-                    _readInputs.Add(() => _input[tb.Id] = box.Text);
-                }
-                else if (input is ToastSelectionBox sb)
-                {
-                    if (sb.Title != null) panel.Controls.Add(Text(sb.Title, Subtle));
-                    var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = ContentWidth, Margin = new Padding(0, 2, 0, 4), BackColor = Color.FromArgb(30, 30, 30), ForeColor = Color.White };
-                    combo.Items.AddRange(sb.Items.ToArray<object>());
-                    combo.SelectedItem = sb.Items.FirstOrDefault(i => i.Id == sb.DefaultSelectionBoxItemId);
-                    panel.Controls.Add(combo);
-                    _readInputs.Add(() => _input[sb.Id] = (combo.SelectedItem as ToastSelectionBoxItem)?.Id);
-                }
+                if (sb.Title != null) panel.Controls.Add(Text(sb.Title, Subtle));
+                var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = ContentWidth, Margin = new Padding(0, 2, 0, 4), BackColor = Color.FromArgb(30, 30, 30), ForeColor = Color.White };
+                combo.Items.AddRange(sb.Items.ToArray<object>());
+                combo.SelectedItem = sb.Items.FirstOrDefault(i => i.Id == sb.DefaultSelectionBoxItemId);
+                panel.Controls.Add(combo);
+                _readInputs.Add(() => _input[sb.Id] = (combo.SelectedItem as ToastSelectionBoxItem)?.Id);
             }
 
-            var buttons = content.Buttons.Where(b => !(b is ToastButton t && t.TextBoxId != null && content.Inputs.OfType<ToastTextBox>().Any(i => i.Id == t.TextBoxId))).ToList();
+            var buttons = content.Buttons;
             if (buttons.Count > 0)
             {
                 var row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 8, 0, 0) };

@@ -59,15 +59,14 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     public sealed class ToastButton : IToastButton
     {
         internal string Content;
-        internal string TextBoxId;
         internal Uri ProtocolUri;
         internal readonly ToastArguments Arguments = new ToastArguments();
 
         public ToastButton SetContent(string content) { Content = content; return this; }
         public ToastButton AddArgument(string key, string value) { Arguments.Add(key, value); return this; }
         public ToastButton AddArgument(string key, Enum value) { Arguments.Add(key, value.ToString()); return this; }
-        /// <summary>Places the button beside the text box with this id.</summary>
-        public ToastButton SetTextBoxId(string textBoxId) { TextBoxId = textBoxId; return this; }
+        /// <summary>Would place the button beside that text box; no call adds a text box here, so it stays in the button row.</summary>
+        public ToastButton SetTextBoxId(string textBoxId) => this;
         /// <summary>A click opens the address instead of activating the program.</summary>
         public ToastButton SetProtocolActivation(Uri protocol) { ProtocolUri = protocol; return this; }
     }
@@ -103,11 +102,6 @@ namespace Microsoft.Toolkit.Uwp.Notifications
         public override string ToString() => Content;
     }
 
-    internal sealed class ToastTextBox : IToastInput
-    {
-        public string Id, PlaceholderContent, Title;
-    }
-
     public sealed class BindableString
     {
         private readonly string _value;
@@ -117,7 +111,7 @@ namespace Microsoft.Toolkit.Uwp.Notifications
     }
 
     public enum AdaptiveTextStyle { Default, BaseSubtle, CaptionSubtle }
-    public enum AdaptiveTextAlign { Default, Left }
+    public enum AdaptiveTextAlign { Left }
     public enum ToastScenario { Default, Alarm, Reminder }
 
     public sealed class AdaptiveText : IAdaptiveSubgroupChild

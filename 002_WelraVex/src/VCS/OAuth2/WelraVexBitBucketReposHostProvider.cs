@@ -17,17 +17,14 @@ namespace WelraVex.VCS.OAuth2
     /// </summary>
     class WelraVexBitBucketReposHostProvider : WelraVexTokenReposHostProviderBase
     {
-        const string _clientId = "YOUR_BITBUCKET_CLIENT_ID";
-
         public WelraVexBitBucketReposHostProvider(ICommandContext context, IWin32Window parentWindow, Uri repoUri, string refreshToken, CancellationToken cancellationToken)
             : base(context, parentWindow, repoUri, refreshToken, cancellationToken)
         {
         }
 
-        protected override string Host => "bitbucket.org";
-        protected override Uri AuthorizeUri => new Uri("https://bitbucket.org/site/oauth2/authorize?client_id=" + _clientId + "&response_type=code&redirect_uri=" + Uri.EscapeDataString(_redirectUri.AbsoluteUri));
+        protected override Uri AuthorizeUri => Authorize("https://bitbucket.org/site/oauth2/authorize", "&response_type=code");
         protected override string TokenUrl => "https://bitbucket.org/site/oauth2/access_token";
-        protected override string ClientId => _clientId;
+        protected override string ClientId => "YOUR_BITBUCKET_CLIENT_ID";
         protected override string ClientSecret => "YOUR_BITBUCKET_CLIENT_SECRET";
 
         /// <summary>

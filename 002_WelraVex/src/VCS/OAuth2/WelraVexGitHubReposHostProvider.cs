@@ -14,17 +14,14 @@ namespace WelraVex.VCS.OAuth2
     /// </summary>
     class WelraVexGitHubReposHostProvider : WelraVexTokenReposHostProviderBase
     {
-        const string _clientId = "YOUR_GITHUB_CLIENT_ID";
-
         public WelraVexGitHubReposHostProvider(ICommandContext context, IWin32Window parentWindow, Uri repoUri, string refreshToken, CancellationToken cancellationToken)
             : base(context, parentWindow, repoUri, refreshToken, cancellationToken)
         {
         }
 
-        protected override string Host => "github.com";
-        protected override Uri AuthorizeUri => new Uri("https://github.com/login/oauth/authorize?client_id=" + _clientId + "&scope=repo%20user:email&redirect_uri=" + Uri.EscapeDataString(_redirectUri.AbsoluteUri));
+        protected override Uri AuthorizeUri => Authorize("https://github.com/login/oauth/authorize", "&scope=repo%20user:email");
         protected override string TokenUrl => "https://github.com/login/oauth/access_token";
-        protected override string ClientId => _clientId;
+        protected override string ClientId => "YOUR_GITHUB_CLIENT_ID";
         protected override string ClientSecret => "YOUR_GITHUB_CLIENT_SECRET";
 
         protected override async Task<(string account, string name, string email)> GetUserInfoAsync(HttpClient httpClient)

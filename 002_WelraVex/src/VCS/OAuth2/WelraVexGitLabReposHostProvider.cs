@@ -13,17 +13,14 @@ namespace WelraVex.VCS.OAuth2
     /// </summary>
     class WelraVexGitLabReposHostProvider : WelraVexTokenReposHostProviderBase
     {
-        const string _clientId = "YOUR_GITLAB_CLIENT_ID";
-
         public WelraVexGitLabReposHostProvider(ICommandContext context, IWin32Window parentWindow, Uri repoUri, string refreshToken, CancellationToken cancellationToken)
             : base(context, parentWindow, repoUri, refreshToken, cancellationToken)
         {
         }
 
-        protected override string Host => "gitlab.com";
-        protected override Uri AuthorizeUri => new Uri("https://gitlab.com/oauth/authorize?client_id=" + _clientId + "&response_type=code&scope=write_repository%20read_user&redirect_uri=" + Uri.EscapeDataString(_redirectUri.AbsoluteUri));
+        protected override Uri AuthorizeUri => Authorize("https://gitlab.com/oauth/authorize", "&response_type=code&scope=write_repository%20read_user");
         protected override string TokenUrl => "https://gitlab.com/oauth/token";
-        protected override string ClientId => _clientId;
+        protected override string ClientId => "YOUR_GITLAB_CLIENT_ID";
         protected override string ClientSecret => "YOUR_GITLAB_CLIENT_SECRET";
 
         protected override async Task<(string account, string name, string email)> GetUserInfoAsync(HttpClient httpClient)

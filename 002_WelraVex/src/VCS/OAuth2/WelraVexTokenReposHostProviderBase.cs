@@ -32,11 +32,14 @@ namespace WelraVex.VCS.OAuth2
             _cancellationToken = cancellationToken;
         }
 
-        protected abstract string Host { get; }
         protected abstract Uri AuthorizeUri { get; }
+        /// <summary>On the host the provider serves.</summary>
         protected abstract string TokenUrl { get; }
         protected abstract string ClientId { get; }
         protected abstract string ClientSecret { get; }
+
+        /// <summary>The host's authorization page for this client, with the given parameters.</summary>
+        protected Uri Authorize(string url, string parameters) => new Uri(url + "?client_id=" + ClientId + parameters + "&redirect_uri=" + Uri.EscapeDataString(_redirectUri.AbsoluteUri));
 
         /// <summary>
         /// The account Git signs in with, and the user's name and e-mail; the client sends the access token.
@@ -45,7 +48,7 @@ namespace WelraVex.VCS.OAuth2
 
         public override bool IsSupported(InputArguments input)
         {
-            return string.Equals(input.Protocol, "https", StringComparison.OrdinalIgnoreCase) && string.Equals(input.Host, Host, StringComparison.OrdinalIgnoreCase);
+            return string.Equals(input.Protocol, "https", StringComparison.OrdinalIgnoreCase) && string.Equals(input.Host, new Uri(TokenUrl).Host, StringComparison.OrdinalIgnoreCase);
         }
 
         public override async Task<ICredential> GetCredentialAsync(InputArguments input)
