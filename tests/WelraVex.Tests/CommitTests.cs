@@ -205,6 +205,45 @@ namespace WelraVex.Tests
 		}
 
 		[Fact]
+		public void StartAnotherCommitOffersTheFilesLeftInASecondDialog()
+		{
+			var db = NewServer("h7another");
+			var remote = Fixtures.NewGitRemote();
+			Connect(db, VCS_Type.Git, remote);
+			var offered = new List<string[]>();
+			var doneBeforeSecond = true;
+			CommitProgressForm.MessageType? result = null;
+			using (Ui.Answer<CommitMessageForm>(f =>
+			{
+				var list = Ui.Controls<ListView>(f).First();
+				offered.Add(list.Items.Cast<ListViewItem>().Select(x => x.Text).ToArray());
+				var first = offered.Count == 1;
+				foreach (ListViewItem item in list.Items)
+					item.Checked = !first || item.Text != "dbo.GetCustomer";
+				if (first)
+					Ui.Controls<CheckBox>(f).Single(c => c.Text.Contains("Start another commit")).Checked = true;
+				else
+					doneBeforeSecond = Application.OpenForms.OfType<CommitProgressForm>().Any(p => p.Text.Contains(remote) && Ui.Controls<Button>(p).Any(b => b.Text == "&Close"));
+				Ui.Controls<TextBox>(f).First().Text = first ? "first" : "second";
+				Ui.Click(f, "OK");
+			}, f => f.Text.Contains(remote)))
+				Ui.Run(async () =>
+				{
+					var objects = await DBObject.LoadAsync(Framework.ObjectContextMenuGroup.Database, db.ConnectionString, db);
+					using var vcs = VersionControlSystem.Load(db, false);
+					await vcs.CommitAsync(objects, CommitContext_Type.Database);
+					result = vcs.FinalLogType;
+				});
+			Assert.Equal(2, offered.Count);
+			Assert.Equal(new[] { "dbo.GetCustomer" }, offered[1]);
+			Assert.False(doneBeforeSecond);
+			Assert.Equal(CommitProgressForm.MessageType.Complete, result);
+			Assert.Equal("second\nfirst\ninit", Fixtures.Run("git", "log --format=%s", remote).Trim().Replace("\r", ""));
+			Assert.Contains("GetCustomer", Assert.Single(Fixtures.Run("git", "show --name-only --format= HEAD", remote).Trim().Split('\n')));
+			Assert.DoesNotContain("GetCustomer", Fixtures.Run("git", "show --name-only --format= HEAD~1", remote));
+		}
+
+		[Fact]
 		public void OnlyScriptsThatReallyChangedAreOffered()
 		{
 			var db = NewServer("h7unchanged");

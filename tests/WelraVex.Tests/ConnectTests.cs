@@ -239,6 +239,18 @@ namespace WelraVex.Tests
 		});
 
 		[Fact]
+		public void ImportingAMalformedFileSaysSoAndImportsNothing() => Ui.Run(() =>
+		{
+			var file = Path.Combine(TestEnvironment.NewFolder("export"), "broken.vdc");
+			File.WriteAllText(file, "<ConnectionInfo><Type>Git");
+			var asked = new List<string>();
+			using (FileDialog(file))
+			using (Ui.AnswerMessageBox("Unable to load connection settings", "OK", asked))
+				Assert.Null(new SettingsFormModel(Db("InventoryDb"), null).Import());
+			Assert.Single(asked);
+		});
+
+		[Fact]
 		public void DisconnectDeletesTheConnectionFileAndTheCheckout() => Ui.Run(async () =>
 		{
 			var db = Db("InventoryDb");

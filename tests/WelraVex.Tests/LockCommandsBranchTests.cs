@@ -260,15 +260,29 @@ namespace WelraVex.Tests
 			Assert.Equal(valid, new SwitchBranchFormModel(new ConnectionInfo("file:///nowhere", VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS)).GetNewBranchNameError(name) == null);
 
 		[Fact]
-		public void DeployReadsTheDatabaseAndReportsWhereDacFxStops() => Ui.Run(async () =>
+		public void DeployFromAFolderOfCommittedScriptsPutsAChangedProcedureBack() => Ui.Run(async () =>
 		{
-			using var s = new Session("SalesDb", VCS_Type.Folder, TestEnvironment.NewFolder("h9folder"));
-			var lines = await s.Click("SalesDb", "&Deploy Changes (experimental)", "Deploy Progress - SalesDb", Ui.Answer<DeployForm>(f => Ui.Click(f, "Generate")));
-			Assert.Contains("Reading SalesDb from database", lines);
-			// Under Mono, DacFx can't make a schema model: its type load failure is the window's last line, and no
-			// script window opens.
-			Assert.Contains("EtwProvider", lines.Last());
-			Assert.Empty(Ui.Controls<TabControl>(s.Host).First().TabPages);
+			var folder = TestEnvironment.NewFolder("h9deploy");
+			using var s = new Session("SalesDb", VCS_Type.Folder, folder);
+			// The sample's assembly holds no real assembly, which the schema model refuses.
+			s.Db.ExecuteSqlAgainstServer("DELETE FROM sys.assemblies WHERE name = N'SalesHelpers'", true);
+			using (Ui.Answer<CommitMessageForm>(f => { Ui.Controls<TextBox>(f).First().Text = "all"; Ui.Click(f, "OK"); }))
+				await VersionControlSystem.Load(s.Db).CommitAsync(await DBObject.LoadAsync(Framework.ObjectContextMenuGroup.Database, s.Db.ConnectionString, s.Db), CommitContext_Type.Database);
+			s.Db.ExecuteSqlAgainstServer("UPDATE sys.sql_modules SET definition = REPLACE(definition, N'Email, Phone', N'Email') WHERE object_id = 1004", true);
+
+			var lines = await s.Click("SalesDb", "&Deploy Changes (experimental)", "Deploy Progress - SalesDb", Ui.Answer<DeployForm>(f =>
+			{
+				Ui.Controls<RadioButton>(f).First(r => r.Name == "rdoFolder").Checked = true;
+				Ui.Controls<TextBox>(f).First(t => t.Name == "txtFolder").Text = folder;
+				Ui.Click(f, "Generate");
+			}));
+			Assert.Equal("Deployment script generated", lines.Last());
+			var documents = Ui.Controls<TabControl>(s.Host).First();
+			for (var i = 0; i < 50 && documents.TabPages.Count == 0; i++)
+				await Task.Delay(100);
+			var script = Ui.Controls<TextBox>(documents.TabPages[0]).First().Text;
+			Assert.Contains("ALTER PROCEDURE [dbo].[GetCustomer]", script);
+			Assert.Contains("Email, Phone", script);
 		});
 	}
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -11,7 +12,7 @@ namespace Framework
 		private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(T));
 
 		/// <summary>
-		/// Returns default(T) when the file does not exist; a malformed file throws.
+		/// Returns default(T) when the file does not exist or is not a settings file of this type.
 		/// </summary>
 		public T Load(string path)
 		{
@@ -19,7 +20,14 @@ namespace Framework
 				return default(T);
 			using (var stream = File.OpenRead(path))
 			{
-				return (T)Serializer.Deserialize(stream);
+				try
+				{
+					return (T)Serializer.Deserialize(stream);
+				}
+				catch (InvalidOperationException)
+				{
+					return default(T);
+				}
 			}
 		}
 

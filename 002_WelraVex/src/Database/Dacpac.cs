@@ -65,9 +65,10 @@ namespace WelraVex.Database
         }
 
         /// <summary>
-        /// Builds the model from (script, path) pairs. Model errors (a script that does not parse, a
-        /// reference to an object that is missing) stop the build, unless validationBypass is set:
-        /// then they are only reported as warnings.
+        /// Builds the model from (script, path) pairs, with GO put between the statements of each
+        /// script and a CREATE SCHEMA for each schema its objects use. Model errors (a script that
+        /// does not parse, a reference to an object that is missing) stop the build, unless
+        /// validationBypass is set: then they are only reported as warnings and the package ignores them.
         /// </summary>
         public static Dacpac LoadFromScripts(List<(string script, string path)> scripts, Version serverVersion, IProgress<ProgressLog> progress, CancellationToken cancellationToken, bool validationBypass) =>
             LoadFromScripts(scripts, serverVersion, progress, cancellationToken, validationBypass, false);
@@ -83,10 +84,11 @@ namespace WelraVex.Database
                     foreach (var (script, path) in scripts)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
-                        model.AddOrUpdateObjects(script, path, new TSqlObjectOptions());
+                        model.AddOrUpdateObjects(script.AddBatchTerminators3(), path, new TSqlObjectOptions());
                         counter.Increment();
                     }
                 }
+                AddMissingSchemas(model);
 
                 progress.Preparing("Validating schema model");
                 var errors = model.Validate().Where(x => x.MessageType == DacMessageType.Error).ToList();
@@ -97,7 +99,9 @@ namespace WelraVex.Database
                 cancellationToken.ThrowIfCancellationRequested();
                 progress.Preparing("Building package");
                 var stream = new MemoryStream();
-                DacPackageExtensions.BuildPackage(stream, model, new PackageMetadata { Name = "WelraVex", Version = "1.0.0.0" });
+                DacPackageExtensions.BuildPackage(stream, model, new PackageMetadata { Name = "WelraVex", Version = "1.0.0.0" },
+                    // "*" leaves out every validation rule.
+                    new PackageOptions { IgnoreValidationErrors = validationBypass ? new[] { "*" } : null });
                 stream.Position = 0;
                 return new Dacpac(model, stream);
             }
@@ -109,6 +113,18 @@ namespace WelraVex.Database
         }
 
         /// <summary>
+        /// Scripted objects don't carry their schemas; each schema other than dbo that an object
+        /// names and no script creates is added.
+        /// </summary>
+        private static void AddMissingSchemas(TSqlModel model)
+        {
+            var defined = model.GetObjects(DacQueryScopes.UserDefined, Schema.TypeClass).Select(x => x.Name.Parts[0]);
+            var used = model.GetObjects(DacQueryScopes.UserDefined).Where(x => x.Name.Parts.Count > 1).Select(x => x.Name.Parts[0]);
+            foreach (var schema in used.Except(defined.Append("dbo"), StringComparer.OrdinalIgnoreCase).Distinct(StringComparer.OrdinalIgnoreCase).ToList())
+                model.AddObjects($"CREATE SCHEMA [{schema.Replace("]", "]]")}]");
+        }
+
+        /// <summary>
         /// The SQLCMD script that changes a database built like target into one built like this
         /// package.
         /// </summary>
@@ -116,7 +132,7 @@ namespace WelraVex.Database
             DacServices.GenerateDeployScript(_package, target._package, targetDatabaseName, new DacDeployOptions());
 
         /// <summary>
-        /// An unknown version, or one newer than 17 (2025), uses the 2025 model.
+        /// An unknown version, or one newer than 15 (2019), uses the 2019 model, the newest DacFx 150 has.
         /// </summary>
         private static SqlServerVersion ToSqlServerVersion(Version version) => version?.Major switch
         {
@@ -127,8 +143,7 @@ namespace WelraVex.Database
             13 => SqlServerVersion.Sql130,
             14 => SqlServerVersion.Sql140,
             15 => SqlServerVersion.Sql150,
-            16 => SqlServerVersion.Sql160,
-            _ => SqlServerVersion.Sql170,
+            _ => SqlServerVersion.Sql150,
         };
 
         public void Dispose()

@@ -113,10 +113,17 @@ namespace WelraVex.VCS
                     return;
                 }
 
-                var (message, selectedFiles, _) = GetLogMessage(_dbCtx, changedFiles);
-                await ExecuteFileChanges(selectedFiles);
-                // The files are saved either way; a failed after-save command ends as a warning.
-                var commandSucceeded = await RunPostCommitCommandAsync(progress, message, cancellationToken);
+                var commandSucceeded = true;
+                var startAnother = true;
+                // With "Start another commit" ticked, the dialog opens again with the files left.
+                while (startAnother && changedFiles.Count > 0)
+                {
+                    (var message, var selectedFiles, startAnother) = GetLogMessage(_dbCtx, changedFiles);
+                    await ExecuteFileChanges(selectedFiles);
+                    // The files are saved either way; a failed after-save command ends as a warning.
+                    commandSucceeded &= await RunPostCommitCommandAsync(progress, message, cancellationToken);
+                    changedFiles = changedFiles.Except(selectedFiles).ToList();
+                }
                 // Recorded after the done report, whose toast looks at the commit on record before this one.
                 await ReportProgressDone(commandSucceeded ? CommitProgressForm.MessageType.Complete : CommitProgressForm.MessageType.Warning);
                 Settings.RecordCommit();

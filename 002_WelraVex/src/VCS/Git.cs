@@ -263,12 +263,16 @@ namespace WelraVex.VCS
                 cancellationToken.ThrowIfCancellationRequested();
                 progress.Report("Commit successful", MessageType.Complete);
                 Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.CommitSuccess, new CommitProperties(selectedFiles, sw.Elapsed));
+                // Files the user left unselected in the dialog are returned, so they can be kept
+                // as still uncommitted.
+                List<VCSFile> uncommittedFiles = changedFiles.Except(selectedFiles).ToList();
+                // When another commit of the files left follows, the done report waits for the last one.
+                if (warnOnCommit && uncommittedFiles.Count > 0)
+                    return (warnOnCommit, uncommittedFiles);
                 // Recorded after the done report, whose toast looks at the commit on record before this one.
                 await ReportProgressDone(MessageType.Complete);
                 Settings.RecordCommit();
-                // Files the user left unselected in the dialog are returned, so they can be kept
-                // as still uncommitted.
-                return (warnOnCommit, changedFiles.Except(selectedFiles).ToList());
+                return (warnOnCommit, uncommittedFiles);
             }
 
             try
@@ -289,9 +293,15 @@ namespace WelraVex.VCS
                     }
 
                     changedFiles = await FindChangedFilesAsync();
-                    (bool warnOnCommit, List<VCSFile> uncommittedFiles) = await CommitChangesAsync(sw, perf, progress, window, troubleshootingInfo, repo, changedFiles, cancellationToken);
-                    _commitChangedFiles = uncommittedFiles;
-                    _commitWarnOnCommit = warnOnCommit;
+                    _commitChangedFiles = changedFiles;
+                    // With "Start another commit" ticked, the dialog opens again with the files left.
+                    do
+                    {
+                        (bool warnOnCommit, List<VCSFile> uncommittedFiles) = await CommitChangesAsync(sw, perf, progress, window, troubleshootingInfo, repo, _commitChangedFiles, cancellationToken);
+                        _commitChangedFiles = uncommittedFiles;
+                        _commitWarnOnCommit = warnOnCommit;
+                    }
+                    while (_commitWarnOnCommit && _commitChangedFiles.Count > 0);
                 }
             }
             catch (SqlException ex)

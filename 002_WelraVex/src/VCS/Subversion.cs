@@ -580,9 +580,15 @@ namespace WelraVex.VCS
                     return;
                 }
 
-                var (logMessage, selectedFiles, _) = GetLogMessage(_dbCtx, changedFiles);
-                await Task.Run(() => CommitWithoutCheckout(selectedFiles, logMessage, progress, _session), cancellationToken);
-                progress.Report("Commit successful", CommitProgressForm.MessageType.Complete);
+                var startAnother = true;
+                // With "Start another commit" ticked, the dialog opens again with the files left.
+                while (startAnother && changedFiles.Count > 0)
+                {
+                    (var logMessage, var selectedFiles, startAnother) = GetLogMessage(_dbCtx, changedFiles);
+                    await Task.Run(() => CommitWithoutCheckout(selectedFiles, logMessage, progress, _session), cancellationToken);
+                    progress.Report("Commit successful", CommitProgressForm.MessageType.Complete);
+                    changedFiles = changedFiles.Except(selectedFiles).ToList();
+                }
                 // Recorded after the done report, whose toast looks at the commit on record before this one.
                 await ReportProgressDone(CommitProgressForm.MessageType.Complete);
                 Settings.RecordCommit();
