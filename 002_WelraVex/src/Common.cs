@@ -108,6 +108,18 @@ namespace WelraVex
 
         public static string GetOsDescription() => $"{RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})";
 
+        /// <summary>
+        /// Opens a web address in the default browser. On Unix it is handed to xdg-open, because
+        /// Mono's Process.Start(url) looks xdg-open up but fails to start it.
+        /// </summary>
+        public static void OpenUrl(string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + url.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
+            else
+                System.Diagnostics.Process.Start(url);
+        }
+
         public static DialogResult ShowErrorMessageBox(string message) => ShowMessageBox(message, MessageBoxIcon.Error);
 
         public static DialogResult ShowWarningMessageBox(string message) => ShowMessageBox(message, MessageBoxIcon.Warning);

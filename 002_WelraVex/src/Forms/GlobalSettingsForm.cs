@@ -248,7 +248,7 @@ namespace WelraVex.Forms
                     // value is written.
                     if (port == 0) { this.numSubversionProxyServerPort.Text = ""; }
                     int timeout = 0;
-                    int.TryParse((serverKey.GetValue("http-proxy-timeout")?.ToString() ?? "0"), out timeout);
+                    int.TryParse((serverKey.GetValue("http-timeout")?.ToString() ?? "0"), out timeout);
                     this.numSubversionProxyServerTimeout.Value = Math.Min(this.numSubversionProxyServerTimeout.Maximum, Math.Max(this.numSubversionProxyServerTimeout.Minimum, timeout));
                     if (timeout == 0) { this.numSubversionProxyServerTimeout.Text = ""; }
                     this.txtSubversionProxyUsername.Text = serverKey.GetValue("http-proxy-username")?.ToString() ?? "";
@@ -463,7 +463,7 @@ namespace WelraVex.Forms
                 DeleteValueIfPresent(serverKey, "http-proxy-host");
                 DeleteValueIfPresent(serverKey, "http-proxy-password");
                 DeleteValueIfPresent(serverKey, "http-proxy-port");
-                DeleteValueIfPresent(serverKey, "http-proxy-timeout");
+                DeleteValueIfPresent(serverKey, "http-timeout");
                 DeleteValueIfPresent(serverKey, "http-proxy-username");
                 DeleteValueIfPresent(serverKey, "http-proxy-exceptions");
             }
@@ -494,7 +494,7 @@ namespace WelraVex.Forms
                     SetValueIfAny(serverKey, "http-proxy-host", this.txtSubversionProxyServerAddress.Text);
                     SetValueIfAny(serverKey, "http-proxy-password", this.txtSubversionProxyPassword.Text);
                     SetValueIfAny(serverKey, "http-proxy-port", this.numSubversionProxyServerPort.Text);
-                    SetValueIfAny(serverKey, "http-proxy-timeout", this.numSubversionProxyServerTimeout.Text);
+                    SetValueIfAny(serverKey, "http-timeout", this.numSubversionProxyServerTimeout.Text);
                     SetValueIfAny(serverKey, "http-proxy-username", this.txtSubversionProxyUsername.Text);
                     SetValueIfAny(serverKey, "http-proxy-exceptions", this.txtSubversionProxyExceptions.Text);
                 }
@@ -893,7 +893,7 @@ namespace WelraVex.Forms
         {
             try
             {
-                Process.Start("https://www.product.example/help/documentation/global-settings/global-ignore-patterns/");
+                Common.OpenUrl("https://www.product.example/help/documentation/global-settings/global-ignore-patterns/");
                 Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.LicenseFormLink, "GitIgnore");
             }
             catch (Exception ex)

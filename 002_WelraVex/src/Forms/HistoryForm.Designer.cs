@@ -254,7 +254,7 @@ namespace WelraVex.Forms
             this.lblGridEmpty.TabIndex = 24;
             this.lblGridEmpty.TabStop = true;
             this.lblGridEmpty.Text = "Looks like there's no history to show.\r\n\r\nClick here to begin building a history of changes.";
-            this.lblGridEmpty.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.lblGridEmpty.TextAlign = System.Drawing.ContentAlignment.TopLeft;
             this.lblGridEmpty.UseCompatibleTextRendering = true;
             this.lblGridEmpty.Visible = false;
             this.lblGridEmpty.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.lblEmpty_LinkClicked);

@@ -874,7 +874,9 @@ namespace WelraVex.Forms
                     // list never starts a load.
                     if (e.RowIndex == grid.RowCount - 1)
                     {
-                        if (e.RowIndex <= grid.FirstDisplayedScrollingRowIndex + (grid.DisplayedRowCount(true) * 2))
+                        // The first shown row comes from the scrolled pixels: Mono leaves
+                        // FirstDisplayedScrollingRowIndex at 0 while scrolling.
+                        if (e.RowIndex <= grid.VerticalScrollingOffset / grid.RowTemplate.Height + (grid.DisplayedRowCount(true) * 2))
                         {
                             //This loads twice as many rows as have been scrolled, so we're never showing a 'loading' icon,
                             // assuming they scroll at a one-page-down at a time speed but not faster.

@@ -87,7 +87,7 @@ namespace WelraVex.Forms
         {
             try
             {
-                Process.Start((string)e.Link.LinkData);
+                Common.OpenUrl((string)e.Link.LinkData);
             }
             catch (Exception ex)
             {

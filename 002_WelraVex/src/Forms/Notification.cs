@@ -68,7 +68,7 @@ namespace WelraVex.Forms
             {
                 try
                 {
-                    Process.Start(((string)e.Link.LinkData).AppendGaTracking("Notification", "Link"));
+                    Common.OpenUrl(((string)e.Link.LinkData).AppendGaTracking("Notification", "Link"));
                 }
                 catch (Exception ex)
                 {

@@ -337,7 +337,12 @@ namespace WelraVex.Forms {
 				if( f.ShowDialog( this ) == DialogResult.OK ) {
 					// The edited command replaces the item at the same index, so its position in
 					// the list is preserved.
-					this._model.CustomCommands[ lstCustomCommands.SelectedIndex ] = f.Command;
+					var index = lstCustomCommands.SelectedIndex;
+					this._model.CustomCommands[ index ] = f.Command;
+					// Mono's ListBox ignores the replacement: a reset shows the new item, and the
+					// edited item stays selected.
+					this._model.CustomCommands.ResetBindings();
+					lstCustomCommands.SelectedIndex = index;
 				}
 			}
 			catch( Exception ex ) {

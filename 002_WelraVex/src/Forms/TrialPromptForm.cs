@@ -115,7 +115,7 @@ namespace WelraVex.Forms
 		{
 			try
 			{
-				Process.Start(Extensions.AppendGaTracking(@"https://www.vendor.example/trial/", "TrialDialog", "TrialSignupLink"));
+				Common.OpenUrl(Extensions.AppendGaTracking(@"https://www.vendor.example/trial/", "TrialDialog", "TrialSignupLink"));
 				Telemetry.Log(Telemetry.Type.PromptLink, "tl");
 			}
 			catch (Exception ex)
@@ -128,7 +128,7 @@ namespace WelraVex.Forms
 		{
 			try
 			{
-				Process.Start(Extensions.AppendGaTracking(@"https://www.vendor.example/trial/", "TrialDialog", "TrialSignupButton"));
+				Common.OpenUrl(Extensions.AppendGaTracking(@"https://www.vendor.example/trial/", "TrialDialog", "TrialSignupButton"));
 				Telemetry.Log(Telemetry.Type.PromptLink, "tB");
 			}
 			catch (Exception ex)
@@ -141,7 +141,7 @@ namespace WelraVex.Forms
 		{
 			try
 			{
-				Process.Start(Extensions.AppendGaTracking(@"https://www.vendor.example/buy/", "TrialDialog", "ProSignupButton"));
+				Common.OpenUrl(Extensions.AppendGaTracking(@"https://www.vendor.example/buy/", "TrialDialog", "ProSignupButton"));
 				Telemetry.Log(Telemetry.Type.PromptLink, "pB");
 			}
 			catch (Exception ex)
@@ -154,7 +154,7 @@ namespace WelraVex.Forms
 		{
 			try
 			{
-				Process.Start(Extensions.AppendGaTracking(@"https://www.vendor.example/buy/", "TrialDialog", "ProSignupLink"));
+				Common.OpenUrl(Extensions.AppendGaTracking(@"https://www.vendor.example/buy/", "TrialDialog", "ProSignupLink"));
 				Telemetry.Log(Telemetry.Type.PromptLink, "pl");
 			}
 			catch (Exception ex)
@@ -199,7 +199,7 @@ namespace WelraVex.Forms
 				// Success is logged before the browser opens, so it is recorded even if
 				// Process.Start throws.
 				Telemetry.Log(Telemetry.Type.ExperimentSuccess, @"PromptFormExtTrial");
-				Process.Start(Extensions.AppendGaTracking(@"https://www.vendor.example/trial/", "TrialDialog", "ExtTrialButton"));
+				Common.OpenUrl(Extensions.AppendGaTracking(@"https://www.vendor.example/trial/", "TrialDialog", "ExtTrialButton"));
 				Telemetry.Log(Telemetry.Type.PromptLink, "xB");
 			}
 			catch (Exception ex)

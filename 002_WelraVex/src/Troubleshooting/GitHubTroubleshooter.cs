@@ -156,7 +156,7 @@ More information:
 				dialog.Buttons.Add(new TaskDialogActionButton(() => {
 					var url = "https://github.com/orgs/" + repoParts.owner + "/policies/applications/YOUR_GITHUB_APP_ID";
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.ErrDlgLink, url);
-					Process.Start(url);
+					Common.OpenUrl(url);
 					return Task.FromResult(DialogResult.None);
 				}, "GitHub admins: Approve organization access", "Opens a new browser window. Click the 'Grant access' button.\nIf you see 'Page not found', click the 'Non-admins' button to request access from your administrator.") {
 					Default = true,
@@ -164,7 +164,7 @@ More information:
 				dialog.Buttons.Add(new TaskDialogActionButton(() => {
 					var url = "https://github.com/settings/connections/applications/YOUR_GITHUB_CLIENT_ID";
 					Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.ErrDlgLink, url);
-					Process.Start(url);
+					Common.OpenUrl(url);
 					return Task.FromResult(DialogResult.None);
 				}, "Non-admins: Generate organization access request", "Opens a new browser window. Click the 'Request' button underneath Organization Access.\nIf you see 'Access request pending' or a red X, contact your GitHub organization administrator."));
 				dialog.Buttons.Add(new TaskDialogButton(ButtonType.Retry));
@@ -189,7 +189,7 @@ More information:
 						// support.
 						if (e.Href.StartsWith("https://")) {
 							Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.ErrDlgLink, e.Href);
-							Process.Start(e.Href.AppendGaTracking(nameof(PromptForOrgAccess), "Click"));
+							Common.OpenUrl(e.Href.AppendGaTracking(nameof(PromptForOrgAccess), "Click"));
 						}
 						else if (e.Href == "action:contactsupport") {
 							Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.ErrDlgContactSupport);

@@ -112,7 +112,7 @@ namespace WelraVex.Troubleshooting {
 				Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsKbClick);
 				// Quoted parts are stripped so instance-specific names in the message do not
 				// narrow the search.
-				Process.Start(("https://www.welravex.com/help/search/" + Uri.EscapeDataString(StripQuotedText(errorMessage)) + "/").AppendGaTracking("Troubleshooter", "SearchDocs"));
+				Common.OpenUrl(("https://www.welravex.com/help/search/" + Uri.EscapeDataString(StripQuotedText(errorMessage)) + "/").AppendGaTracking("Troubleshooter", "SearchDocs"));
 				// None tells the dialog to stay open after the browser is launched.
 				return DialogResult.None;
 			}));

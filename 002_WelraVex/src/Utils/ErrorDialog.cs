@@ -116,7 +116,7 @@ namespace WelraVex.Utils
                         if (e.Href.StartsWith("https://"))
                         {
                             Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.ErrDlgLink, e.Href);
-                            Process.Start(e.Href.AppendGaTracking(nameof(ErrorDialog), "Click"));
+                            Common.OpenUrl(e.Href.AppendGaTracking(nameof(ErrorDialog), "Click"));
                         }
                         else if (e.Href == ContactSupportAction)
                         {

@@ -188,7 +188,7 @@ namespace WelraVex.Forms
 			{
 				// The link target comes from LinkData, set by GenerateLink, with tracking
 				// parameters added before the browser is opened.
-				Process.Start(e.Link.LinkData.ToString().AppendGaTracking("LicenseForm", "MessageLink"));
+				Common.OpenUrl(e.Link.LinkData.ToString().AppendGaTracking("LicenseForm", "MessageLink"));
 				Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.LicenseFormLink, lblMessage.Text);
 			}
 			catch (Exception ex)

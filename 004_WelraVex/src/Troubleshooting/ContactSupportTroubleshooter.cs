@@ -31,7 +31,7 @@ namespace WelraVex.Troubleshooting
             // The message is prefixed with an encoded newline and the text "Error message:", and
             // the error text is URL-escaped.
             url += $"3message=%0aError%20message:%0a{System.Uri.EscapeDataString(errorMessage)}";
-            System.Diagnostics.Process.Start(url.AppendGaTracking("ErrorDialog", "ContactSupport"));
+            Common.OpenUrl(url.AppendGaTracking("ErrorDialog", "ContactSupport"));
         }
         /// <summary>
         /// Offered only when there is an error message to send.

@@ -34,7 +34,7 @@ namespace WelraVex.Troubleshooting
                     () =>
                     {
                         Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsUpdateClick);
-                        System.Diagnostics.Process.Start(Common.UpdateDownloadUrl.AppendGaTracking("Troubleshooter", "UpdateCheck"));
+                        Common.OpenUrl(Common.UpdateDownloadUrl.AppendGaTracking("Troubleshooter", "UpdateCheck"));
                         // Opening the download page in the browser leaves any dialog result
                         // unchanged.
                         return System.Windows.Forms.DialogResult.None;

@@ -311,7 +311,7 @@ namespace WelraVex.Utils.Toasts
             Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.UpdateInteraction, source);
 
             // Visit the update webpage
-            System.Diagnostics.Process.Start(Common.UpdateDownloadUrl.AppendGaTracking("Notification", "Update"));
+            Common.OpenUrl(Common.UpdateDownloadUrl.AppendGaTracking("Notification", "Update"));
             // Hides the alert only after the browser has been launched.
             HideToasts();
         }

@@ -45,7 +45,7 @@ namespace WelraVex.VCS.OAuth2
                 dialog.Buttons.Add(new TaskDialogActionButton(() =>
                 {
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.ErrDlgLink, policiesUrl);
-                    Process.Start(policiesUrl);
+                    Common.OpenUrl(policiesUrl);
                     return Task.FromResult(DialogResult.None);
                 }, "Azure DevOps admins: Allow third-party application access", "Opens the organization's policies in a new browser window. Turn on 'Third-party application access via OAuth', then click Retry.")
                 {
@@ -77,7 +77,7 @@ namespace WelraVex.VCS.OAuth2
                         if (e.Href.StartsWith("https://"))
                         {
                             Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.ErrDlgLink, e.Href);
-                            Process.Start(e.Href);
+                            Common.OpenUrl(e.Href);
                         }
                         else if (e.Href == "action:contactsupport")
                         {
