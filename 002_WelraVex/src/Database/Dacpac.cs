@@ -142,7 +142,6 @@ namespace WelraVex.Database
             12 => SqlServerVersion.Sql120,
             13 => SqlServerVersion.Sql130,
             14 => SqlServerVersion.Sql140,
-            15 => SqlServerVersion.Sql150,
             _ => SqlServerVersion.Sql150,
         };
 
