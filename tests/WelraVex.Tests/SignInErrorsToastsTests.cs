@@ -168,7 +168,8 @@ namespace WelraVex.Tests
 			using var server = new Http(c => GitBackend(c, root, "alice", "s3cret"));
 			var url = server.Url + "repo.git";
 			var prompts = 0;
-			using (Ui.Answer<LoginUsernamePasswordForm>(f => { prompts++; AnswerLogin(f, "alice", "s3cret"); }))
+			var onUiThread = true;
+			using (Ui.Answer<LoginUsernamePasswordForm>(f => { prompts++; onUiThread &= Thread.CurrentThread.Name == "UI"; AnswerLogin(f, "alice", "s3cret"); }))
 			{
 				TestResponse first = null, second = null;
 				Ui.Run(async () =>
@@ -179,8 +180,9 @@ namespace WelraVex.Tests
 				Assert.True(first.Success, first.Exception?.ToString());
 				Assert.True(second.Success, second.Exception?.ToString());
 			}
-			// The second test uses the saved login.
+			// The second test uses the saved login; the clone's prompt was shown on the UI thread (Mono's X11 crashes on two).
 			Assert.Equal(1, prompts);
+			Assert.True(onUiThread);
 			Assert.Equal("alice", CredentialStore.Load(url)?.Username);
 			Ui.Run(() => VersionControlSystem.ClearCredentials(url, VCS_Type.Git, null));
 			Assert.Null(CredentialStore.Load(url));
@@ -572,8 +574,11 @@ namespace WelraVex.Tests
 			var urn = $"Server[@Name='{server}']";
 			Ui.Run(() => DatabaseContext.PrecacheQueryResultsOnConnect(new SsmsHost.OeNode(server, server, urn, urn, info), EventArgs.Empty));
 			Assert.Same(info.ServerConnection, DatabaseContext.ServerConnections[server]);
-			for (var i = 0; i < 100 && !AvailabilityGroupHelper.IsServerInCacheAtAll(server); i++)
+			// The server shows in the cache with its first entry; SalesDb's group is saved last.
+			var cache = (System.Collections.Concurrent.ConcurrentDictionary<string, string>)typeof(AvailabilityGroupHelper).GetField("_cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+			for (var i = 0; i < 300 && !cache.ContainsKey(server + "|SalesDb"); i++)
 				Thread.Sleep(100);
+			Assert.True(AvailabilityGroupHelper.IsServerInCacheAtAll(server));
 			Assert.Contains(ServerContext.CachedDatabaseContexts, x => x.ServerName == server && x.IsHadrEnabled);
 			// From the cache: a query now would fail.
 			Assert.Equal("agSales", AvailabilityGroupHelper.GetAvailabilityGroupName(server, "SalesDb", true, _ => throw new InvalidOperationException("queried")));

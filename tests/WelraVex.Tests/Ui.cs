@@ -94,7 +94,8 @@ namespace WelraVex.Tests
 			lock (Answers) answers = Answers.ToList();
 			foreach (var form in OpenForms())
 			{
-				if (!form.Visible || Answered.Contains(form))
+				// A form disabled under another's modal loop cannot act until that one closes.
+				if (!form.Visible || !form.Enabled || Answered.Contains(form))
 					continue;
 				var answer = answers.FirstOrDefault(a => a.Match(form));
 				if (answer.Act == null)

@@ -327,10 +327,16 @@ namespace WelraVex.Extensions
 
         /// <summary>
         /// Shows the dialog owned by the given window, or by the SSMS main window when none is
-        /// given.
+        /// given, on the UI thread (a background caller, such as a clone's sign-in, waits for it).
         /// </summary>
         public static DialogResult ShowDialogWithinSsms(this Form form, IWin32Window owner = null)
         {
+            if (Microsoft.VisualStudio.Shell.ThreadHelper.JoinableTaskContext is { IsOnMainThread: false } context)
+                return context.Factory.Run(async () =>
+                {
+                    await context.Factory.SwitchToMainThreadAsync();
+                    return form.ShowDialogWithinSsms(owner);
+                });
             owner ??= Common.SsmsWindowHandle;
             return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
         }
