@@ -60,13 +60,17 @@ namespace WelraVex.Tests
 				Ui.Controls<TextBox>(f).First().Text = message;
 				Ui.Click(f, "OK");
 			}, f => f.Text.Contains(url)))
-				Ui.Run(async () =>
-				{
-					var objects = await DBObject.LoadAsync(Framework.ObjectContextMenuGroup.Database, db.ConnectionString, db);
-					using var vcs = VersionControlSystem.Load(db, false);
-					await vcs.CommitAsync(objects, CommitContext_Type.Database);
-				});
+				Ui.Run(() => CommitWholeDatabase(db));
 			return rows;
+		}
+
+		/// <summary>Commits every object of the database, as its menu's commit does; gives how the commit ended.</summary>
+		private static async System.Threading.Tasks.Task<CommitProgressForm.MessageType?> CommitWholeDatabase(DatabaseContext db)
+		{
+			var objects = await DBObject.LoadAsync(Framework.ObjectContextMenuGroup.Database, db.ConnectionString, db);
+			using var vcs = VersionControlSystem.Load(db, false);
+			await vcs.CommitAsync(objects, CommitContext_Type.Database);
+			return vcs.FinalLogType;
 		}
 
 		/// <summary>The repository's .sql files (path relative to the database folder, with forward slashes) and its last commit's "author|message".</summary>
@@ -190,13 +194,7 @@ namespace WelraVex.Tests
 				dialogStayedOpen = f.Visible && f.DialogResult != DialogResult.OK;
 				Ui.Click(f, "Cancel");
 			}, f => f.Text.Contains(remote)))
-				Ui.Run(async () =>
-				{
-					var objects = await DBObject.LoadAsync(Framework.ObjectContextMenuGroup.Database, db.ConnectionString, db);
-					var vcs = VersionControlSystem.Load(db, false);
-					await vcs.CommitAsync(objects, CommitContext_Type.Database);
-					result = vcs.FinalLogType;
-				});
+				Ui.Run(async () => result = await CommitWholeDatabase(db));
 			Assert.Equal(new[] { "WelraVex License Required" }, prompts);
 			Assert.True(dialogStayedOpen);
 			// Cancelled quietly (an error dialog would have kept the body from finishing), and nothing reached the remote.
@@ -227,13 +225,7 @@ namespace WelraVex.Tests
 				Ui.Controls<TextBox>(f).First().Text = first ? "first" : "second";
 				Ui.Click(f, "OK");
 			}, f => f.Text.Contains(remote)))
-				Ui.Run(async () =>
-				{
-					var objects = await DBObject.LoadAsync(Framework.ObjectContextMenuGroup.Database, db.ConnectionString, db);
-					using var vcs = VersionControlSystem.Load(db, false);
-					await vcs.CommitAsync(objects, CommitContext_Type.Database);
-					result = vcs.FinalLogType;
-				});
+				Ui.Run(async () => result = await CommitWholeDatabase(db));
 			Assert.Equal(2, offered.Count);
 			Assert.Equal(new[] { "dbo.GetCustomer" }, offered[1]);
 			Assert.False(doneBeforeSecond);
