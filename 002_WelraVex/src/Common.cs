@@ -109,8 +109,8 @@ namespace WelraVex
         public static string GetOsDescription() => $"{RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})";
 
         /// <summary>
-        /// Opens a web address in the default browser. On Unix it is handed to xdg-open, because
-        /// Mono's Process.Start(url) looks xdg-open up but fails to start it.
+        /// Opens a web address in the default browser, or a file in its default program. On Unix it is handed to
+        /// xdg-open, because Mono's Process.Start(url) looks xdg-open up but fails to start it.
         /// </summary>
         public static void OpenUrl(string url)
         {

@@ -45,7 +45,7 @@ namespace WelraVex.Controller
         public static TroubleshootingResolution.Option OpenCommitLogTroubleshootingWindowHyperlink =>
             new("Open commit log", "Shows each step of the commits made so far", () =>
             {
-                Process.Start(CommitLogFile);
+                Common.OpenUrl(CommitLogFile);
                 return DialogResult.None;
             });
     }

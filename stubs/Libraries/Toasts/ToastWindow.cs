@@ -226,7 +226,14 @@ namespace Microsoft.Toolkit.Uwp.Notifications
                     Task.Delay(TimeSpan.FromMinutes(minutes)).ContinueWith(_ => Show(_toast));
                     break;
                 case ToastButton link when link.ProtocolUri != null:
-                    try { Process.Start(link.ProtocolUri.ToString()); }
+                    try
+                    {
+                        // Mono's Process.Start(uri) finds xdg-open but fails to start it: on Unix it is started directly.
+                        if (Environment.OSVersion.Platform == PlatformID.Unix)
+                            Process.Start(new ProcessStartInfo("xdg-open", "\"" + link.ProtocolUri.ToString().Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"") { UseShellExecute = false });
+                        else
+                            Process.Start(link.ProtocolUri.ToString());
+                    }
                     catch (Exception ex) { _toast.RaiseFailed(ex); }
                     Activate(link.ProtocolUri.ToString(), false);
                     break;

@@ -176,7 +176,7 @@ namespace WelraVex.Utils.Toasts
 
                 if (action == ButtonHelper.Action_Type.ToastClick && name == nameof(GeneralToasts.ThankYouForSendingMessage))
                 {
-                    System.Diagnostics.Process.Start("mailto:support@product.example");
+                    Common.OpenUrl("mailto:support@product.example");
                 }
             }
             catch (Exception ex)
