@@ -74,14 +74,15 @@ namespace SSMSAddin.Database.MsSql
 			}
 
 			string dbName = EscapeIdentifier(databaseName);
-			// Long definitions come back as several syscomments rows that are joined in the order
-			// they are returned.
+			// Long definitions come back as several syscomments rows that are joined in colid
+			// order.
 			string query = $@"
 select b.text   from [{dbName}].sys.objects a,[{dbName}].sys.syscomments b,[{dbName}].sys.schemas s
 where {whereObjectCondition} and a.object_id = b.id
 	and a.schema_id = s.schema_id
 	and a.name='{EscapeLiteral(objectName)}'
-and s.name = '{EscapeLiteral(objectSchema)}'";
+and s.name = '{EscapeLiteral(objectSchema)}'
+order by b.colid";
 
 			var queryData = ExecuteDataSet(query);
 			DataTable tblDefinitions = queryData.Tables[0];
