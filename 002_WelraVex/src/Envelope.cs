@@ -9,13 +9,13 @@ namespace WelraVex
 	/// </summary>
 	internal record Envelope<T>(bool IsSuccessful, string Error, T Result, bool? IsCancellation = false)
 	{
-		public Envelope(Envelope e, T result = default) : this(e.IsSuccessful, e.Error, result)
+		public Envelope(Envelope e, T result = default) : this(e.IsSuccessful, e.Error, result, e.IsCancellation)
 		{
 		}
 
 		public Envelope WithoutContents()
 		{
-			return new Envelope(this.IsSuccessful, this.Error);
+			return new Envelope(this.IsSuccessful, this.Error, this.IsCancellation);
 		}
 
 		/// <summary>
