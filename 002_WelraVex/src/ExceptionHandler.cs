@@ -82,7 +82,8 @@ namespace WelraVex
             {
                 // Crash telemetry is sent before the lock is taken, so it still goes out when the
                 // lock times out and the rest of the logging is skipped.
-                Telemetry.Telemetry.LogCrash(ex);
+                if (sendTelemetry)
+                    Telemetry.Telemetry.LogCrash(ex);
                 // The wait for the lock is capped at 10 ms. A nested or concurrent call gives up
                 // rather than blocking or recursing. The lock is re-entrant, so a nested call on the
                 // same thread (e.g. from the error dialog this call shows) is told apart first.
