@@ -364,6 +364,7 @@ namespace WelraVex.Tests
 		[InlineData("ALTER PROCEDURE dbo.P AS SELECT 1", "CREATE OR ALTER PROCEDURE dbo.P AS SELECT 1")]
 		[InlineData("/* CREATE PROCEDURE x */\nCREATE TRIGGER t ON DATABASE FOR CREATE_TABLE AS PRINT 'CREATE VIEW'", "/* CREATE PROCEDURE x */\nCREATE OR ALTER TRIGGER t ON DATABASE FOR CREATE_TABLE AS PRINT 'CREATE VIEW'")]
 		[InlineData("CREATE TABLE dbo.T (Id int)", "CREATE TABLE dbo.T (Id int)")]
+		[InlineData("ALTER TABLE dbo.T ADD CONSTRAINT DF_T_Id DEFAULT 0 FOR Id", "ALTER TABLE dbo.T ADD CONSTRAINT DF_T_Id DEFAULT 0 FOR Id")]
 		[InlineData("CREATE VIEW dbo.A AS SELECT 1\nCREATE VIEW dbo.B AS SELECT 2", "CREATE OR ALTER VIEW dbo.A AS SELECT 1\nGO\n\nCREATE OR ALTER VIEW dbo.B AS SELECT 2")]
 		public void ConvertCreateToCreateOrAlter_TurnsCreateOfProgrammableObjectsIntoCreateOrAlter(string script, string expected) =>
 			Assert.Equal(expected, script.ConvertCreateToCreateOrAlter(true));

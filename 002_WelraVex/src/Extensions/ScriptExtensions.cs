@@ -302,12 +302,20 @@ namespace WelraVex.Extensions
             // Set after CREATE. The next significant token decides whether "OR ALTER " is inserted
             // in front of it.
             bool next_is_drop_or_exists_or_end = false;
+            int pendingAlterIndex = -1;
+            int pendingAlterLength = 0;
             foreach (var token in ((SqlCodeObject)ast.Script).Tokens)
             {
                 if (!token.IsSignificant)
                     sb.Append(token.Text);
                 else
                 {
+                    if (pendingAlterIndex >= 0)
+                    {
+                        if (token.Type is "TOKEN_PROCEDURE" or "TOKEN_VIEW" or "TOKEN_FUNCTION" or "TOKEN_TRIGGER")
+                            sb.Remove(pendingAlterIndex, pendingAlterLength).Insert(pendingAlterIndex, "CREATE OR ALTER");
+                        pendingAlterIndex = -1;
+                    }
                     if (token.Type == "TOKEN_CREATE")
                         next_is_drop_or_exists_or_end = true;
                     else if(next_is_drop_or_exists_or_end)
@@ -340,10 +348,11 @@ namespace WelraVex.Extensions
                     else if(token.Type == "TOKEN_ALTER")
                     {
                         //Another one!
-                        sb.Append("CREATE OR ALTER");
-                        // A bare ALTER is replaced by "CREATE OR ALTER". Skipping the append keeps
-                        // the original ALTER from being written after it.
-                        continue; //Don't include the extra token
+                        // A bare ALTER is written as it is and remembered. It is replaced by
+                        // "CREATE OR ALTER" only when the next significant token is one of the
+                        // four object kinds above.
+                        pendingAlterIndex = sb.Length;
+                        pendingAlterLength = token.Text.Length;
                     }
                     sb.Append(token.Text);
                 }
