@@ -61,6 +61,7 @@ namespace WelraVex.Forms
         private string _revision = REVISION_DEFAULT;
         private string _folder;
         private bool _dacpacValidationBypass;
+        private int _branchLoadId;
 
         public DatabaseItem Database
         {
@@ -158,11 +159,14 @@ namespace WelraVex.Forms
                     case nameof(VersionControlConnection):
                         // Branches and Branch are cleared before the await, so while branches load
                         // IsValid is false for a Git connection.
+                        var loadId = ++_branchLoadId;
                         Branches.Clear();
                         Branch = null;
                         if (VersionControlConnection?.Value.Type == VersionControlSystem.VCS_Type.Git)
                         {
                             var newEntries = await GetBranches(VersionControlConnection.Value, _progress, _cancellationToken, _parentWindow);
+                            if (loadId != _branchLoadId)
+                                break;
                             // These two values are dropped because they do not name a selectable
                             // branch.
                             newEntries.RemoveAll(x => x.Value == "[new]" || x.Value == "[invalid]");
