@@ -230,6 +230,7 @@ namespace WelraVex.Forms {
 			}
 			finally
 			{
+				this.Enabled = true;
 				ToggleButtons(true);
 			}
 		}
