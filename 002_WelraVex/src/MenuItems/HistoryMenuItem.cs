@@ -110,9 +110,11 @@ namespace WelraVex.MenuItems
                 }
 
                 // The callback is an async lambda passed as Action, so it runs as async void.
-                // Exceptions inside it are not caught by the try/catch around this call.
+                // The try/catch around this call does not see its exceptions, so it logs its own.
                 HistoryForm.Show(info, context, new Action(async () =>
                 {
+                  try
+                  {
                     // The callback reloads version control through this.Parent, while everything
                     // else in this method goes through the menu target's parent.
                     VersionControlSystem vcs = VersionControlSystem.Load(this.Parent.GetDatabaseContext(), true);
@@ -138,7 +140,11 @@ namespace WelraVex.MenuItems
                             throw new InvalidOperationException("Object information not found or unknown context");
                         }
                     }
-
+                  }
+                  catch (Exception ex)
+                  {
+                      ExceptionHandler.Log(ex, "HistoryMenuItem.History_Click");
+                  }
                 }), obj);
             }
             catch (Exception ex)
