@@ -157,6 +157,7 @@ namespace WelraVex.Tests
 			using var s = new Session("InventoryDb", VCS_Type.Folder, folder, commands: new List<ConnectionInfo.CustomCommand>
 			{
 				new("&Commit listed", "echo dbo/StoredProcedure/ListProducts.sql; echo no/such/object.sql", true, true),
+				new("&Commit this", "echo %filepath", true, true),
 			});
 
 			var lines = await s.Click("dbo.ListProducts", "&Commit listed", "Commit listed Progress",
@@ -165,6 +166,13 @@ namespace WelraVex.Tests
 			Assert.Equal("Command finished", lines.Last());
 			var saved = Directory.GetFiles(folder, "*.sql", SearchOption.AllDirectories).Select(x => x.Substring(folder.Length)).ToList();
 			Assert.Equal(new[] { "/WelraVex/h9srv/InventoryDb/dbo/StoredProcedure/ListProducts.sql" }, saved);
+
+			// %filepath names the clicked object's file, though the whole database was loaded to match the output.
+			Assert.Equal("Command finished", (await s.Click("dbo.PriceList", "&Commit this", "Commit this Progress",
+				Ui.Answer<CommitMessageForm>(f => { Ui.Controls<TextBox>(f).First().Text = "this"; Ui.Click(f, "OK"); }))).Last());
+			saved = Directory.GetFiles(folder, "*.sql", SearchOption.AllDirectories).Select(x => x.Substring(folder.Length)).ToList();
+			Assert.Equal(2, saved.Count);
+			Assert.Contains("/WelraVex/h9srv/InventoryDb/dbo/View/PriceList.sql", saved);
 		});
 
 		[Theory]
@@ -188,7 +196,7 @@ namespace WelraVex.Tests
 		/// <summary>Answers the branch dialog: picks <paramref name="branch"/>, or a new branch named <paramref name="newName"/>
 		/// from <paramref name="branch"/>; <paramref name="seen"/> gets the dialog's text while an existing name (in
 		/// other case) is typed as the new name, and whether Create was then enabled.</summary>
-		private static IDisposable AnswerSwitch(string branch, string newName = null, List<string> seen = null) => Ui.Answer<SwitchBranchForm>(f =>
+		internal static IDisposable AnswerSwitch(string branch, string newName = null, List<string> seen = null) => Ui.Answer<SwitchBranchForm>(f =>
 		{
 			ComboBox Combo(string name) => Ui.Controls<ComboBox>(f).First(c => c.Name == name);
 			var picked = newName == null ? branch : HistoryFormModel.NEW_BRANCH_VALUE;

@@ -275,8 +275,8 @@ namespace WelraVex.MenuItems
             {
                 Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.CustomCommandStart, cmd.DisplayName);
                 // A command that commits its output loads every object in the database, so that
-                // output lines can match any of them. Otherwise only the clicked object is loaded,
-                // and %filepath comes from that single file.
+                // output lines can match any of them. Otherwise only the clicked object is loaded.
+                // %filepath always comes from the clicked object's file.
                 await RepoOperation(
                     cmd.CommitOutput ? OperationContextType.Database : OperationContextType.Item,
                     cmd.DisplayName,
@@ -301,8 +301,10 @@ namespace WelraVex.MenuItems
                             dbPath = ".";
                         }
 
+                        var itemFile = cmd.CommitOutput ? (await vcs.GetFilesFromRepo(new List<DBObject>() { new DBObject(new Urn(Parent.NavigationContext), Parent.Connection.ConnectionString, new Urn(Parent.Parent.NavigationContext), Parent.GetDatabaseContext(DatabaseContext.Context_Type.NavigationContext)) }, progress, cancellationToken, parentWindow)).First() : vcsFiles.First();
+
                         // execute cmd
-                        var result = await Utils.CommandExecute.RunCommandAsync(connection.VersionControlUrl, cmd.Command, new List<Utils.CommandExecute.Variable> { new Utils.CommandExecute.Variable("%filepath", vcsFiles.First().RelPath.Replace("\\", "\\\\")), new Utils.CommandExecute.Variable("%dbpath", dbPath), new Utils.CommandExecute.Variable("%rootdir", path), new Utils.CommandExecute.Variable("%message", "", "Please enter a message:") }, progress: progress, cancellationToken, autoClose: cmd.AutoClose, cmd.CommitOutput);
+                        var result = await Utils.CommandExecute.RunCommandAsync(connection.VersionControlUrl, cmd.Command, new List<Utils.CommandExecute.Variable> { new Utils.CommandExecute.Variable("%filepath", itemFile.RelPath.Replace("\\", "\\\\")), new Utils.CommandExecute.Variable("%dbpath", dbPath), new Utils.CommandExecute.Variable("%rootdir", path), new Utils.CommandExecute.Variable("%message", "", "Please enter a message:") }, progress: progress, cancellationToken, autoClose: cmd.AutoClose, cmd.CommitOutput);
 
                         // read output
                         if (result.Success)
