@@ -233,8 +233,11 @@ More information:
 				return (null, null);
 			}
 			var owner = uri.Segments[1].Trim('/');
-			// Removes every ".git" in the segment, not just a trailing one.
-			var repo = uri.Segments[2].Trim('/').Replace(".git", "");
+			// Removes only a trailing ".git" from the segment.
+			var repo = uri.Segments[2].Trim('/');
+			if (repo.EndsWith(".git", StringComparison.Ordinal)) {
+				repo = repo.Substring(0, repo.Length - 4);
+			}
 			return (owner, repo);
 		}
 
