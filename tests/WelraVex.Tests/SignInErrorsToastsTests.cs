@@ -281,12 +281,15 @@ namespace WelraVex.Tests
 			act(Ui.Controls<Button>(f).FirstOrDefault(b => b.Text.Contains(option)));
 		}
 
-		[Fact]
-		public void FailedOperationShowsTheTroubleshooterAndRetryRunsItAgain()
+		[Theory]
+		[InlineData(false, "Use the default branch now")]
+		[InlineData(true, "Pick or create a different branch")]
+		public void FailedOperationShowsTheTroubleshooterAndRetryRunsItAgain(bool remoteHasBranches, string option)
 		{
 			var db = Db("InventoryDb");
-			var remote = TestEnvironment.NewFolder("empty") + ".git";
-			Fixtures.Run("git", $"init -q --bare \"{remote}\"");
+			var remote = remoteHasBranches ? Fixtures.NewGitRemote("main") : TestEnvironment.NewFolder("empty") + ".git";
+			if (!remoteHasBranches)
+				Fixtures.Run("git", $"init -q --bare \"{remote}\"");
 			ConnectionInfo conn = null;
 			Ui.Run(() => conn = ConnectionInfo.Add(db, remote, VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS));
 			conn.Branch = "h11-missing";
@@ -295,7 +298,9 @@ namespace WelraVex.Tests
 			try
 			{
 				_ = VendorWebStandIn.Data;
-				using (Ui.Answer<Form>(f => WhenOffered(f, "Use the default branch now", b =>
+				// The branch picker is an option whose operation awaits another dialog.
+				using (LockCommandsBranchTests.AnswerSwitch("main"))
+				using (Ui.Answer<Form>(f => WhenOffered(f, option, b =>
 				{
 					offered.AddRange(Ui.Controls<Button>(f).Select(x => x.Text));
 					(b ?? Ui.Controls<Button>(f).First(x => x.Text == "Cancel")).PerformClick();
@@ -305,13 +310,15 @@ namespace WelraVex.Tests
 						runs++;
 						using var repo = await LibGit2SharpRepo.Open(conn, new Progress<ProgressLog>(), CancellationToken.None);
 					}, ErrorContext.VCS, null, new AdditionalInformation { VCS = new AdditionalInformation.VcsInfo(conn) }));
-				// The branch is not on the (empty) remote: the dialog offers the default branch, and Retry opens it again.
+				// The branch is not on the remote: the dialog offers the default branch (empty remote) or the branch
+				// picker, and Retry opens it again.
 				Assert.Equal(2, runs);
 				Assert.Contains(offered, x => x.Contains("Contact Support"));
 				Assert.NotEqual("h11-missing", conn.Branch);
 			}
 			finally
 			{
+				Ui.Run(() => Application.OpenForms.OfType<CommitProgressForm>().Where(f => f.Text == "Switch/Create Branch").ToList().ForEach(f => f.Close()));
 				Ui.Run(() => conn.Delete());
 			}
 		}

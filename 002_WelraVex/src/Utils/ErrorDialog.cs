@@ -236,17 +236,20 @@ namespace WelraVex.Utils
             if (dlg.Buttons.Any(x => x.ButtonType == ButtonType.Custom))
             {
                 dlg.ButtonStyle = TaskDialogButtonStyle.CommandLinks;
+                TaskDialogActionButton completedButton = null;
                 dlg.ButtonClicked += async delegate (object sender, TaskDialogItemClickedEventArgs e)
                 {
                     try
                     {
-                        if (e.Item is TaskDialogActionButton button)
+                        if (e.Item is TaskDialogActionButton button && button != completedButton)
                         {
+                            e.Cancel = true;
                             var dlgResult = await button.Operation.Invoke();
                             SetTagSafely((TaskDialog)sender, dlgResult);
-                            if (dlgResult == DialogResult.None)
+                            if (dlgResult != DialogResult.None)
                             {
-                                e.Cancel = true;
+                                completedButton = button;
+                                button.Click();
                             }
                         }
                     }

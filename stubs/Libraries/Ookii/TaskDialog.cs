@@ -18,6 +18,9 @@ namespace Ookii.Dialogs.WinForms
     public class TaskDialogItem
     {
         public string Text { get; set; }
+        internal TaskDialog Owner { get; set; }
+        /// <summary>Clicks the item as the user would, while its dialog is shown.</summary>
+        public void Click() => Owner?.ClickItem(this);
     }
 
     public class TaskDialogButton : TaskDialogItem
@@ -32,9 +35,10 @@ namespace Ookii.Dialogs.WinForms
     /// <summary>Item list of a dialog; an item added while the dialog is shown redraws its buttons.</summary>
     public class TaskDialogItemCollection<T> : Collection<T> where T : TaskDialogItem
     {
+        private readonly TaskDialog _owner;
         private readonly Action _changed;
-        internal TaskDialogItemCollection(Action changed) { _changed = changed; }
-        protected override void InsertItem(int index, T item) { base.InsertItem(index, item); _changed(); }
+        internal TaskDialogItemCollection(TaskDialog owner, Action changed) { _owner = owner; _changed = changed; }
+        protected override void InsertItem(int index, T item) { item.Owner = _owner; base.InsertItem(index, item); _changed(); }
     }
 
     public class TaskDialogItemClickedEventArgs : CancelEventArgs
@@ -64,7 +68,7 @@ namespace Ookii.Dialogs.WinForms
         private TaskDialogButton _result;
         private bool _expanded;
 
-        public TaskDialog() { Buttons = new TaskDialogItemCollection<TaskDialogButton>(() => OnUi(Build)); }
+        public TaskDialog() { Buttons = new TaskDialogItemCollection<TaskDialogButton>(this, () => OnUi(Build)); }
 
         /// <summary>The WinForms dialog works wherever WinForms does.</summary>
         public static bool OSSupportsTaskDialogs => true;
@@ -140,6 +144,8 @@ namespace Ookii.Dialogs.WinForms
             _result = button;
             return true;
         }
+
+        internal void ClickItem(TaskDialogItem item) => OnUi(() => { if (item is TaskDialogButton b && Click(b)) _form.Close(); });
 
         private void OnUi(Action action)
         {
