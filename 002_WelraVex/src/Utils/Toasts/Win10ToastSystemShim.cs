@@ -50,6 +50,7 @@ namespace WelraVex.Utils.Toasts
             // Null means the history could not be read; callers skip attaching handlers.
             return null;
         }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static Windows.UI.Notifications.ToastNotification? GetLatestToast_Inner()
         {
             return ToastNotificationManagerCompat.History.GetHistory().LastOrDefault();
