@@ -87,6 +87,7 @@ namespace WelraVex.VCS
             // Values from an earlier call must not be saved or reported after a later attempt.
             credsToSave = null; // start clean on every credentials check
             refreshTokenToSave = null;
+            authorInfoToSave = null;
             lastURL = null;
             // A username learned in an earlier call takes precedence over the one embedded in the
             // URL.
