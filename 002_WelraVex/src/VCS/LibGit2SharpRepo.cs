@@ -142,7 +142,9 @@ namespace WelraVex.VCS
             {
                 // The validation open is limited to 30 seconds; a timeout propagates as an
                 // exception rather than returning false.
-                var repo = await OpenLibGit2SharpRepo(connInfo, new CancellationTokenSource(30000).Token);
+                using var cts = new CancellationTokenSource(30000);
+                var repo = await OpenLibGit2SharpRepo(connInfo, cts.Token);
+                repo.repo.Dispose();
                 DeleteTemporaryPaths(repo.indexPath, repo.wdPath);
                 return true;
             }
@@ -615,6 +617,7 @@ namespace WelraVex.VCS
                     {
                         throw new CertificateRejectedException();
                     }
+                    throw;
                 }
             }
         }
@@ -762,7 +765,7 @@ namespace WelraVex.VCS
             using var index = repo.ObjectDatabase.CherryPickCommitIntoIndex(branch.Tip, repo.Head.Tip, 0, null);
             foreach (var path in paths)
             {
-                var sha = index[path.Replace("\\", "/")].Id?.Sha;
+                var sha = index[path.Replace("\\", "/")]?.Id?.Sha;
                 if (sha == null)
                 {
                     // A path absent from the merged index yields null content rather than stopping
