@@ -202,13 +202,13 @@ namespace WelraVex.Forms
 
 			this.gridHistory.DoubleBuffered(true);
 			this.gridFiles.DoubleBuffered(true);
-			// External cancellation closes the form with Cancel. The callback may run on a non-UI
-			// thread.
+			// External cancellation closes the form with Cancel. The callback is posted to the UI
+			// thread's synchronization context.
 			model.CancellationToken.Register(() =>
 			{
 				this.DialogResult = DialogResult.Cancel;
 				this.Close();
-			});
+			}, true);
 
 			this._model = model;
 			this.txtScript.DataBindings.Add("Text", _model, nameof(HistoryFormModel.SelectedRevisionSelectedFileScript_Formatted));
