@@ -80,7 +80,7 @@ namespace WelraVex.Utils
                     var matchingSsmsDependencyName = neighborAssemblyNames.FirstOrDefault(x => args.Name?.StartsWith($"{x}, Version=", StringComparison.OrdinalIgnoreCase) is true);
                     if (matchingSsmsDependencyName is not null)
                     {
-                        var loadedSsmsDependency = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a?.FullName?.StartsWith(matchingSsmsDependencyName, StringComparison.OrdinalIgnoreCase) is true);
+                        var loadedSsmsDependency = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a?.FullName?.StartsWith($"{matchingSsmsDependencyName}, Version=", StringComparison.OrdinalIgnoreCase) is true);
                         if (loadedSsmsDependency != null)
                         {
                             ExceptionHandler.Warn(new Exception($"Different version from {args.Name}"), "assembly-resolve-mismatched-version", loadedSsmsDependency.FullName);
