@@ -5,6 +5,8 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.SqlServer.Management;
 using Microsoft.SqlServer.Management.Common;
@@ -257,7 +259,7 @@ namespace WelraVex.Utils.Toasts
 						// Only the first call starts an update check; the continuation calls back
 						// with isRetry set, so a still-unavailable update never triggers another
 						// check.
-						UpdateCheck.CheckForNewUpdate(true).ContinueWith(_ => ShowIfUpdate(true)).FireAndForget("Notify.ShowIfUpdate", false, false, false);
+						UpdateCheck.CheckForNewUpdate(true).ContinueWith(_ => ShowIfUpdate(true), SynchronizationContext.Current is { } ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default).FireAndForget("Notify.ShowIfUpdate", false, false, false);
 					}
 
 					return false;
