@@ -103,7 +103,7 @@ namespace WelraVex.VCS
 		{
 			// An absolute path is made relative to workingDirectory joined with RootDirectory, so
 			// the result must then start with RootDirectory to pass the next check.
-			if ( path.IsAbsoluteUri ) path = new Uri( Path.Combine( workingDirectory, connectionInfo.RootDirectory ) ).MakeRelativeUri( path );
+			if ( path.IsAbsoluteUri ) path = new Uri( Uri.UnescapeDataString( new Uri( Path.Combine( workingDirectory, connectionInfo.RootDirectory ) ).MakeRelativeUri( path ).ToString() ), UriKind.Relative );
 
 			var relPath = path.ToString();
 
