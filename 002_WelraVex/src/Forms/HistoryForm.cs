@@ -236,13 +236,14 @@ namespace WelraVex.Forms
             gridHistory.DoubleBuffered(true);
             gridFiles.DoubleBuffered(true);
 
-            // Cancelling the shared token closes the form with Cancel. In GetRevision that makes
-            // ShowDialog return non-OK, which turns into an OperationCanceledException.
+            // Cancelling the shared token closes the form with Cancel, on the UI thread's
+            // synchronization context. In GetRevision that makes ShowDialog return non-OK, which
+            // turns into an OperationCanceledException.
             model.CancellationToken.Register(() =>
             {
                 DialogResult = DialogResult.Cancel;
                 Close();
-            });
+            }, true);
 
             _model = model;
             txtScript.DataBindings.Add(nameof(txtScript.Text), _model, nameof(_model.SelectedRevisionSelectedFileScript_Formatted));
