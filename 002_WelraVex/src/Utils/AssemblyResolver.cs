@@ -111,7 +111,7 @@ namespace WelraVex.Utils
                     if (matchingSsmsDependencyName != null)
                     {
                         var existingLoaded =
-                        AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a?.FullName?.StartsWith(matchingSsmsDependencyName, StringComparison.OrdinalIgnoreCase) == true);
+                        AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a?.FullName?.StartsWith(matchingSsmsDependencyName + ", Version=", StringComparison.OrdinalIgnoreCase) == true);
                         if (existingLoaded != default)
                         {
                             ExceptionHandler.Warn(new Exception($"Different version from {args.Name}"), "assembly-resolve-mismatched-version", existingLoaded.FullName);
