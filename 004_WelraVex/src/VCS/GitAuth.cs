@@ -103,6 +103,7 @@ namespace WelraVex.VCS
             // later.
             credsToSave = null;
             refreshTokenToSave = null;
+            authorInfoToSave = null;
             //Save last-entered un/pw in case credentials are bad
 
             lastURL = null;
