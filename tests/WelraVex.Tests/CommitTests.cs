@@ -15,7 +15,7 @@ using static WelraVex.VCS.VersionControlSystem;
 
 namespace WelraVex.Tests
 {
-	/// <summary>Commit from the Object Explorer (J6-J9): each VCS type's commit pipeline, its message dialog and licence gate.
+	/// <summary>Commit from the Object Explorer : each VCS type's commit pipeline, its message dialog and licence gate.
 	/// Run apart from other classes: their commits answer any commit dialog, and some give the billing stand-in a trial.</summary>
 	[CollectionDefinition(nameof(CommitTests), DisableParallelization = true)]
 	[Collection(nameof(CommitTests))]
@@ -39,7 +39,7 @@ namespace WelraVex.Tests
 		{
 			ConnectionInfo conn = null;
 			Ui.Run(() => conn = ConnectionInfo.Add(db, url, type, ConnectionInfo.Protocol_Type.HTTPS, afterSave));
-			conn.Author = new Author { Name = "Hana Seven", Email = "h7@example.invalid", Source = Author.AuthorSource_Type.Manual };
+			conn.Author = new Author { Name = "Hana Seven", Email = "hana.seven@example.invalid", Source = Author.AuthorSource_Type.Manual };
 			_connections.Add(conn);
 		}
 
@@ -104,7 +104,7 @@ namespace WelraVex.Tests
 		[InlineData(VCS_Type.Folder)]
 		public void CommitOfTheDatabaseLandsInTheRepository(VCS_Type type)
 		{
-			var server = "h7" + type.ToString().ToLowerInvariant();
+			var server = "commit" + type.ToString().ToLowerInvariant();
 			var db = NewServer(server);
 			var url = type switch
 			{
@@ -137,7 +137,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public void CommitOfTheInstanceCommitsEachConnectedDatabaseAndSumsUp()
 		{
-			const string server = "h7instance";
+			const string server = "commitinstance";
 			var db = NewServer(server);
 			var folder = TestEnvironment.NewFolder("folder") + Path.DirectorySeparatorChar;
 			Connect(db, VCS_Type.Folder, folder);
@@ -181,7 +181,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public void LicenceGateStopsTheCommitOnANonExpressServerWithoutATrial()
 		{
-			var db = NewServer("h7licence", SqlServerStandIn.SampleServer.DefaultEdition);
+			var db = NewServer("commitlicence", SqlServerStandIn.SampleServer.DefaultEdition);
 			var remote = Fixtures.NewGitRemote();
 			Connect(db, VCS_Type.Git, remote);
 			var prompts = new List<string>();
@@ -205,7 +205,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public void StartAnotherCommitOffersTheFilesLeftInASecondDialog()
 		{
-			var db = NewServer("h7another");
+			var db = NewServer("commitanother");
 			var remote = Fixtures.NewGitRemote();
 			Connect(db, VCS_Type.Git, remote);
 			var offered = new List<string[]>();
@@ -238,7 +238,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public void OnlyScriptsThatReallyChangedAreOffered()
 		{
-			var db = NewServer("h7unchanged");
+			var db = NewServer("commitunchanged");
 			var folder = TestEnvironment.NewFolder("folder") + Path.DirectorySeparatorChar;
 			Connect(db, VCS_Type.Folder, folder);
 			Commit(db, folder, "first");

@@ -16,15 +16,15 @@ using static WelraVex.VCS.VersionControlSystem;
 namespace WelraVex.Tests
 {
 	/// <summary>
-	/// Connecting a database to version control (J1-J5): the settings dialog and its model save, test, clone, export,
-	/// import and remove connections of server h6srv. Run apart from other classes, as the error dialogs they answer
+	/// Connecting a database to version control: the settings dialog and its model save, test, clone, export,
+	/// import and remove connections of server connectsrv. Run apart from other classes, as the error dialogs they answer
 	/// are told apart by title only.
 	/// </summary>
 	[CollectionDefinition(nameof(ConnectTests), DisableParallelization = true)]
 	[Collection(nameof(ConnectTests))]
 	public class ConnectTests
 	{
-		private const string ServerName = "h6srv";
+		private const string ServerName = "connectsrv";
 
 		static ConnectTests()
 		{
@@ -48,7 +48,7 @@ namespace WelraVex.Tests
 			Ui.Controls<Button>(f).First(b => b.Text.Replace("&", "") is "Save" or "Open").PerformClick();
 		}, f => f.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm");
 
-		/// <summary>Fills the settings dialog of h6srv with a repository and type, does <paramref name="more"/>, and clicks OK.</summary>
+		/// <summary>Fills the settings dialog of connectsrv with a repository and type, does <paramref name="more"/>, and clicks OK.</summary>
 		private static IDisposable FillSettings(string url, VCS_Type type, Action<SettingsForm> more = null) => Ui.Answer<SettingsForm>(f =>
 		{
 			Named<ComboBox>(f, "cmbPath").Text = url;
@@ -123,7 +123,7 @@ namespace WelraVex.Tests
 		{
 			var db = Db("InventoryDb");
 			var good = type == VCS_Type.Git ? Fixtures.NewGitRemote() : type == VCS_Type.Subversion ? Fixtures.NewSvnRepository() : TestEnvironment.NewFolder("folderrepo") + "/";
-			var bad = type == VCS_Type.Subversion ? "file:///nonexistent-h6/repository" : "/nonexistent-h6/repository";
+			var bad = type == VCS_Type.Subversion ? "file:///nonexistent/repository" : "/nonexistent/repository";
 			var model = Model(db, bad, type);
 			var seen = new List<string>();
 			using (ErrorDialogs(seen))
@@ -146,7 +146,7 @@ namespace WelraVex.Tests
 			var model = Model(db, TestEnvironment.NewFolder("folderrepo"), VCS_Type.Folder);
 			model.RootDirectory = rootDirectory;
 			model.AuthorAutodetect = authorAutodetect;
-			model.AuthorEmail = "h6@example.invalid";
+			model.AuthorEmail = "hana.six@example.invalid";
 			var seen = new List<string>();
 			using (Ui.AnswerMessageBox(message, "OK", seen))
 				Assert.Null(await model.Save(null));
@@ -207,13 +207,13 @@ namespace WelraVex.Tests
 		{
 			var db = Db("InventoryDb");
 			var folder = TestEnvironment.NewFolder("folderrepo");
-			var file = Path.Combine(TestEnvironment.NewFolder("export"), "h6srv_InventoryDb.vdc");
+			var file = Path.Combine(TestEnvironment.NewFolder("export"), "connectsrv_InventoryDb.vdc");
 			var model = Model(db, folder, VCS_Type.Folder);
 			model.RootDirectory = "SQL";
 			model.ExecuteAfterCommit = model.AfterSavePresets[1];
 			model.CustomCommands.Add(new ConnectionInfo.CustomCommand("&Echo", "echo %dbpath", true));
 			model.AuthorAutodetect = false;
-			(model.AuthorName, model.AuthorEmail) = ("Hana Six", "h6@example.invalid");
+			(model.AuthorName, model.AuthorEmail) = ("Hana Six", "hana.six@example.invalid");
 			await model.Save(null);
 
 			var asked = new List<string>();
@@ -270,8 +270,8 @@ namespace WelraVex.Tests
 		[Fact]
 		public void ClearStoredCredentialsForgetsTheGitCredentialsOfTheRepository() => Ui.Run(() =>
 		{
-			const string url = "https://git.example.invalid/h6/repo.git";
-			CredentialStore.Save(url, new LibGit2Sharp.SecureUsernamePasswordCredentials { Username = "h6", Password = "secret".ToSecureString() });
+			const string url = "https://git.example.invalid/team/repo.git";
+			CredentialStore.Save(url, new LibGit2Sharp.SecureUsernamePasswordCredentials { Username = "hana", Password = "secret".ToSecureString() });
 			Assert.NotNull(CredentialStore.Load(url));
 			var asked = new List<string>();
 			using (Ui.AnswerMessageBox("Clear stored credentials for this connection?", "OK", asked))

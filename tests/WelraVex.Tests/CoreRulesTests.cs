@@ -26,7 +26,7 @@ namespace WelraVex.Tests
 	public class CoreRulesTests
 	{
 		/// <summary>A sample server of this class's own, so servers made afresh by other tests don't get in the way.</summary>
-		private const string Server = "h2core";
+		private const string Server = "coresrv";
 		private static readonly Lazy<string> ServerMade = new(() => SqlServerStandIn.SampleServer.Create(serverName: Server));
 		/// <summary>What an Object Explorer node's connection gives the menu items: the server, no database.</summary>
 		private const string NodeConnectionString = "Data Source=" + Server + ";Integrated Security=True";

@@ -19,8 +19,8 @@ using static WelraVex.VCS.VersionControlSystem;
 namespace WelraVex.Tests
 {
 	/// <summary>
-	/// Subversion lock, custom commands, switch/create Git branch and deploy (J15-J18), each clicked in the add-in's
-	/// menu on an Object Explorer node of the SSMS stand-in host (server h9srv, Express so commits need no licence).
+	/// Subversion lock, custom commands, switch/create Git branch and deploy, each clicked in the add-in's
+	/// menu on an Object Explorer node of the SSMS stand-in host (server commandsrv, Express so commits need no licence).
 	/// They run apart from other classes: their modal dialogs would nest with other tests' on the one UI thread, and
 	/// nested modal loops can only end innermost first.
 	/// </summary>
@@ -30,9 +30,9 @@ namespace WelraVex.Tests
 		[CollectionDefinition(nameof(LockCommandsBranchTests), DisableParallelization = true)]
 		public class RunsAlone { }
 
-		private const string ServerName = "h9srv";
+		private const string ServerName = "commandsrv";
 
-		/// <summary>The host window on a fresh h9srv, a database and its connection (removed on Dispose).</summary>
+		/// <summary>The host window on a fresh commandsrv, a database and its connection (removed on Dispose).</summary>
 		private sealed class Session : IDisposable
 		{
 			public readonly MainWindow Host;
@@ -107,10 +107,10 @@ namespace WelraVex.Tests
 		{
 			var trunk = Fixtures.NewSvnRepository();
 			var seed = TestEnvironment.NewFolder("svnseed");
-			Directory.CreateDirectory(Path.Combine(seed, "h9srv", "SalesDb", "dbo", "StoredProcedure"));
-			File.WriteAllText(Path.Combine(seed, "h9srv", "SalesDb", "dbo", "StoredProcedure", "GetCustomer.sql"), "CREATE PROCEDURE dbo.GetCustomer AS SELECT 1\n");
+			Directory.CreateDirectory(Path.Combine(seed, "commandsrv", "SalesDb", "dbo", "StoredProcedure"));
+			File.WriteAllText(Path.Combine(seed, "commandsrv", "SalesDb", "dbo", "StoredProcedure", "GetCustomer.sql"), "CREATE PROCEDURE dbo.GetCustomer AS SELECT 1\n");
 			Fixtures.Run("svn", $"import -q -m seed \"{seed}\" \"{trunk}WelraVex\"");
-			var file = trunk + "WelraVex/h9srv/SalesDb/dbo/StoredProcedure/GetCustomer.sql";
+			var file = trunk + "WelraVex/commandsrv/SalesDb/dbo/StoredProcedure/GetCustomer.sql";
 			using var s = new Session("SalesDb", VCS_Type.Subversion, trunk);
 
 			Assert.Contains("Successfully locked dbo.GetCustomer", await s.Click("dbo.GetCustomer", "&Lock", "Lock Progress", Input("Lock Comment", "editing it")));
@@ -131,29 +131,29 @@ namespace WelraVex.Tests
 		});
 
 		[Theory]
-		[InlineData(null, null, "hello world|WelraVex/h9srv/InventoryDb/dbo/StoredProcedure/ListProducts.sql|WelraVex/h9srv/InventoryDb|WelraVex")]
+		[InlineData(null, null, "hello world|WelraVex/commandsrv/InventoryDb/dbo/StoredProcedure/ListProducts.sql|WelraVex/commandsrv/InventoryDb|WelraVex")]
 		[InlineData("", false, "hello world|dbo/StoredProcedure/ListProducts.sql|.|.")]
 		public void CustomCommandRunsInTheFolderWithPlaceholdersFilledAndReportsErrorOutput(string root, bool? includeNames, string expected) => Ui.Run(async () =>
 		{
-			var folder = TestEnvironment.NewFolder("h9folder");
+			var folder = TestEnvironment.NewFolder("commandfolder");
 			using var s = new Session("InventoryDb", VCS_Type.Folder, folder, root, includeNames, new List<ConnectionInfo.CustomCommand>
 			{
 				new("&Record", "echo \"%message|%filepath|%dbpath|%rootdir\" > out.txt", true),
-				new("&Broken", "echo fine; ls /no-such-h9srv-path", true),
+				new("&Broken", "echo fine; ls /no-such-commandsrv-path", true),
 			});
 
 			Assert.Contains("Command finished", await s.Click("dbo.ListProducts", "&Record", "Record Progress", Input("Enter value", "hello world")));
 			Assert.Equal(expected, File.ReadAllText(Path.Combine(folder, "out.txt")).Trim());
 
 			var lines = await s.Click("dbo.ListProducts", "&Broken", "Broken Progress");
-			Assert.Contains(lines, x => x.Contains("/no-such-h9srv-path") && x.Contains("No such file"));
+			Assert.Contains(lines, x => x.Contains("/no-such-commandsrv-path") && x.Contains("No such file"));
 			Assert.Equal("Command finished with errors.", lines.Last());
 		});
 
 		[Fact]
 		public void CustomCommandThatCommitsItsOutputCommitsTheListedObjectsOnly() => Ui.Run(async () =>
 		{
-			var folder = TestEnvironment.NewFolder("h9folder");
+			var folder = TestEnvironment.NewFolder("commandfolder");
 			using var s = new Session("InventoryDb", VCS_Type.Folder, folder, commands: new List<ConnectionInfo.CustomCommand>
 			{
 				new("&Commit listed", "echo dbo/StoredProcedure/ListProducts.sql; echo no/such/object.sql", true, true),
@@ -165,14 +165,14 @@ namespace WelraVex.Tests
 			Assert.Contains("No match found for no/such/object.sql", lines);
 			Assert.Equal("Command finished", lines.Last());
 			var saved = Directory.GetFiles(folder, "*.sql", SearchOption.AllDirectories).Select(x => x.Substring(folder.Length)).ToList();
-			Assert.Equal(new[] { "/WelraVex/h9srv/InventoryDb/dbo/StoredProcedure/ListProducts.sql" }, saved);
+			Assert.Equal(new[] { "/WelraVex/commandsrv/InventoryDb/dbo/StoredProcedure/ListProducts.sql" }, saved);
 
 			// %filepath names the clicked object's file, though the whole database was loaded to match the output.
 			Assert.Equal("Command finished", (await s.Click("dbo.PriceList", "&Commit this", "Commit this Progress",
 				Ui.Answer<CommitMessageForm>(f => { Ui.Controls<TextBox>(f).First().Text = "this"; Ui.Click(f, "OK"); }))).Last());
 			saved = Directory.GetFiles(folder, "*.sql", SearchOption.AllDirectories).Select(x => x.Substring(folder.Length)).ToList();
 			Assert.Equal(2, saved.Count);
-			Assert.Contains("/WelraVex/h9srv/InventoryDb/dbo/View/PriceList.sql", saved);
+			Assert.Contains("/WelraVex/commandsrv/InventoryDb/dbo/View/PriceList.sql", saved);
 		});
 
 		[Theory]
@@ -223,14 +223,14 @@ namespace WelraVex.Tests
 			Assert.Contains("<Branch>develop</Branch>", s.SavedConnection);
 
 			var seen = new List<string>();
-			Assert.Equal("Now on branch feature/h9", (await s.Click("SalesDb", "&Switch/Create Branch", "Switch/Create Branch", AnswerSwitch("develop", "feature/h9", seen))).Last());
+			Assert.Equal("Now on branch feature/search", (await s.Click("SalesDb", "&Switch/Create Branch", "Switch/Create Branch", AnswerSwitch("develop", "feature/search", seen))).Last());
 			Assert.Contains("A branch named DEVELOP already exists", seen.Single());
 			Assert.EndsWith("Create enabled: False", seen.Single());
-			Assert.Contains("<Branch>feature/h9</Branch>", s.SavedConnection);
-			Assert.Contains("refs/heads/feature/h9", Fixtures.Run("git", $"ls-remote \"{remote}\""));
+			Assert.Contains("<Branch>feature/search</Branch>", s.SavedConnection);
+			Assert.Contains("refs/heads/feature/search", Fixtures.Run("git", $"ls-remote \"{remote}\""));
 
 			// The branch disappears from the remote; a new checkout of the connection fails with the missing branch.
-			Fixtures.Run("git", $"--git-dir=\"{remote}\" branch -D feature/h9");
+			Fixtures.Run("git", $"--git-dir=\"{remote}\" branch -D feature/search");
 			s.Connection.DeleteCheckoutDirectory();
 			var progress = new Progress<CommitProgressForm.ProgressLog>();
 			var missing = await Assert.ThrowsAsync<LibGit2SharpRepo.BranchNotFoundException>(() => LibGit2SharpRepo.Open(s.Connection, progress, CancellationToken.None));
@@ -270,7 +270,7 @@ namespace WelraVex.Tests
 		[Fact]
 		public void DeployFromAFolderOfCommittedScriptsPutsAChangedProcedureBack() => Ui.Run(async () =>
 		{
-			var folder = TestEnvironment.NewFolder("h9deploy");
+			var folder = TestEnvironment.NewFolder("deploy");
 			using var s = new Session("SalesDb", VCS_Type.Folder, folder);
 			// The sample's assembly holds no real assembly, which the schema model refuses.
 			s.Db.ExecuteSqlAgainstServer("DELETE FROM sys.assemblies WHERE name = N'SalesHelpers'", true);

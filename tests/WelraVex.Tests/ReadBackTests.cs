@@ -23,19 +23,19 @@ using DiffPlexViewer = DiffPlex.WindowsForms.Controls.DiffViewer;
 namespace WelraVex.Tests
 {
 	/// <summary>
-	/// Reading back from the repository (J10-J14): View History, Diff, Undo Changes, Open Latest and Merge Latest, each
+	/// Reading back from the repository: View History, Diff, Undo Changes, Open Latest and Merge Latest, each
 	/// clicked on an Object Explorer node of the SSMS stand-in host, against a repository holding commits made through
-	/// the commit code. Server h8srv is this class's own, an Express one so commits pass the licence rule without a trial.
+	/// the commit code. Server readbacksrv is this class's own, an Express one so commits pass the licence rule without a trial.
 	/// Not run beside other classes: the host sets the shell's services, and the tests change global diff/merge settings.
 	/// </summary>
 	[CollectionDefinition(nameof(ReadBackTests), DisableParallelization = true)]
 	[Collection(nameof(ReadBackTests))]
 	public class ReadBackTests
 	{
-		private const string ServerName = "h8srv", Proc = "dbo.GetCustomer";
+		private const string ServerName = "readbacksrv", Proc = "dbo.GetCustomer";
 		private const string V2 = "CREATE PROCEDURE dbo.GetCustomer AS SELECT 'v2'";
 
-		/// <summary>A fresh h8srv, the host window on it (it sets the SSMS services the add-in reads), SalesDb and its connection.</summary>
+		/// <summary>A fresh readbacksrv, the host window on it (it sets the SSMS services the add-in reads), SalesDb and its connection.</summary>
 		private sealed class Session : IDisposable
 		{
 			public readonly MainWindow Host;
@@ -51,7 +51,7 @@ namespace WelraVex.Tests
 				Db = Fixtures.Db("SalesDb", ServerName);
 				Url = type switch { VCS_Type.Git => Fixtures.NewGitRemote(), VCS_Type.Subversion => Fixtures.NewSvnRepository(), _ => TestEnvironment.NewFolder("folder") };
 				Connection = ConnectionInfo.Add(Db, Url, type, ConnectionInfo.Protocol_Type.HTTPS);
-				Connection.Author = new Author { Name = "Hana Eight", Email = "h8@example.invalid", Source = Author.AuthorSource_Type.Manual };
+				Connection.Author = new Author { Name = "Hana Eight", Email = "hana.eight@example.invalid", Source = Author.AuthorSource_Type.Manual };
 			}
 
 			public OeNode Node(string text) => All(Ui.Controls<TreeView>(Host).First().Nodes)

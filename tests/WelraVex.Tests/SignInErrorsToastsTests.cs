@@ -28,8 +28,8 @@ using static WelraVex.VCS.VersionControlSystem;
 namespace WelraVex.Tests
 {
 	/// <summary>
-	/// Sign-in to Git and Subversion servers (J25, J26), the error dialog and its troubleshooters (J27), the GitHub
-	/// organisation prompt (J28), toasts (J29-J31), the log files (J32, J33) and the server precache (J34). The vendor's
+	/// Sign-in to Git and Subversion servers, the error dialog and its troubleshooters, the GitHub
+	/// organisation prompt, toasts, the log files and the server precache. The vendor's
 	/// web site is the vendor web stand-in (<see cref="VendorWebStandIn"/>). Toasts, the settings they read, the log's
 	/// lock and the dialogs answered here are the whole process's, so these run apart from other tests.
 	/// </summary>
@@ -37,7 +37,7 @@ namespace WelraVex.Tests
 	[Collection(nameof(SignInErrorsToastsTests))]
 	public class SignInErrorsToastsTests
 	{
-		private const string ServerName = "h11srv";
+		private const string ServerName = "signinsrv";
 		private static readonly object ServerLock = new();
 		private static bool _serverMade;
 
@@ -216,7 +216,7 @@ namespace WelraVex.Tests
 		{
 			var root = TestEnvironment.NewFolder("svnserve");
 			Fixtures.Run("svnadmin", $"create \"{Path.Combine(root, "repo")}\"");
-			File.WriteAllText(Path.Combine(root, "repo", "conf", "svnserve.conf"), "[general]\nanon-access = none\nauth-access = write\npassword-db = passwd\nrealm = h11\n");
+			File.WriteAllText(Path.Combine(root, "repo", "conf", "svnserve.conf"), "[general]\nanon-access = none\nauth-access = write\npassword-db = passwd\nrealm = signin\n");
 			File.WriteAllText(Path.Combine(root, "repo", "conf", "passwd"), "[users]\nbob = b0bpass\n");
 			var port = FreePort();
 			using var svnserve = Process.Start(new ProcessStartInfo("svnserve", $"-d --foreground --listen-host 127.0.0.1 --listen-port {port} -r \"{root}\"") { UseShellExecute = false });
@@ -292,7 +292,7 @@ namespace WelraVex.Tests
 				Fixtures.Run("git", $"init -q --bare \"{remote}\"");
 			ConnectionInfo conn = null;
 			Ui.Run(() => conn = ConnectionInfo.Add(db, remote, VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS));
-			conn.Branch = "h11-missing";
+			conn.Branch = "missing-branch";
 			var runs = 0;
 			var offered = new List<string>();
 			try
@@ -314,7 +314,7 @@ namespace WelraVex.Tests
 				// picker, and Retry opens it again.
 				Assert.Equal(2, runs);
 				Assert.Contains(offered, x => x.Contains("Contact Support"));
-				Assert.NotEqual("h11-missing", conn.Branch);
+				Assert.NotEqual("missing-branch", conn.Branch);
 			}
 			finally
 			{
@@ -326,11 +326,11 @@ namespace WelraVex.Tests
 		[Theory]
 		[InlineData("no branches", "Use the default branch now")]
 		[InlineData("branches", "Pick or create a different branch")]
-		[InlineData("h11 repository not found: widgets", "Check the repository URL")]
+		[InlineData("widgets repository not found: widgets", "Check the repository URL")]
 		[InlineData("Something odd", "Contact Support")]
 		public void TroubleshootersMatchTheError(string error, string expected)
 		{
-			var conn = new ConnectionInfo("file:///h11.git", VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS);
+			var conn = new ConnectionInfo("file:///widgets.git", VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS);
 			Exception ex = error switch
 			{
 				"no branches" => new LibGit2SharpRepo.BranchNotFoundException(conn, "main", null),
@@ -340,7 +340,7 @@ namespace WelraVex.Tests
 			List<TroubleshootingResolution> results = null;
 			var kb = Path.Combine(VendorWebStandIn.Data, "kb");
 			Directory.CreateDirectory(kb);
-			File.WriteAllText(Path.Combine(kb, "h11-repository.html"), "h11 repository not found\n<p>Check the <b>repository URL</b>.</p>\n");
+			File.WriteAllText(Path.Combine(kb, "widgets-repository.html"), "widgets repository not found\n<p>Check the <b>repository URL</b>.</p>\n");
 			Ui.Run(async () => results = await new State(ErrorContext.VCS, null, ex, new AdditionalInformation { VCS = new AdditionalInformation.VcsInfo(conn) }).Troubleshoot(CancellationToken.None));
 			var shown = results.Select(x => x.Message).Concat(results.SelectMany(x => x.Options ?? new()).Select(x => x.Title)).ToList();
 			Assert.Contains(shown, x => x?.StartsWith(expected) == true);
@@ -356,10 +356,10 @@ namespace WelraVex.Tests
 			using (Ui.Answer<Form>(f => WhenOffered(f, "Contact Support", _ =>
 			{
 				if (++dialogs == 1)
-					ExceptionHandler.Log(new Exception("nested h11"), "h11.nested", alertUser: true);
+					ExceptionHandler.Log(new Exception("nested test"), "test.nested", alertUser: true);
 				Press(f, "Cancel");
 			}), f => f.Text == "WelraVex Troubleshooter"))
-				Ui.Run(() => ExceptionHandler.Log(new Exception("outer h11"), "h11.outer", alertUser: true));
+				Ui.Run(() => ExceptionHandler.Log(new Exception("outer test"), "test.outer", alertUser: true));
 			Assert.Equal(1, dialogs);
 		}
 
@@ -461,7 +461,7 @@ namespace WelraVex.Tests
 			var before = Feedback().Count;
 			List<string> feedback = null;
 			using (AnswerToast("You did it", f => Press(f, "4")))
-			using (Ui.Answer<ContactForm>(f => { f.Controls.Find("txtMessage", true)[0].Text = "Smooth h11"; Press(f, "Send"); }))
+			using (Ui.Answer<ContactForm>(f => { f.Controls.Find("txtMessage", true)[0].Text = "Smooth sailing"; Press(f, "Send"); }))
 				WithToastSettings(() =>
 				{
 					Settings.CurrentSettings.LastCommit = null;
@@ -473,7 +473,7 @@ namespace WelraVex.Tests
 			Assert.Equal(2, feedback.Count);
 			Assert.Contains("\"message\":\"4\"", feedback[0]);
 			Assert.Contains("\"rating\":4", feedback[1]);
-			Assert.Contains("\"message\":\"Smooth h11\"", feedback[1]);
+			Assert.Contains("\"message\":\"Smooth sailing\"", feedback[1]);
 		}
 
 		[Fact]
@@ -511,7 +511,7 @@ namespace WelraVex.Tests
 		{
 			var db = Db();
 			ConnectionInfo conn = null;
-			Ui.Run(() => conn = ConnectionInfo.Add(db, "file:///h11-reminder.git", VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS));
+			Ui.Run(() => conn = ConnectionInfo.Add(db, "file:///reminder.git", VCS_Type.Git, ConnectionInfo.Protocol_Type.HTTPS));
 			var snoozed = false;
 			try
 			{
@@ -543,34 +543,34 @@ namespace WelraVex.Tests
 		public void LogsAndTelemetryHoldTheDetailsTheCodeGathers()
 		{
 			var db = Db();
-			var ex = new Exception("outer h11", new InvalidOperationException("inner h11"));
-			ex.Data["h11key"] = "h11value";
+			var ex = new Exception("outer test", new InvalidOperationException("inner test"));
+			ex.Data["testkey"] = "testvalue";
 			string Read(string file) => File.Exists(file) ? File.ReadAllText(file) : "";
 			// Another test's error dialog may hold the log for a while: a call then gives up, so it is made again.
-			for (var i = 0; i < 40 && !Read(ExceptionHandler.ErrorLogFile).Contains("Exception in h11.ctx"); i++)
+			for (var i = 0; i < 40 && !Read(ExceptionHandler.ErrorLogFile).Contains("Exception in test.ctx"); i++)
 			{
-				ExceptionHandler.Log(ex, "h11.ctx", db.ConnectionString, alertUser: false);
+				ExceptionHandler.Log(ex, "test.ctx", db.ConnectionString, alertUser: false);
 				Thread.Sleep(250);
 			}
 			var error = Read(ExceptionHandler.ErrorLogFile);
-			var entry = error.Substring(error.LastIndexOf("Exception in h11.ctx"));
+			var entry = error.Substring(error.LastIndexOf("Exception in test.ctx"));
 			foreach (var part in new[] { "OS Version: ", "License: ", "Server Version: 16.0", "Server Edition: Developer Edition", "Server Collation: SQL_Latin1_General_CP1_CI_AS",
-				"System.Exception: outer h11", "- Data:", "h11key: h11value", "- Inner exception:", "System.InvalidOperationException: inner h11" })
+				"System.Exception: outer test", "- Data:", "testkey: testvalue", "- Inner exception:", "System.InvalidOperationException: inner test" })
 				Assert.Contains(part, entry);
 
-			ExceptionHandler.Warn(new Exception("warn h11"), "h11.warn", "info h11", writeToLogFile: true);
-			Assert.Contains("warn h11 info h11", Read(ExceptionHandler.WarnLogFile));
-			ExceptionHandler_Minimal.LogSafely(new Exception("crash h11"), "h11.crash", alertUser: false);
-			Assert.Contains("h11.crash | System.Exception: crash h11", Read(Path.Combine(Common.LogDir, "crash.log")));
+			ExceptionHandler.Warn(new Exception("warn test"), "test.warn", "info test", writeToLogFile: true);
+			Assert.Contains("warn test info test", Read(ExceptionHandler.WarnLogFile));
+			ExceptionHandler_Minimal.LogSafely(new Exception("crash test"), "test.crash", alertUser: false);
+			Assert.Contains("test.crash | System.Exception: crash test", Read(Path.Combine(Common.LogDir, "crash.log")));
 			var telemetry = Read(Path.Combine(Common.LogDir, "telemetry.log"));
-			Assert.Contains("\tError\tInfo=h11.ctx: Exception: outer h11", telemetry);
-			Assert.Contains("\tWarning\tId=h11.warn; Message=warn h11; Info=info h11", telemetry);
+			Assert.Contains("\tError\tInfo=test.ctx: Exception: outer test", telemetry);
+			Assert.Contains("\tWarning\tId=test.warn; Message=warn test; Info=info test", telemetry);
 		}
 
 		[Fact]
 		public void SelectingAServerNodePrecachesItsServerContextAndAvailabilityGroups()
 		{
-			const string server = "h11hadr";
+			const string server = "hadrsrv";
 			SqlServerStandIn.SampleServer.Create(serverName: server);
 			var master = new ServerConnection(new SqlConnection($"Data Source={server};Initial Catalog=master"));
 			master.ExecuteNonQuery("UPDATE \"standin.server_properties\" SET value = 1 WHERE name = 'IsHadrEnabled'");

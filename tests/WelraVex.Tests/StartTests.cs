@@ -25,7 +25,7 @@ namespace WelraVex.Tests
 	[Collection(nameof(StartTests))]
 	public class StartTests
 	{
-		private const string Server = "h2start";
+		private const string Server = "startsrv";
 
 		private static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(x => new[] { x }.Concat(All(x.Nodes)));
 

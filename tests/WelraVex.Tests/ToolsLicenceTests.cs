@@ -16,7 +16,7 @@ using Xunit;
 namespace WelraVex.Tests
 {
 	/// <summary>
-	/// Tools (J19-J24): WelraVex Settings (settings file, Subversion proxy in the registry, global Git config, validation,
+	/// Tools: WelraVex Settings (settings file, Subversion proxy in the registry, global Git config, validation,
 	/// Edit, Check Now against the vendor web stand-in), the licence chain (key file, billing trial, free), the licence
 	/// dialog with its key import, and the licence gate's trial prompt. They change the add-in's global settings, licence
 	/// and update state, so they run alone and put everything back.
@@ -78,7 +78,7 @@ namespace WelraVex.Tests
 					Get<NumericUpDown>(f, "numSubversionProxyServerPort").Value = 8080;
 					Get<TextBox>(f, "txtSubversionProxyUsername").Text = "svnuser";
 					Get<TextBox>(f, "txtGitUserInfoName").Text = "Tess Ten";
-					Get<TextBox>(f, "txtGitUserInfoEmail").Text = "t10@example.invalid";
+					Get<TextBox>(f, "txtGitUserInfoEmail").Text = "tess.ten@example.invalid";
 					Get<CheckBox>(f, "chkGitProxyEnable").Checked = true;
 					Get<TextBox>(f, "txtGitProxyAddress").Text = "gitproxy.example.invalid";
 					Get<NumericUpDown>(f, "numGitProxyPort").Value = 8888;
@@ -105,7 +105,7 @@ namespace WelraVex.Tests
 						.Concat(new[] { Get<NumericUpDown>(f, "numSubversionProxyServerPort").Value.ToString(), Get<NumericUpDown>(f, "numGitProxyPort").Value.ToString(), Get<CheckBox>(f, "chkSubversionProxyEnable").Checked.ToString(), Get<RadioButton>(f, "rdoUpdateProxyType5").Checked.ToString() }).ToArray();
 					Ui.Click(f, "Cancel");
 				});
-				Assert.Equal(new[] { "dbo.Temp*.sql|**/Views/", "svnproxy.example.invalid", "svnuser", "Tess Ten", "t10@example.invalid", "gitproxy.example.invalid", "10.0.0.5", "8080", "8888", "True", "True" }, loaded);
+				Assert.Equal(new[] { "dbo.Temp*.sql|**/Views/", "svnproxy.example.invalid", "svnuser", "Tess Ten", "tess.ten@example.invalid", "gitproxy.example.invalid", "10.0.0.5", "8080", "8888", "True", "True" }, loaded);
 			}
 			finally
 			{
