@@ -24,7 +24,7 @@ namespace WelraVex.Extensions
         }
 
         public const int LVM_FIRST = 0x1000;
-        public const int LVM_GETHEADER = 0x1000 + 31;
+        public const int LVM_GETHEADER = LVM_FIRST + 31;
 
         [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
