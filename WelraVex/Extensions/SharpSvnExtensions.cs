@@ -8,7 +8,7 @@ using WelraVex.Forms;
 
 namespace WelraVex.Extensions;
 
-internal static class SvnSharpExtensions
+internal static class SharpSvnExtensions
 {
     /// <summary>
     /// Binds to the form when the window is a Form; otherwise SvnUI is bound with no owner window.
