@@ -195,7 +195,7 @@ namespace Ookii.Dialogs.WinForms
                     btn.MinimumSize = new Size(width, 40);
                     btn.Padding = new Padding(4);
                 }
-                btn.Click += (s, e) => { if (Click(b)) f.Close(); };
+                btn.Click += (s, e) => ClickItem(b);
                 if (b.Default) f.Load += (s, e) => btn.Select();
                 if (b.Default) f.AcceptButton = btn;
                 if (b.ButtonType == ButtonType.Cancel) f.CancelButton = btn;
