@@ -266,8 +266,9 @@ namespace WelraVex.VCS
       {
         throw new InvalidOperationException("Cannot delete connection not attached to a server or database");
       }
-      File.Delete(GetConnectionFileName());
+      // After the checkout: a checkout that cannot be removed saves this file once more.
       DeleteCheckoutDirectory();
+      File.Delete(GetConnectionFileName());
       // Reloading from disk drops the deleted connection from the in-memory list.
       LoadConnectionsFromFile();
     }

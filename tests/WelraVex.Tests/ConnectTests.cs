@@ -250,8 +250,10 @@ namespace WelraVex.Tests
 			Assert.Single(asked);
 		});
 
-		[Fact]
-		public void DisconnectDeletesTheConnectionFileAndTheCheckout() => Ui.Run(async () =>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void DisconnectDeletesTheConnectionFileAndTheCheckout(bool checkoutCannotBeRemoved) => Ui.Run(async () =>
 		{
 			var db = Db("InventoryDb");
 			var model = Model(db, Fixtures.NewGitRemote(), VCS_Type.Git);
@@ -259,12 +261,27 @@ namespace WelraVex.Tests
 			var file = Path.Combine(Common.ConnectionsDir, Common.Base64Encode(ServerName + "InventoryDb"));
 			Assert.True(File.Exists(file) && Directory.Exists(checkout));
 
-			using (Ui.AnswerMessageBox("Connection removed", "OK"))
-				new SettingsFormModel(db, ConnectionInfo.Load(db)).RemoveConnection();
+			// An immutable file keeps the checkout from being removed, as a file held open does on Windows.
+			var stuck = Path.Combine(checkout, "stuck.txt");
+			File.WriteAllText(stuck, "");
+			if (checkoutCannotBeRemoved)
+				try { Fixtures.Run("chattr", $"+i \"{stuck}\""); }
+				catch (InvalidOperationException) { return; } // this file system keeps no immutable files
+			try
+			{
+				using (ErrorDialogs(new List<string>()))
+				using (Ui.AnswerMessageBox("Connection removed", "OK"))
+					new SettingsFormModel(db, ConnectionInfo.Load(db)).RemoveConnection();
+			}
+			finally
+			{
+				if (checkoutCannotBeRemoved) Fixtures.Run("chattr", $"-i \"{stuck}\"");
+			}
 			Assert.False(File.Exists(file));
-			Assert.False(Directory.Exists(checkout));
+			Assert.Equal(checkoutCannotBeRemoved, Directory.Exists(checkout));
 			ConnectionInfo.Init();
 			Assert.Null(ConnectionInfo.Load(db));
+			if (checkoutCannotBeRemoved) Directory.Delete(checkout, true);
 		});
 
 		[Fact]
