@@ -12,9 +12,9 @@ namespace WelraVex.Troubleshooting
     {
         public Task<TroubleshootingResolution> Execute(State input, CancellationToken cancellationToken)
         {
-            return Task.FromResult(Resolution.Suggestion.Report(new(
+            return Task.FromResult(Resolution.Suggestion.Report(new TroubleshootingResolution.Option(
                 "Contact Support",
-                action: () =>
+                Operation: () =>
                 {
                     Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsContactSupportClick);
                     OpenWebContactForm(input.ErrorMessage);

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using Exception = System.Exception;
-using Logger = WelraVex.Logging.Logger;
 
 namespace WelraVex.Troubleshooting
 {
@@ -32,7 +31,7 @@ namespace WelraVex.Troubleshooting
                 return Resolution.Suggestion.Report(new(
                     "Use the default branch now",
                     "Switch to the repository's default branch and proceed with the current operation",
-                    action: () =>
+                    Operation: () =>
                     {
                         Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsSuggestionClick, "Default branch");
                         // An empty branch name selects the repository's default branch; Retry then
@@ -40,14 +39,14 @@ namespace WelraVex.Troubleshooting
                         bnfex.Connection.Branch = "";
                         return DialogResult.Retry;
                     }),
-                    detail: "This repository appears to be uninitialized and has no branches.  To use this repository, something must be sent that creates the default branch.");
+                    message: "This repository appears to be uninitialized and has no branches.  To use this repository, something must be sent that creates the default branch.");
             }
             else
             {
                 return Resolution.Suggestion.Report(new(
                     "Pick or create a different branch",
                     "Select from a list of detected branches or create a new one",
-                    action: async () =>
+                    Operation: async () =>
                     {
                         Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsSuggestionClick);
 
@@ -63,7 +62,7 @@ namespace WelraVex.Troubleshooting
                         }
 
                     }),
-                    detail: bnfex.Message);
+                    message: bnfex.Message);
             }
         }
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Exception = System.Exception;
-using Logger = WelraVex.Logging.Logger;
 
 namespace WelraVex.Troubleshooting
 {
@@ -31,9 +30,9 @@ namespace WelraVex.Troubleshooting
             switch (UpdateCheck.UpdateStatus)
             {
                 case UpdateCheck.UpdateStatus_Type.Available:
-                    output = Resolution.Suggestion.Report(new(title: "Update WelraVex",
-                        description: "A new release of WelraVex is available. Click here to download.",
-                        action: () =>
+                    output = Resolution.Suggestion.Report(new TroubleshootingResolution.Option(Title: "Update WelraVex",
+                        Description: "A new release of WelraVex is available. Click here to download.",
+                        Operation: () =>
                         {
                             Telemetry.Telemetry.Log(Telemetry.Telemetry.Type.TsUpdateClick);
                             Process.Start(Common.UpdateDownloadUrl.AppendGaTracking("Troubleshooter", "UpdateCheck"));
